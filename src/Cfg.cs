@@ -54,4 +54,7 @@ namespace CompanyRnD
             ExtraTags = c.Bind("Modded scrap", "ExtraTags", "", "Give research tags to any scrap, e.g.  Golden Spoon=metal; Leaf Blower=air,noisy");
         }
     }
+
+    // Stored by member name in the .cfg.
+    internal enum ResearchOnFiring { Keep, Restart, Delete }
 }

@@ -45,7 +45,7 @@ internal static class GearUse
 
     // How many uses a piece of gear gets. Each step of duration research adds two uses;
     // from 11 steps on there is no limit.
-    public static int UsesFor(string gearId, int durationLevel)
+    public static int UsesFor(string gearId, int durationLevel = 0)
     {
         float steps = Rules.Steps(gearId, "duration", durationLevel);
         // Zero steps give 1 use and 3 steps give 7 (1 + 2×3) before Rules.Whole. From 11 steps on,

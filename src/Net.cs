@@ -128,9 +128,9 @@ internal static class Net
     }
 
     // Narration to EVERY connected client, one whisper per other peer.
-    public static void NoticeAll(string text, int robot = -1, string anim = null)
+    public static void NoticeAll(string text, int exceptRobot = -1, string celebrateKey = null)
     {
-        var rep = new Reply { Type = "notice", Text = text, Robot = robot, Anim = anim };
+        var rep = new Reply { Type = "notice", Text = text, Robot = exceptRobot, Anim = celebrateKey };
         Runner.OnReply(rep);
         foreach (var id in NM.ConnectedClientsIds)
             if (id != NM.LocalClientId) ReplyTo(id, rep);

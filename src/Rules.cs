@@ -301,4 +301,7 @@ namespace CompanyRnD {
             }
         }
     }
+
+    // Who gets a passive gear's effect: the player who turned it on, or the whole crew.
+    internal enum GearScope { Individual, Global }
 }

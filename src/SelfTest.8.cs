@@ -152,9 +152,9 @@ internal static partial class SelfTest
             : go.GetComponentInChildren<Landmine>(true) is { } mine ? mine.transform.position : at;
 
         cam.rotation = Quaternion.LookRotation(middle - cam.position);
-        GrabbableObject aimed = TrapItems.Target(P, true);
+        NetworkObject aimed = TrapItems.Target(P, true);
         cam.rotation = Quaternion.LookRotation(cam.position - middle);
-        GrabbableObject away = TrapItems.Target(P, false);
+        NetworkObject away = TrapItems.Target(P, false);
         // Restored before the real pack-up, so the test leaves the view as it found it.
         cam.rotation = facing;
         Check($"pack up a {name}: found when you look at it, not away", () =>

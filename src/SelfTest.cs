@@ -293,7 +293,7 @@ namespace CompanyRnD
             string[] names = { "Broken robot", "Broken teleporter core", "Disarmed turret", "Disarmed landmine",
                                Specimens.Kinds[0].Item, gearName, "Breaching Hammer", Kits.NameFor(Catalog.Get("plating")) };
             var made = new List<NetworkObject>();
-            foreach (var n in names) made.AddRange(DebugCommands.SpawnInShip(n, 1, settle: true));
+            foreach (var n in names) made.AddRange(DebugCommands.SpawnInShip(n, 1, quiet: true));
             yield return new WaitForSecondsRealtime(2f);
 
             // Searched once, after the 2 s settle, the way the game's own search would see them.
@@ -353,8 +353,8 @@ namespace CompanyRnD
         static IEnumerator StorageFlow()
         {
             string gearName = Catalog.Get("recall").Name;
-            var made = DebugCommands.SpawnInShip(gearName, 1, settle: true);
-            made.AddRange(DebugCommands.SpawnInShip("Broken teleporter core", 1, settle: true));
+            var made = DebugCommands.SpawnInShip(gearName, 1, quiet: true);
+            made.AddRange(DebugCommands.SpawnInShip("Broken teleporter core", 1, quiet: true));
             yield return new WaitForSecondsRealtime(2f);
             foreach (var no in made)
             { var g = no.GetComponent<GrabbableObject>(); g.isInShipRoom = g.isInElevator = false; if (g is GearItem gg) gg.UsesLeft = 2; }

@@ -115,6 +115,17 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
             public string Hold;   // held like this item instead of the one it looks like
         }
 
+        // Our own scrap that never spawns on a moon (specimens, packed-up traps): worth value to worth, weight and
+        // carryWeight in hundredths over weightless, turned by at. The pack-up hold time is TrapItems' own.
+        internal static Made Make(string gearId, string name, string look, string model, Color tint, bool keep = true,
+            bool handheld = true, int value = 0, int worth = 0, float weight = 0f, float carryWeight = 0f, float scale = 1f,
+            Vector3 at = default, float holdTime = 0f)
+        {
+            var m = Make(gearId, name, look, model, tint, keep || handheld, 0, value, Math.Max(value, worth), 1f + (weight + carryWeight) / 100f, turn: at);
+            m.Prefab.transform.localScale *= scale;
+            return m;
+        }
+
         internal static Made Make(string gearId, string name, string look, string model, Color tint,
             bool scrap, int rarity, int min, int max, float weight, string kitFor = null, Vector3 turn = default)
         {
