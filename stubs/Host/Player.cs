@@ -153,7 +153,7 @@ namespace Host
         private static Transform Nearest(System.Collections.Generic.IEnumerable<Transform> ts)
             => ts.OrderBy(t => Vector3.Distance(t.position, Me.transform.position)).FirstOrDefault();
 
-        /// <summary>Walks to 1.5 m before the thing (a point: onto it) and looks at it.</summary>
+        /// <summary>Walks to 1.5 m before the thing (a point: onto it), on its floor, and looks at it.</summary>
         private static void Goto(string what)
         {
             var me = Me;
@@ -163,6 +163,9 @@ namespace Host
             bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
             if (!point) stand.y = me.transform.position.y;
+            // A thing on another floor (inside the facility): stand on the floor below it.
+            if (!point && Mathf.Abs(at.y - stand.y) > 3f && Physics.Raycast(new Ray(new Vector3(stand.x, at.y, stand.z), Vector3.down), out RaycastHit floor, 5f, ~0, QueryTriggerInteraction.Ignore))
+                stand.y = floor.point.y;
             me.TeleportPlayer(stand);
             if (!point) Look(at);
             Program.Step();
