@@ -256,6 +256,8 @@ namespace Host
                 case "near":
                     foreach (var g in All<GrabbableObject>().Where(g => !g.isHeld && Vector3.Distance(g.transform.position, me.transform.position) < 15f))
                         Console.WriteLine($"{g.itemProperties.itemName} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
+                    foreach (var st in All<Transform>().Where(t => t.name.StartsWith("CompanyRnD.Station") && t.gameObject.activeInHierarchy && Vector3.Distance(t.position, me.transform.position) < 15f))
+                        Console.WriteLine($"Bench {int.Parse(st.name.Substring(18)) + 1} at {Vector3.Distance(st.position, me.transform.position):0.0} m, robot in {st.GetComponentInChildren<SkinnedMeshRenderer>()?.sharedMaterial?.name ?? "no paint"}");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
                     break;
