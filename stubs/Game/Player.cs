@@ -443,4 +443,6 @@ public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip = "Use : [E]";
     public bool interactable = true;
+    /// <summary>What the interact key does here, for the player who pressed it.</summary>
+    public System.Action<GameNetcodeStuff.PlayerControllerB> onInteract;
 }

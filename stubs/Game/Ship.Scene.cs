@@ -88,6 +88,10 @@ public static class ShipScene
             spots.Add(Node(dropshipObject.transform, "ItemSpawn" + i, new Vector3((i % 2) * 1.5f - 0.75f, 0.5f, (i / 2) * 1.5f - 0.75f)));
         }
         dropship.itemSpawnPositions = spots.ToArray();
+        BoxCollider doors = Box(dropshipObject.transform, "Doors", new Vector3(0f, 1f, 0f), new Vector3(3f, 2f, 3f), false);
+        dropship.doors = doors.gameObject.AddComponent<InteractTrigger>();
+        dropship.doors.hoverTip = "Open : [E]";
+        dropship.doors.onInteract = p => dropship.TryOpeningShip();
 
         PlayerControllerB player = MakePlayer(spawn.position);
         sor.allPlayerScripts = new[] { player };

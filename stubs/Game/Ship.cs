@@ -20,6 +20,7 @@ public class ItemDropship : NetworkBehaviour
     public float shipTimer;
     public float timeLanded = 40f;
     public List<int> itemsToDeliver = new List<int>();
+    public InteractTrigger doors;
 
     /// <summary>On the server: counts down to landing while the terminal has orders, and up to leaving once landed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -32,6 +33,11 @@ public class ItemDropship : NetworkBehaviour
         if (playersManager == null || terminalScript == null)
         {
             return;
+        }
+        // The closed dropship stands there only while landed; open, its items can be reached.
+        if (doors != null)
+        {
+            doors.gameObject.SetActive(shipLanded && !shipDoorsOpened);
         }
         if (shipLanded)
         {

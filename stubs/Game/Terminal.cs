@@ -43,13 +43,20 @@ public class Terminal : NetworkBehaviour
     public int orderedVehicleFromTerminal = -1;
     public int numberOfItemsInDropship;
 
+    // The game's words and pages are one asset, kept for the whole run: every terminal shares them.
+    private static TerminalNodesList nodesAsset;
+
     /// <summary>Sets up the words the terminal knows and shows the start screen.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
         if (terminalNodes == null)
         {
-            terminalNodes = DefaultNodes();
+            if (nodesAsset == null)
+            {
+                nodesAsset = DefaultNodes();
+            }
+            terminalNodes = nodesAsset;
         }
         if (screenText == null)
         {

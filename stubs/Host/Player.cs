@@ -84,6 +84,7 @@ namespace Host
             Keyboard.current.Press(key);
             var me = Me;
             if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverItem != null) me.BeginGrabObject();
+            else if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverTrigger != null) me.hoveringOverTrigger.onInteract?.Invoke(me);
             if (key == UnityEngine.InputSystem.Key.Escape) UnityEngine.Object.FindObjectOfType<QuickMenuManager>()?.OpenQuickMenu();
             Program.Step();
             Keyboard.current.Release(key);
