@@ -118,12 +118,18 @@ namespace Host
         private static Vector3 Where(string what)
         {
             string[] a = what.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (a.Length == 3 && a.All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+            if (IsPoint(what))
                 return new Vector3(Num(a[0]), Num(a[1]), Num(a[2]));
             Transform t = Thing(what.ToLowerInvariant());
             if (t == null) throw new ArgumentException("nothing called " + what);
             var box = t.GetComponentInChildren<Collider>();
             return box != null && box.enabled ? box.bounds.center : t.position;
+        }
+
+        private static bool IsPoint(string what)
+        {
+            string[] a = what.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            return a.Length == 3 && a.All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _));
         }
 
         private static Transform Thing(string what)
@@ -161,7 +167,7 @@ namespace Host
             Vector3 at = Where(what);
             Vector3 flat = me.transform.position - at;
             flat.y = 0f;
-            bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
+            bool point = IsPoint(what);
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
             if (!point) stand.y = me.transform.position.y;
             me.TeleportPlayer(stand);
