@@ -26,6 +26,11 @@ public class ItemDropship : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        // The closed dropship stands there only while landed; open, its items can be reached.
+        if (doors != null)
+        {
+            doors.gameObject.SetActive(shipLanded && !shipDoorsOpened);
+        }
         if (NetworkManager.Singleton != null && !NetworkManager.Singleton.IsServer)
         {
             return;
@@ -33,11 +38,6 @@ public class ItemDropship : NetworkBehaviour
         if (playersManager == null || terminalScript == null)
         {
             return;
-        }
-        // The closed dropship stands there only while landed; open, its items can be reached.
-        if (doors != null)
-        {
-            doors.gameObject.SetActive(shipLanded && !shipDoorsOpened);
         }
         if (shipLanded)
         {
