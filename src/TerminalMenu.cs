@@ -48,6 +48,7 @@ namespace CompanyRnD
         static bool followSelection = true;
 
         public static bool IsOpen => canvasGo != null && canvasGo.activeSelf;
+        public static bool IsTyping => typing;
 
         public static void Open(PlayerControllerB p, string heading, Func<List<Row>> rowBuilder)
         {
@@ -375,7 +376,8 @@ namespace CompanyRnD
         }
     }
 
-    // Esc closes the menu rather than opening the pause one. Prefix-false skips the original method.
+    // Esc closes the menu rather than opening the pause one; while a name is typed, Update's Esc abandons
+    // just the name. Prefix-false skips the original method.
     [HarmonyLib.HarmonyPatch(typeof(QuickMenuManager), "OpenQuickMenu")]
     internal static class MenuEscPatch
     {
@@ -383,7 +385,7 @@ namespace CompanyRnD
         /// Returning false skips the original method, so the pause menu does not open on the Esc
         /// that closes this menu.
         /// </summary>
-        static bool Prefix() { if (!TerminalMenu.IsOpen) return true; TerminalMenu.Close(); TestLog.Log("MENU","esc_closed_robot_menu"); return false; }
+        static bool Prefix() { if (!TerminalMenu.IsOpen) return true; if (TerminalMenu.IsTyping) return false; TerminalMenu.Close(); TestLog.Log("MENU","esc_closed_robot_menu"); return false; }
     }
 
     // No jumping while the menu is open.

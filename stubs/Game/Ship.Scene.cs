@@ -24,7 +24,8 @@ public static class ShipScene
     public static readonly Vector3 DoorLocal = new Vector3(0f, 0f, 8f);
     public static readonly Vector3 TerminalLocal = new Vector3(-4f, 1f, -6f);
     public static readonly Vector3 DropshipAt = new Vector3(12f, 0f, 14f);
-    public static readonly Vector3 CompanyDeskAt = new Vector3(0f, 0f, 30f);
+    // The desk's origin is its counter top, 1.2 m above the floor.
+    public static readonly Vector3 CompanyDeskAt = new Vector3(0f, 1.2f, 30f);
 
     private static readonly List<GameObject> roots = new List<GameObject>();
 
@@ -163,7 +164,7 @@ public static class ShipScene
         desk.transform.position = CompanyDeskAt;
         var box = desk.AddComponent<BoxCollider>();
         box.size = new Vector3(3f, 1.2f, 1f);
-        box.center = new Vector3(0f, 0.6f, 0f);
+        box.center = new Vector3(0f, -0.6f, 0f);
         desk.AddComponent<InteractTrigger>().hoverTip = "Sell : [E]";
         return desk.AddComponent<DepositItemsDesk>();
     }

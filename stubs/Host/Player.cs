@@ -74,17 +74,21 @@ namespace Host
 
         private static Key Key(string name)
         {
+            string n = name.ToLowerInvariant();
+            if (n == "up" || n == "down") name += "Arrow";
             if (Enum.TryParse(name, true, out Key k)) return k;
             throw new ArgumentException("no key " + name);
         }
 
-        /// <summary>One frame with the key down. E also does the game's interact, Escape opens its pause menu.</summary>
+        /// <summary>One frame with the key down. E also does the game's interact, Escape opens or closes its pause menu.</summary>
         private static void Press(Key key)
         {
             Keyboard.current.Press(key);
             var me = Me;
             if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverItem != null) me.BeginGrabObject();
-            if (key == UnityEngine.InputSystem.Key.Escape) UnityEngine.Object.FindObjectOfType<QuickMenuManager>()?.OpenQuickMenu();
+            var pause = key == UnityEngine.InputSystem.Key.Escape ? UnityEngine.Object.FindObjectOfType<QuickMenuManager>() : null;
+            if (pause != null && pause.isMenuOpen) { pause.CloseQuickMenu(); Console.WriteLine("The pause menu closes."); }
+            else if (pause != null) { pause.OpenQuickMenu(); if (pause.isMenuOpen) Console.WriteLine("The pause menu opens."); }
             Program.Step();
             Keyboard.current.Release(key);
             Program.Step();
@@ -112,7 +116,7 @@ namespace Host
             Program.Run(0.2f);
         }
 
-        /// <summary>A point, or the centre of a thing: `bench N`, desk, ship, door, entrance, terminal, or an item,
+        /// <summary>A point, or the centre of a thing (a bench's top): `bench N`, desk, ship, door, entrance, terminal, or an item,
         /// creature, turret or mine by name (the nearest).</summary>
         private static Vector3 Where(string what)
         {
@@ -122,7 +126,9 @@ namespace Host
             Transform t = Thing(what.ToLowerInvariant());
             if (t == null) throw new ArgumentException("nothing called " + what);
             var box = t.GetComponentInChildren<Collider>();
-            return box != null && box.enabled ? box.bounds.center : t.position;
+            if (box == null || !box.enabled) return t.position;
+            // A bench is looked at on its top, where a sample or ready gear lies.
+            return what.StartsWith("bench ") ? box.bounds.center + Vector3.up * box.bounds.extents.y : box.bounds.center;
         }
 
         private static Transform Thing(string what)

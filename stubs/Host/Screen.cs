@@ -27,9 +27,19 @@ namespace Host
         public static void Texts(string word)
         {
             var shown = UnityEngine.Object.FindObjectsOfType<TMP_Text>()
-                .Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text) && Under(t.transform, word)).ToList();
+                .Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text) && Under(t.transform, word))
+                .OrderBy(t => Place(t.transform), StringComparer.Ordinal).ToList();
             if (shown.Count == 0) Console.WriteLine("(nothing shown)");
             foreach (TMP_Text t in shown) Console.WriteLine(t.text);
+        }
+
+        /// <summary>Where it stands in its hierarchy (root, then each parent's child number), to sort top to bottom.</summary>
+        private static string Place(Transform t)
+        {
+            string place = "";
+            for (; t.parent != null; t = t.parent)
+                place = t.parent.Cast<Transform>().ToList().IndexOf(t).ToString("D4") + "/" + place;
+            return t.name + "/" + place;
         }
 
         private static bool Under(Transform t, string word)
