@@ -128,7 +128,7 @@ namespace Host
             var box = t.GetComponentInChildren<Collider>();
             if (box == null || !box.enabled) return t.position;
             // A bench is looked at on its top, where a sample or ready gear lies.
-            return what.StartsWith("bench ") ? box.bounds.center + Vector3.up * box.bounds.extents.y : box.bounds.center;
+            return what.ToLowerInvariant().StartsWith("bench ") ? box.bounds.center + Vector3.up * box.bounds.extents.y : box.bounds.center;
         }
 
         private static Transform Thing(string what)
