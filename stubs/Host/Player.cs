@@ -34,7 +34,7 @@ namespace Host
                 case "text": Keyboard.current.Type(rest); Program.Step(); break;
                 case "goto": Goto(rest); break;
                 case "look": Look(Where(rest)); Program.Step(); break;
-                case "grab": Me.BeginGrabObject(); Program.Run(0.2f); Held(); break;
+                case "grab": Grab(); Program.Run(0.2f); Held(); break;
                 case "drop": Me.DiscardHeldObject(); Program.Run(0.5f); break;
                 case "slot": Me.SwitchToItemSlot(int.Parse(rest) - 1); Program.Step(); Held(); break;
                 case "sell": Sell(); break;
@@ -181,7 +181,24 @@ namespace Host
                 stand.y = floor.point.y;
             me.TeleportPlayer(stand);
             if (!point) Look(at);
+            // The item walked to is the one aimed at, even where another lies in the same spot.
+            aimed = point ? null : Thing(what.ToLowerInvariant())?.GetComponent<GrabbableObject>();
             Program.Step();
+        }
+
+        private static GrabbableObject aimed;
+
+        /// <summary>Grabs what the player looks at: the item walked to when it is in view and reach.</summary>
+        private static void Grab()
+        {
+            var me = Me;
+            Transform cam = me.gameplayCamera.transform;
+            int slot = me.FirstEmptyItemSlot();
+            var box = aimed != null && !aimed.isHeld ? aimed.GetComponent<Collider>() : null;
+            if (box != null && slot >= 0 && me.currentlyHeldObjectServer?.itemProperties?.twoHanded != true
+                && box.Raycast(new Ray(cam.position, cam.forward), out _, me.grabDistance))
+                me.GrabItem(aimed, slot);
+            else me.BeginGrabObject();
         }
 
         /// <summary>Turns the body to the point and tilts the camera up or down to it.</summary>
