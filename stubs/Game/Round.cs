@@ -26,7 +26,7 @@ public class StartOfRound : NetworkBehaviour
     public Transform shipDoorNode;
     public Transform shipLandingPosition;
     public Transform[] playerSpawnPositions = new Transform[0];
-    public int collidersAndRoomMaskAndDefault = ~0;
+    public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Colliders", "Room", "Default");
 
     // Content.
     public AllItemsList allItemsList;
