@@ -141,12 +141,12 @@ public class GrabbableObject : NetworkBehaviour
             float share = (fallTime - before) / (1f - before);
             transform.localPosition = Vector3.Lerp(transform.localPosition, targetFloorPosition, share);
         }
-        // A battery runs down while the item is in use; batteryUsage is the seconds a full charge lasts.
+        // A battery runs down while the item is in use (batteryUsage is the seconds a full charge lasts); an empty one stops it.
         if (isBeingUsed && itemProperties != null && itemProperties.requiresBattery && insertedBattery != null
             && itemProperties.batteryUsage > 0f)
         {
             insertedBattery.charge = Mathf.Max(0f, insertedBattery.charge - Time.deltaTime / itemProperties.batteryUsage);
-            if (insertedBattery.charge <= 0f && !insertedBattery.empty)
+            if (insertedBattery.charge <= 0f)
             {
                 insertedBattery.empty = true;
                 UseUpBatteries();
@@ -205,11 +205,10 @@ public class GrabbableObject : NetworkBehaviour
     {
     }
 
-    /// <summary>The holder presses use: refused without charge, otherwise the item is activated.</summary>
+    /// <summary>The holder presses use: the item is activated, and an item with a battery answers an empty one itself.</summary>
     public void UseItemOnClient(bool buttonDown = true)
     {
-        if (deactivated || (itemProperties != null && itemProperties.requiresBattery
-            && (insertedBattery == null || insertedBattery.empty)))
+        if (deactivated)
         {
             return;
         }

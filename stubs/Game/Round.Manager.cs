@@ -113,6 +113,7 @@ public class RoundManager : NetworkBehaviour
                 spot.transform.position = node.transform.position + new Vector3(3f, 0f, 3f);
             }
             insideAINodes = inside.ToArray();
+            MakeDoors();
             if (IsHosting())
             {
                 SpawnScrapInLevel();
@@ -157,6 +158,28 @@ public class RoundManager : NetworkBehaviour
         {
             SceneManager.UnloadScene(currentLevel.sceneName);
         }
+    }
+
+    /// <summary>The building's main entrance (id 0) and fire exit (id 1), outside and inside, and one locked door inside.</summary>
+    private void MakeDoors()
+    {
+        for (int id = 0; id < 2; id++)
+        {
+            foreach (bool intoBuilding in new[] { true, false })
+            {
+                var door = new GameObject("EntranceTeleport").AddComponent<EntranceTeleport>();
+                door.transform.SetParent(map.transform, false);
+                door.transform.position = (intoBuilding ? new Vector3(0f, 0f, 60f) : facilityOrigin + new Vector3(0f, 0f, -20f))
+                    + new Vector3(id * 30f, 0f, 0f);
+                door.isEntranceToBuilding = intoBuilding;
+                door.entranceId = id;
+            }
+        }
+        var locked = new GameObject("LockedDoor");
+        locked.transform.SetParent(map.transform, false);
+        locked.transform.position = facilityOrigin + new Vector3(0f, 1f, 15f);
+        locked.AddComponent<BoxCollider>().size = new Vector3(1.5f, 2f, 0.2f);
+        locked.AddComponent<DoorLock>().isLocked = true;
     }
 
     private void MakeGround(string name, Vector3 at)
