@@ -78,10 +78,39 @@ namespace GameNetcodeStuff
                 isInHangarShipRoom = round.shipInnerRoomBounds.bounds.Contains(transform.position + Vector3.up * 0.5f);
                 isInElevator = isInHangarShipRoom;
             }
+            Fall();
             if (GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this)
             {
                 SetHoverTipAndCurrentInteractTrigger();
             }
+        }
+
+        /// <summary>Off the ground the player falls (fallValueUncapped is the speed, negative downward); landing
+        /// faster than 12 m/s hurts, 5 damage for each m/s over.</summary>
+        private void Fall()
+        {
+            float drop = float.MaxValue;
+            int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : ~0;
+            foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.1f, Vector3.down, 300f, mask, QueryTriggerInteraction.Ignore))
+            {
+                if (hit.collider != null && !hit.collider.transform.IsChildOf(transform))
+                {
+                    drop = Mathf.Min(drop, hit.distance - 0.1f);
+                }
+            }
+            if (drop == float.MaxValue || drop <= 0.01f)
+            {
+                float speed = -fallValueUncapped;
+                fallValue = fallValueUncapped = 0f;
+                if (speed > 12f)
+                {
+                    DamagePlayer(Mathf.RoundToInt((speed - 12f) * 5f), true, true, CauseOfDeath.Gravity, 0, true);
+                }
+                return;
+            }
+            fallValueUncapped -= 9.81f * Time.deltaTime;
+            fallValue = fallValueUncapped;
+            transform.position += Vector3.down * Mathf.Min(drop, -fallValueUncapped * Time.deltaTime);
         }
 
         /// <summary>Looks along the camera: an item in reach shows the grab tip, an interact trigger shows its own.</summary>
@@ -443,4 +472,14 @@ public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip = "Use : [E]";
     public bool interactable = true;
+    public System.Action onInteract;
+
+    /// <summary>A player presses E on it: it does what it was set up for.</summary>
+    public void Interact(Transform playerTransform)
+    {
+        if (interactable && onInteract != null)
+        {
+            onInteract();
+        }
+    }
 }

@@ -82,6 +82,12 @@ public static class ShipScene
         var dropship = dropshipObject.AddComponent<ItemDropship>();
         dropship.terminalScript = terminal;
         dropship.playersManager = sor;
+        Transform doors = Node(dropshipObject.transform, "Doors", new Vector3(0f, 1f, 2.2f));
+        var handle = doors.gameObject.AddComponent<BoxCollider>();
+        handle.isTrigger = true;
+        handle.size = new Vector3(3f, 2f, 0.2f);
+        doors.gameObject.AddComponent<InteractTrigger>().hoverTip = "Open : [E]";
+        doors.GetComponent<InteractTrigger>().onInteract = dropship.TryOpeningShip;
         var spots = new List<Transform>();
         for (int i = 0; i < 4; i++)
         {

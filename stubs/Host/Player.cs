@@ -78,12 +78,13 @@ namespace Host
             throw new ArgumentException("no key " + name);
         }
 
-        /// <summary>One frame with the key down. E also does the game's interact, Escape opens its pause menu.</summary>
+        /// <summary>One frame with the key down. E also grabs or uses what you look at, Escape opens its pause menu.</summary>
         private static void Press(Key key)
         {
             Keyboard.current.Press(key);
             var me = Me;
             if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverItem != null) me.BeginGrabObject();
+            if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverTrigger != null) me.hoveringOverTrigger.Interact(me.transform);
             if (key == UnityEngine.InputSystem.Key.Escape) UnityEngine.Object.FindObjectOfType<QuickMenuManager>()?.OpenQuickMenu();
             Program.Step();
             Keyboard.current.Release(key);
