@@ -161,7 +161,8 @@ namespace Host
             Vector3 at = Where(what);
             Vector3 flat = me.transform.position - at;
             flat.y = 0f;
-            bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
+            bool point = what.Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: 3 } a
+                && a.All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _));
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
             if (!point) stand.y = me.transform.position.y;
             me.TeleportPlayer(stand);
