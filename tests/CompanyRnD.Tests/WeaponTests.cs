@@ -93,12 +93,13 @@ namespace CompanyRnD.Tests
         }
 
         [Fact]
-        public void Store_sells_the_company_shotgun_with_two_shells_and_stock_copies_when_asked()
+        public void Store_sells_the_shotgun_with_two_shells_guns_by_shots_and_stock_copies_when_asked()
         {
             const string script = "host\nchat crd unlock\ntype crd store\nquit\n";
             string log = Play(script, "[Upgrades]\nBuyStockVersion = true\n");
             Assert.Contains("* Company Shotgun  $250  (3 items)", log);
             Assert.Contains("* Shovel (stock)  $30", log);
+            Assert.Contains("1 damage a shot, enemies flinch, 25 shots per charge", log);
             Assert.DoesNotContain("(stock)", Play(script));
         }
     }
