@@ -475,7 +475,7 @@ public class InteractTrigger : MonoBehaviour
     public System.Action onInteract;
 
     /// <summary>A player presses E on it: it does what it was set up for.</summary>
-    public void Interact(Transform playerTransform)
+    public void Interact()
     {
         if (interactable && onInteract != null)
         {

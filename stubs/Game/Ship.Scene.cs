@@ -86,8 +86,9 @@ public static class ShipScene
         var handle = doors.gameObject.AddComponent<BoxCollider>();
         handle.isTrigger = true;
         handle.size = new Vector3(3f, 2f, 0.2f);
-        doors.gameObject.AddComponent<InteractTrigger>().hoverTip = "Open : [E]";
-        doors.GetComponent<InteractTrigger>().onInteract = dropship.TryOpeningShip;
+        var open = doors.gameObject.AddComponent<InteractTrigger>();
+        open.hoverTip = "Open : [E]";
+        open.onInteract = dropship.TryOpeningShip;
         var spots = new List<Transform>();
         for (int i = 0; i < 4; i++)
         {

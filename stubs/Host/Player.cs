@@ -84,7 +84,7 @@ namespace Host
             Keyboard.current.Press(key);
             var me = Me;
             if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverItem != null) me.BeginGrabObject();
-            if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverTrigger != null) me.hoveringOverTrigger.Interact(me.transform);
+            if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverTrigger != null) me.hoveringOverTrigger.Interact();
             if (key == UnityEngine.InputSystem.Key.Escape) UnityEngine.Object.FindObjectOfType<QuickMenuManager>()?.OpenQuickMenu();
             Program.Step();
             Keyboard.current.Release(key);
