@@ -247,7 +247,8 @@ internal static class Research
                 if (gear == null) return;
                 if (gear.UsesLeft < 0)
                     gear.UsesLeft = GearUse.UsesFor(gear.GearId, s.Progress(gear.GearId).DurationLevel);
-                if (gear.UsesLeft != int.MaxValue && !s.DebugUnlimited)
+                // The host's own use was already counted by GearUse on this same copy.
+                if (gear.UsesLeft != int.MaxValue && !s.DebugUnlimited && sender != NetworkManager.ServerClientId)
                     gear.UsesLeft = Mathf.Max(0, gear.UsesLeft - 1);
                 Net.NoticeAllRaw(new Reply { Type = "uses", NetId = spendId, Slot = gear.UsesLeft });
                 return;   // not a change to anything saved

@@ -79,6 +79,7 @@ namespace Host
             var ai = (EnemyAI)prefab.AddComponent(row.Kind);
             ai.enemyType = type;
             ai.enemyHP = row.HP;
+            ai.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
             float size = row.Big ? 3f : 1f;
             var body = new GameObject("Collision");
             body.layer = prefab.layer;

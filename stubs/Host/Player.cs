@@ -162,7 +162,8 @@ namespace Host
             flat.y = 0f;
             bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
-            if (!point) stand.y = me.transform.position.y;
+            // On the same floor the player keeps their height; a thing on another floor (the facility) is gone down to.
+            if (!point) stand.y = Mathf.Abs(at.y - me.transform.position.y) < 3f ? me.transform.position.y : at.y;
             me.TeleportPlayer(stand);
             if (!point) Look(at);
             Program.Step();
@@ -255,6 +256,8 @@ namespace Host
                         Console.WriteLine($"{g.itemProperties.itemName} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
+                    foreach (var l in All<Light>().Where(l => l.isActiveAndEnabled && !l.transform.IsChildOf(me.transform) && Vector3.Distance(l.transform.position, me.transform.position) < 30f))
+                        Console.WriteLine($"A light at {Vector3.Distance(l.transform.position, me.transform.position):0.0} m");
                     break;
                 case "effects": Screen.Texts("Effects"); break;
                 case "menu": Screen.Texts("Menu"); break;
