@@ -18,6 +18,17 @@ namespace CompanyRnD.Tests
         /// <summary>The gear item in the hand: spawned at your feet with the debug command, then picked up.</summary>
         private static string Take(string id, string name) => $"chat crd gear {id}\nlook {name}\ngrab\n";
 
+        /// <summary>A game saved with the given research on its gear, as the R&amp;D save holds it.</summary>
+        private static HostRun Saved(string gear)
+        {
+            var run = Run();
+            string save = Path.Combine(run.GameDir, "save");
+            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
+            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
+            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
+            return run;
+        }
+
         /// <summary>Each text appears in the output, in this order.</summary>
         private static void InOrder(string log, params string[] texts)
         {
@@ -69,16 +80,19 @@ namespace CompanyRnD.Tests
         [Fact]
         public void Uses_count_down_cool_down_survive_saving_and_run_out()
         {
-            var run = Run();
-            string save = Path.Combine(run.GameDir, "save");
-            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
-            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
-            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"),
-                "{\"PlaceVersion\":3,\"Gear\":{\"scare\":{\"Unlocked\":true,\"DurationLevel\":1}}}");
+            var run = Saved("\"scare\":{\"DurationLevel\":1}");
             string log = run.Play("host\n" + Take("scare", "scare horn") + "show tips\nclick\nshow tips\nclick\ndrop\nsave\nquit\n");
             InOrder(log, "Uses left : 3", "Uses left : 2", "Scare Horn: Recharging: 9.");
             log = run.Play("host\nlook scare horn\ngrab\nshow tips\nclick\nwait 10\nclick\nshow held\nquit\n");
             InOrder(log, "Uses left : 2", "Scare Horn: Used up.", "Your hands are empty.");
+        }
+
+        [Fact]
+        public void Recall_beacon_at_level_2_keeps_what_you_carry()
+        {
+            string log = Saved("\"recall\":{\"EffectLevel\":2}").Play("host\n" + Take("flare", "flare pack") + Take("recall", "recall beacon")
+                + "goto 30 0 30\nclick\nshow held\nquit\n");
+            InOrder(log, "RECALL teleported from=(30.0,0.0,30.0) to=(0.0,0.0,-2.0) kept_items=True", "Slot 1: Flare Pack");
         }
 
         [Fact]
@@ -96,7 +110,8 @@ namespace CompanyRnD.Tests
         {
             string log = Run().Play("host\nchat crd test\n" + Take("stim", "stim shot")
                 + "show tips\nclick\nshow held\nchat crd limited\nslot 1\nshow tips\nwait 10\nclick\nshow held\nquit\n");
-            InOrder(log, "Uses left : unlimited", "uses_after=1 gone=False", "Slot 1: Stim Shot", "Uses left : 1", "Stim Shot: Used up.", "Your hands are empty.");
+            InOrder(log, "Uses left : unlimited", "uses_after=1 gone=False", "Slot 1: Stim Shot", "Uses left : 1",
+                "STIM speed_before=4.60", "Stim Shot: Used up.", "Your hands are empty.");
         }
     }
 }
