@@ -290,6 +290,8 @@ namespace Host
                         Console.WriteLine($"Bench {int.Parse(st.name.Substring(18)) + 1} at {Vector3.Distance(st.position, me.transform.position):0.0} m, robot in {st.GetComponentInChildren<SkinnedMeshRenderer>()?.sharedMaterial?.name ?? "no paint"}");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
+                    foreach (var l in All<Light>().Where(l => l.isActiveAndEnabled && !l.transform.IsChildOf(me.transform) && Vector3.Distance(l.transform.position, me.transform.position) < 30f))
+                        Console.WriteLine($"A light at {Vector3.Distance(l.transform.position, me.transform.position):0.0} m");
                     break;
                 case "effects": Screen.Texts("Effects"); break;
                 case "menu": Screen.Texts("Menu"); break;
