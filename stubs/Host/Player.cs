@@ -162,7 +162,8 @@ namespace Host
             flat.y = 0f;
             bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
-            if (!point) stand.y = me.transform.position.y;
+            // On the same floor the player keeps his height; a thing on another floor (inside the facility) is walked down to.
+            if (!point && Mathf.Abs(at.y - me.transform.position.y) < 3f) stand.y = me.transform.position.y;
             me.TeleportPlayer(stand);
             if (!point) Look(at);
             Program.Step();
