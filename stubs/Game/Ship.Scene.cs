@@ -76,6 +76,8 @@ public static class ShipScene
         sor.allItemsList = Items;
         sor.levels = Moons.Build(MoonScrap, Enemies, MapHazards);
 
+        MakeDecoration("Table", 9, new Vector3(3f, 0f, -4f), new Vector3(1.2f, 0.8f, 0.8f));
+
         var dropshipObject = Root("ItemShip");
         dropshipObject.transform.position = DropshipAt;
         dropshipObject.AddComponent<NetworkObject>();
@@ -140,6 +142,28 @@ public static class ShipScene
         player.cursorTip = tip.AddComponent<TextMeshProUGUI>();
         player.cursorIcon = tip.AddComponent<Image>();
         return player;
+    }
+
+    /// <summary>A piece of ship furniture: kept at its offset from the ship, a mesh, and the collider build mode picks up.</summary>
+    private static void MakeDecoration(string name, int id, Vector3 offset, Vector3 size)
+    {
+        var root = Root(name);
+        root.AddComponent<NetworkObject>();
+        var follow = root.AddComponent<AutoParentToShip>();
+        follow.positionOffset = offset;
+        var mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        mesh.name = "Mesh";
+        mesh.transform.SetParent(root.transform, false);
+        mesh.transform.localPosition = Vector3.up * size.y / 2f;
+        mesh.transform.localScale = size;
+        var place = Box(root.transform, "PlacementCollider", Vector3.up * size.y / 2f, size + Vector3.one * 0.1f, true);
+        var piece = place.gameObject.AddComponent<PlaceableShipObject>();
+        piece.unlockableID = id;
+        piece.parentObject = follow;
+        piece.mainTransform = root.transform;
+        piece.mainMesh = mesh.GetComponent<MeshFilter>();
+        piece.placeObjectCollider = place;
+        follow.MoveToOffset();
     }
 
     /// <summary>Takes the ship scene down, as leaving the game does.</summary>

@@ -234,6 +234,19 @@ public class ShipBuildModeManager : NetworkBehaviour
         {
             CancelBuildMode();
         }
+        // The build keys: B picks up and puts down, R turns, X stores, Escape cancels.
+        var keys = UnityEngine.InputSystem.Keyboard.current;
+        if (keys == null || Me == null || Me.isTypingChat || Me.inTerminalMenu)
+        {
+            return;
+        }
+        if (keys[UnityEngine.InputSystem.Key.B].wasPressedThisFrame)
+        {
+            if (InBuildMode) ConfirmBuildMode(); else EnterBuildMode();
+        }
+        else if (InBuildMode && keys[UnityEngine.InputSystem.Key.R].wasPressedThisFrame) RotateGhost();
+        else if (InBuildMode && keys[UnityEngine.InputSystem.Key.X].wasPressedThisFrame) StoreShipObjectClientRpc(default, 0, placingObject.unlockableID);
+        else if (InBuildMode && keys.escapeKey.wasPressedThisFrame) CancelBuildMode();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -290,6 +303,12 @@ public class ShipBuildModeManager : NetworkBehaviour
         Vector3 at = Physics.Raycast(new Ray(cam.position, cam.forward), out RaycastHit hit, placeDistance, ~0, QueryTriggerInteraction.Ignore)
             ? hit.point
             : me.transform.position + Vector3.ProjectOnPlane(cam.forward, Vector3.up).normalized * placeDistance;
+        // Furniture goes down only inside the ship's room.
+        Collider room = StartOfRound.Instance != null ? StartOfRound.Instance.shipInnerRoomBounds : null;
+        if (room != null && !room.bounds.Contains(at + Vector3.up * 0.1f))
+        {
+            return;
+        }
         PlaceShipObject(at, new Vector3(0f, ghostRotation, 0f), placingObject);
         InBuildMode = false;
         placingObject = null;

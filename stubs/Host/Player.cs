@@ -143,6 +143,9 @@ namespace Host
                 case "turret": return Nearest(All<Turret>().Select(x => x.transform));
                 case "mine": case "landmine": return Nearest(All<Landmine>().Select(x => x.transform));
             }
+            var piece = Nearest(All<PlaceableShipObject>().Where(p => p.parentObject != null && p.parentObject.name.ToLowerInvariant() == what)
+                .Select(p => p.parentObject.transform));
+            if (piece != null) return piece;
             return Nearest(All<GrabbableObject>().Where(g => !g.isHeld && g.itemProperties != null && g.itemProperties.itemName.ToLowerInvariant() == what)
                        .Select(g => g.transform))
                 ?? Nearest(All<EnemyAI>().Where(e => e.enemyType != null && e.enemyType.enemyName.ToLowerInvariant() == what).Select(e => e.transform));
@@ -254,6 +257,9 @@ namespace Host
                 case "near":
                     foreach (var g in All<GrabbableObject>().Where(g => !g.isHeld && Vector3.Distance(g.transform.position, me.transform.position) < 15f))
                         Console.WriteLine($"{g.itemProperties.itemName} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
+                    foreach (var p in All<PlaceableShipObject>().Where(p => p.mainMesh != null && p.mainMesh.GetComponent<Renderer>().enabled
+                                 && Vector3.Distance(p.mainMesh.transform.position, me.transform.position) < 15f))
+                        Console.WriteLine($"{p.mainTransform.name} (furniture) at {Vector3.Distance(p.mainMesh.transform.position, me.transform.position):0.0} m");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
                     break;
