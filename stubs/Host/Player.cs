@@ -156,6 +156,9 @@ namespace Host
                 case "turret": return Nearest(All<Turret>().Select(x => x.transform));
                 case "mine": case "landmine": return Nearest(All<Landmine>().Select(x => x.transform));
             }
+            var piece = Nearest(All<PlaceableShipObject>().Where(p => p.parentObject != null && p.parentObject.name.ToLowerInvariant() == what)
+                .Select(p => p.parentObject.transform));
+            if (piece != null) return piece;
             return Nearest(All<GrabbableObject>().Where(g => !g.isHeld && g.itemProperties != null && g.itemProperties.itemName.ToLowerInvariant() == what)
                        .Select(g => g.transform))
                 ?? Nearest(All<EnemyAI>().Where(e => e.enemyType != null && e.enemyType.enemyName.ToLowerInvariant() == what).Select(e => e.transform));
@@ -288,6 +291,9 @@ namespace Host
                         Console.WriteLine($"{g.itemProperties.itemName} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
                     foreach (var st in All<Transform>().Where(t => t.name.StartsWith("CompanyRnD.Station") && t.gameObject.activeInHierarchy && Vector3.Distance(t.position, me.transform.position) < 15f))
                         Console.WriteLine($"Bench {int.Parse(st.name.Substring(18)) + 1} at {Vector3.Distance(st.position, me.transform.position):0.0} m, robot in {st.GetComponentInChildren<SkinnedMeshRenderer>()?.sharedMaterial?.name ?? "no paint"}");
+                    foreach (var p in All<PlaceableShipObject>().Where(p => p.mainMesh != null && p.mainMesh.GetComponent<Renderer>().enabled
+                                 && Vector3.Distance(p.mainMesh.transform.position, me.transform.position) < 15f))
+                        Console.WriteLine($"{p.mainTransform.name} (furniture) at {Vector3.Distance(p.mainMesh.transform.position, me.transform.position):0.0} m");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
                     foreach (var l in All<Light>().Where(l => l.isActiveAndEnabled && !l.transform.IsChildOf(me.transform) && Vector3.Distance(l.transform.position, me.transform.position) < 30f))
