@@ -56,7 +56,7 @@ namespace CompanyRnD.Tests
         [InlineData("chat crd gear stim\nlook stim shot\ngrab\nclick\nshow effects\nwait 9\nshow effects",
             "STIM speed_before=4.60 boost=1.15 seconds=8", "Stim Shot: 8 s", "> show effects\n(nothing shown)")]
         [InlineData("chat crd gear flare\nlook flare pack\ngrab\nclick\nshow near\nwait 91\nshow near",
-            "A light at 0.6 m", "> show near\n> quit")]
+            "A light at 0.6 m", "> show near\nTable (furniture) at 3.6 m\n> quit")]
         [InlineData("chat crd gear sporebomb\nlook spore bomb\ngrab\nclick\nshow effects",
             "PLACED gear=sporebomb", "Spore Bomb cover: 15 s")]
         [InlineData("chat crd enemy blob\nchat crd gear slimetrap\nlook slime trap\ngrab\ngoto blob\nclick",

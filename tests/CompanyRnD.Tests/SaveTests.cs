@@ -46,7 +46,7 @@ namespace CompanyRnD.Tests
             File.WriteAllText(RndFile(run, 1), "{\"Robots\":[{\"Name\":\"OLD-001\",\"Placed\":true,\"X\":50,\"Z\":50}],\"Stock\":{\"recall\":2},\"PlaceVersion\":1}");
             log = run.Play("host\ntype rnd status\nchat crd company\nwait 40\nquit\n");
             Assert.Contains("Ready to take: Recall Beacon x2 (OLD-001)", log);
-            Assert.Contains("Station 0 (factory) placed at (0.00, 0.00, 28.95)", log);
+            Assert.Contains("Station 0 placed by the selling desk at (0.00, 0.00, 25.00)", log);
         }
     }
 }
