@@ -107,7 +107,7 @@ public class KnifeItem : GrabbableObject
             return;
         }
         Transform eye = ItemReach.Eye(this);
-        var targets = ItemReach.Hittables(eye.position, eye.forward, 0.3f, 0.75f, playerHeldBy);
+        var targets = ItemReach.Hittables(eye.position, eye.forward, 0.3f, 1.5f, playerHeldBy);
         if (targets.Count == 0)
         {
             return;
@@ -357,6 +357,7 @@ public class ExtensionLadderItem : GrabbableObject
         if (buttonDown && !ladderActivated)
         {
             ladderActivated = true;
+            isBeingUsed = true;
             ladderTimer = 0f;
         }
     }
@@ -372,6 +373,7 @@ public class ExtensionLadderItem : GrabbableObject
         if (ladderTimer >= StandsFor)
         {
             ladderActivated = false;
+            isBeingUsed = false;
             ladderTimer = 0f;
         }
     }

@@ -64,6 +64,14 @@ namespace Host
             grab.grabbable = true;
             grab.mainObjectRenderer = look.GetComponent<MeshRenderer>();
             if (item.requiresBattery) grab.insertedBattery = new Battery(false, 1f);
+            if (grab is FlashlightItem light)
+            {
+                var bulb = new GameObject("Bulb").AddComponent<Light>();
+                bulb.transform.SetParent(prefab.transform, false);
+                bulb.type = LightType.Spot;
+                bulb.enabled = false;
+                light.flashlightBulb = bulb;
+            }
             item.spawnPrefab = prefab;
             return item;
         }

@@ -78,12 +78,15 @@ namespace Host
             throw new ArgumentException("no key " + name);
         }
 
-        /// <summary>One frame with the key down. E also does the game's interact, Escape opens its pause menu.</summary>
+        /// <summary>One frame with the key down. E also does the game's interact (grab, or the held item's own, such as
+        /// a reload), Escape opens its pause menu.</summary>
         private static void Press(Key key)
         {
             Keyboard.current.Press(key);
             var me = Me;
             if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverItem != null) me.BeginGrabObject();
+            else if (key == UnityEngine.InputSystem.Key.E && me != null && me.hoveringOverTrigger == null && me.currentlyHeldObjectServer != null)
+                me.currentlyHeldObjectServer.ItemInteractLeftRight(true);
             if (key == UnityEngine.InputSystem.Key.Escape) UnityEngine.Object.FindObjectOfType<QuickMenuManager>()?.OpenQuickMenu();
             Program.Step();
             Keyboard.current.Release(key);
@@ -238,7 +241,7 @@ namespace Host
                 if (it == null) continue;
                 string value = it.itemProperties.isScrap ? $", value {it.scrapValue}" : "";
                 string battery = it.insertedBattery != null ? $", battery {it.insertedBattery.charge * 100f:0}%" : "";
-                Console.WriteLine($"Slot {i + 1}: {it.itemProperties.itemName}{value}{battery}{(i == me.currentItemSlot ? " (in hand)" : "")}");
+                Console.WriteLine($"Slot {i + 1}: {it.itemProperties.itemName}{value}{battery}{(it.isBeingUsed ? ", in use" : "")}{(i == me.currentItemSlot ? " (in hand)" : "")}");
             }
             if (me.ItemSlots.All(x => x == null)) Console.WriteLine("Your hands are empty.");
         }
@@ -252,9 +255,9 @@ namespace Host
                 case "held": Held(); break;
                 case "near":
                     foreach (var g in All<GrabbableObject>().Where(g => !g.isHeld && Vector3.Distance(g.transform.position, me.transform.position) < 15f))
-                        Console.WriteLine($"{g.itemProperties.itemName} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
+                        Console.WriteLine($"{g.itemProperties.itemName}{(g.isBeingUsed ? " (in use)" : "")} at {Vector3.Distance(g.transform.position, me.transform.position):0.0} m");
                     foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
-                        Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
+                        Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : e.stunNormalizedTimer > 0f ? " (stunned)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
                     break;
                 case "effects": Screen.Texts("Effects"); break;
                 case "menu": Screen.Texts("Menu"); break;
