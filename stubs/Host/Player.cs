@@ -165,7 +165,10 @@ namespace Host
             flat.y = 0f;
             bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
-            if (!point) stand.y = me.transform.position.y;
+            // On the same floor the player keeps their height; a thing on another floor (inside the building) is
+            // walked to on its own floor.
+            Transform floor = point ? null : Thing(what.ToLowerInvariant());
+            if (!point) stand.y = floor != null && Mathf.Abs(floor.position.y - me.transform.position.y) > 2f ? floor.position.y : me.transform.position.y;
             me.TeleportPlayer(stand);
             if (!point) Look(at);
             Program.Step();
