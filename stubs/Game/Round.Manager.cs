@@ -304,15 +304,23 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
+    /// <summary>Each map object at a node of its own while there are free ones, so no two stand in one spot.</summary>
     private void SpawnMapObjects()
     {
+        var free = new List<GameObject>(insideAINodes);
         foreach (SpawnableMapObject m in currentLevel.spawnableMapObjects)
         {
             if (m?.prefabToSpawn == null || insideAINodes.Length == 0)
             {
                 continue;
             }
-            Vector3 at = insideAINodes[levelRandom.Next(insideAINodes.Length)].transform.position + new Vector3(-3f, 0f, 2f);
+            if (free.Count == 0)
+            {
+                free.AddRange(insideAINodes);
+            }
+            GameObject node = free[levelRandom.Next(free.Count)];
+            free.Remove(node);
+            Vector3 at = node.transform.position + new Vector3(-3f, 0f, 2f);
             GameObject go = Object.Instantiate(m.prefabToSpawn, at, Quaternion.identity, mapPropsContainer.transform);
             NetworkObject net = go.GetComponentInChildren<NetworkObject>();
             if (net != null)

@@ -163,7 +163,8 @@ namespace Host
             Vector3 at = Where(what);
             Vector3 flat = me.transform.position - at;
             flat.y = 0f;
-            bool point = what.Split(' ').Length == 3 && !what.StartsWith("bench");
+            string[] words = what.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            bool point = words.Length == 3 && words.All(x => float.TryParse(x, NumberStyles.Float, CultureInfo.InvariantCulture, out _));
             Vector3 stand = point ? at : at + (flat.magnitude < 0.1f ? Vector3.back : flat.normalized) * 1.5f;
             // On the same floor the player keeps their height; a thing on another floor (inside the building) is
             // walked to on its own floor.
