@@ -382,7 +382,20 @@ public class ExtensionLadderItem : GrabbableObject
 /// <summary>A radar booster: use switches it on and off; its flash recharges over flashCooldown seconds.</summary>
 public class RadarBoosterItem : GrabbableObject
 {
+    private const float FlashRecharge = 20f;
+
     public float flashCooldown;
+
+    /// <summary>Flashes when switched on and recharged; then it recharges.</summary>
+    public bool Flash()
+    {
+        if (!isBeingUsed || flashCooldown > 0f)
+        {
+            return false;
+        }
+        flashCooldown = FlashRecharge;
+        return true;
+    }
 
     public override void ItemActivate(bool used, bool buttonDown = true)
     {
@@ -397,6 +410,31 @@ public class RadarBoosterItem : GrabbableObject
         {
             flashCooldown = Mathf.Max(0f, flashCooldown - Time.deltaTime);
         }
+    }
+}
+
+/// <summary>A lockpicker: used at a locked door, it is set on the door and picks its lock.</summary>
+public class LockPicker : GrabbableObject
+{
+    public override void ItemActivate(bool used, bool buttonDown = true)
+    {
+        if (!buttonDown || playerHeldBy == null)
+        {
+            return;
+        }
+        Transform eye = ItemReach.Eye(this);
+        if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, 2f, ~0, QueryTriggerInteraction.Ignore))
+        {
+            return;
+        }
+        DoorLock door = hit.collider.GetComponentInParent<DoorLock>();
+        if (door == null || !door.isLocked || door.isPickingLock)
+        {
+            return;
+        }
+        door.isPickingLock = true;
+        door.lockPickTimeLeft = door.maxTimeLeft;
+        playerHeldBy.DiscardHeldObject(true, null, hit.point);
     }
 }
 

@@ -40,7 +40,7 @@ public static class ItemContent
         G("Boombox", typeof(PhysicsProp), 60, 1.15f, battery: 400f, metal: true),
         G("Jetpack", typeof(JetpackItem), 700, 1.5f, battery: 60f, metal: true, twoHanded: true),
         G("Extension ladder", typeof(ExtensionLadderItem), 60, 1.2f, metal: true),
-        G("Lockpicker", typeof(PhysicsProp), 20, 1.15f, metal: true),
+        G("Lockpicker", typeof(LockPicker), 20, 1.15f, metal: true),
         G("TZP-Inhalant", typeof(TetraChemicalItem), 120, 1f),
         G("Radar-booster", typeof(RadarBoosterItem), 60, 1.2f, metal: true),
         G("Spray paint", typeof(SprayPaintItem), 50, 1f, metal: true),

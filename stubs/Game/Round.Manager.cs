@@ -113,6 +113,11 @@ public class RoundManager : NetworkBehaviour
                 spot.transform.position = node.transform.position + new Vector3(3f, 0f, 3f);
             }
             insideAINodes = inside.ToArray();
+            var door = new GameObject("LockedDoor");
+            door.transform.SetParent(map.transform, false);
+            door.transform.position = facilityOrigin + new Vector3(0f, 1f, -20f);
+            door.AddComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 0.2f);
+            door.AddComponent<DoorLock>().isLocked = true;
             if (IsHosting())
             {
                 SpawnScrapInLevel();

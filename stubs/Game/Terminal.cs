@@ -79,10 +79,13 @@ public class Terminal : NetworkBehaviour
         var store = ScriptableObject.CreateInstance<TerminalNode>();
         store.displayText = "[storeList]\n\n";
         store.clearPreviousText = true;
+        var flash = ScriptableObject.CreateInstance<TerminalNode>();
+        flash.displayText = "[flashRadarBooster]\n\n";
+        flash.clearPreviousText = true;
         var unknown = ScriptableObject.CreateInstance<TerminalNode>();
         unknown.displayText = "[There was no action supplied with the word.]\n\n";
         unknown.clearPreviousText = true;
-        list.allKeywords = new[] { Keyword("help", help), Keyword("moons", moons), Keyword("store", store) };
+        list.allKeywords = new[] { Keyword("help", help), Keyword("moons", moons), Keyword("store", store), Keyword("flash", flash) };
         list.specialNodes = new List<TerminalNode> { welcome, unknown };
         return list;
     }
@@ -190,6 +193,12 @@ public class Terminal : NetworkBehaviour
         {
             var levels = StartOfRound.Instance != null ? StartOfRound.Instance.levels : new SelectableLevel[0];
             text = text.Replace("[moonsList]", string.Join("\n", levels.Where(l => l != null).Select(l => "* " + l.PlanetName)));
+        }
+        if (text.Contains("[flashRadarBooster]"))
+        {
+            RadarBoosterItem booster = Object.FindObjectsOfType<RadarBoosterItem>().FirstOrDefault(b => b.isBeingUsed);
+            text = text.Replace("[flashRadarBooster]", booster == null ? "No radar booster is switched on."
+                : booster.Flash() ? "Flashed the radar booster." : "The radar booster's flash is recharging.");
         }
         if (text.Contains("[storeList]"))
         {

@@ -94,15 +94,31 @@ click
 click
 show near
 drop
+travel experimentation
+land
+goto radar-booster
+grab
+click
+drop
+type flash
+wait 14
+type flash
+goto lockpicker
+grab
+goto 0 -200 -18.8
+look 0 -199 -20
+click
+wait 8
 quit
 ";
 
         // What the upgraded tools do that the game's own can't: a kill in one swing before the plain swing lands, four
-        // quick stabs, a faster lock-on, longer batteries and cans, a standing ladder, four harder shells, a wider stun.
+        // quick stabs, a faster lock-on, longer batteries and cans, a standing ladder, four harder shells, a wider stun, a
+        // lock picked in 8 s (the game's own takes 10 s).
         private static readonly string[] Upgraded = { "Hoarding bug (dead)", "MouthDog (dead)", "Puffer (stunned)",
             "Flashlight, battery 95%", "Extension ladder, in use", "TZP-Inhalant, in use", "Weed killer, in use",
             "fired shells_left=0 max=4", "ForestGiant (dead)", "Spring (stunned)",
-            "light item=\"Pro-flashlight\" range=15.0", "jetpack acceleration=15.0", "walkie range=9.0" };
+            "light item=\"Pro-flashlight\" range=15.0", "jetpack acceleration=15.0", "walkie range=9.0", "DOOR unlocked" };
 
         /// <summary>A crew with every tool in the ship and three levels of research on each, from the saves.</summary>
         private static HostRun Crew(bool toolsOn)
@@ -130,6 +146,7 @@ quit
         {
             string log = Crew(true).Play(Script);
             foreach (string seen in Upgraded) Assert.Contains(seen, log);
+            Assert.DoesNotContain("flash is recharging", log);
         }
 
         [Fact]
@@ -140,6 +157,7 @@ quit
             Assert.Contains("Flashlight, battery 90%", log);
             Assert.Contains("fired shells_left=0 max=2", log);
             Assert.Contains("jetpack acceleration=10.0", log);
+            Assert.Contains("The radar booster's flash is recharging.", log);
         }
     }
 }
