@@ -10,6 +10,8 @@ namespace CompanyRnD.Tests
         private static readonly string[] Tools = { "Shovel", "Kitchen knife", "Flashlight", "Pro-flashlight", "Walkie-talkie", "Boombox",
             "Jetpack", "Extension ladder", "Lockpicker", "TZP-Inhalant", "Radar-booster", "Spray paint", "Weed killer", "Stun grenade",
             "Zap gun", "Shotgun" };
+        private static readonly string[] Ids = { "v_shovel", "v_knife", "v_flashlight", "v_proflashlight", "v_walkie", "v_boombox",
+            "v_jetpack", "v_ladder", "v_lockpicker", "v_tzp", "v_radar", "v_spray", "v_weed", "v_stun", "v_zap", "v_shotgun" };
 
         // Each tool is used on a creature of its own; the waits sit between the game's own times and the upgraded ones.
         private const string Script = @"host
@@ -127,19 +129,15 @@ quit
             string save = Path.Combine(run.GameDir, "save");
             Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
             var items = Tools.Concat(new[] { "Ammo", "Ammo" })
-                .Select((t, i) => $"{{\"item\":\"{t}\",\"x\":{-4 + i * 0.6:0.0},\"y\":0.2,\"z\":2,\"value\":0}}");
+                .Select((t, i) => System.FormattableString.Invariant($"{{\"item\":\"{t}\",\"x\":{-4 + i * 0.6:0.0},\"y\":0.2,\"z\":2,\"value\":0}}"));
             File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{\"shipItems\":[" + string.Join(",", items) + "]}");
-            var gear = Catalog(id => $"\"{id}\":{{\"Unlocked\":true,\"EffectLevel\":3,\"DurationLevel\":2,\"CooldownLevel\":2}}");
+            var gear = string.Join(",", Ids.Select(id => $"\"{id}\":{{\"Unlocked\":true,\"EffectLevel\":3,\"DurationLevel\":2,\"CooldownLevel\":2}}"));
             File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
             Directory.CreateDirectory(run.Config);
             File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\nTestLog = true\n"
                 + (toolsOn ? "" : string.Concat(Tools.Select(t => $"[Vanilla - {t}]\nEnabled = false\n"))));
             return run;
         }
-
-        private static string Catalog(System.Func<string, string> entry) => string.Join(",", new[] { "v_shovel", "v_knife",
-            "v_flashlight", "v_proflashlight", "v_walkie", "v_boombox", "v_jetpack", "v_ladder", "v_lockpicker", "v_tzp", "v_radar",
-            "v_spray", "v_weed", "v_stun", "v_zap", "v_shotgun" }.Select(entry));
 
         [Fact]
         public void Researched_tools_hit_harder_swing_faster_and_last_longer()
