@@ -9,6 +9,7 @@ public class DoorLock : NetworkBehaviour
     public bool isLocked;
     public bool isPickingLock;
     public float lockPickTimeLeft;
+    /// <summary>Seconds a lockpicker takes on this lock.</summary>
     public float maxTimeLeft = 10f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -113,6 +113,7 @@ public class RoundManager : NetworkBehaviour
                 spot.transform.position = node.transform.position + new Vector3(3f, 0f, 3f);
             }
             insideAINodes = inside.ToArray();
+            // One locked door in the building, for lockpickers and hammers.
             var door = new GameObject("LockedDoor");
             door.transform.SetParent(map.transform, false);
             door.transform.position = facilityOrigin + new Vector3(0f, 1f, -20f);
