@@ -114,6 +114,12 @@ public class RoundManager : NetworkBehaviour
             }
             insideAINodes = inside.ToArray();
             MakeDoors();
+            // One locked door in the building, for lockpickers and hammers.
+            var door = new GameObject("LockedDoor");
+            door.transform.SetParent(map.transform, false);
+            door.transform.position = facilityOrigin + new Vector3(0f, 1f, -20f);
+            door.AddComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 0.2f);
+            door.AddComponent<DoorLock>().isLocked = true;
             if (IsHosting())
             {
                 SpawnScrapInLevel();
@@ -327,15 +333,23 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
+    /// <summary>Each map object at a node of its own while there are free ones, so no two stand in one spot.</summary>
     private void SpawnMapObjects()
     {
+        var free = new List<GameObject>(insideAINodes);
         foreach (SpawnableMapObject m in currentLevel.spawnableMapObjects)
         {
             if (m?.prefabToSpawn == null || insideAINodes.Length == 0)
             {
                 continue;
             }
-            Vector3 at = insideAINodes[levelRandom.Next(insideAINodes.Length)].transform.position + new Vector3(-3f, 0f, 2f);
+            if (free.Count == 0)
+            {
+                free.AddRange(insideAINodes);
+            }
+            GameObject node = free[levelRandom.Next(free.Count)];
+            free.Remove(node);
+            Vector3 at = node.transform.position + new Vector3(-3f, 0f, 2f);
             GameObject go = Object.Instantiate(m.prefabToSpawn, at, Quaternion.identity, mapPropsContainer.transform);
             NetworkObject net = go.GetComponentInChildren<NetworkObject>();
             if (net != null)
