@@ -95,7 +95,7 @@ public class StartOfRound : NetworkBehaviour
     /// <summary>Lands on the current level: the map is made, scrap, creatures and traps spawn, the ship opens.</summary>
     public void StartGameServerRpc()
     {
-        if (!inShipPhase || travellingToNewLevel || currentLevel == null)
+        if (!inShipPhase || travellingToNewLevel || currentLevel == null || firingPlayersCutsceneRunning)
         {
             return;
         }

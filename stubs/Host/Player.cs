@@ -256,6 +256,8 @@ namespace Host
             sor.EndGameServerRpc(0);
             for (float t = 0; t < 60f && !sor.inShipPhase; t += Program.Frame) Program.Step();
             Program.Run(2f);
+            if (sor.firingPlayersCutsceneRunning) Console.WriteLine("The deadline passed with the quota unmet: you are fired.");
+            for (float t = 0; t < 30f && sor.firingPlayersCutsceneRunning; t += Program.Frame) Program.Step();
             Console.WriteLine(sor.inShipPhase ? "In orbit. " + State() : "The ship didn't leave.");
         }
 
