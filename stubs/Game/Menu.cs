@@ -163,6 +163,18 @@ public class GameNetworkManager : MonoBehaviour
         ShipScene.Load();
     }
 
+    /// <summary>Joins the game another player hosts: the network starts as a client and the ship scene loads.</summary>
+    public void StartClient()
+    {
+        NetworkManager.Singleton.StartClient();
+        isHostingGame = false;
+        foreach (MenuManager menu in Object.FindObjectsOfType<MenuManager>())
+        {
+            Object.Destroy(menu.gameObject);
+        }
+        ShipScene.Load();
+    }
+
     /// <summary>Leaves the game: the ship scene goes and the main menu comes back.</summary>
     public void Disconnect()
     {

@@ -113,9 +113,10 @@ public class RoundManager : NetworkBehaviour
                 spot.transform.position = node.transform.position + new Vector3(3f, 0f, 3f);
             }
             insideAINodes = inside.ToArray();
+            // Object replication isn't rebuilt here: a client's own world gets its own scrap, not networked.
+            SpawnScrapInLevel();
             if (IsHosting())
             {
-                SpawnScrapInLevel();
                 SpawnMapObjects();
                 SpawnEnemiesAtStart();
             }
@@ -216,6 +217,11 @@ public class RoundManager : NetworkBehaviour
             grab.fallTime = 0f;
             int value = (int)(levelRandom.Next(item.minValue, item.maxValue) * scrapValueMultiplier);
             NetworkObject net = go.GetComponent<NetworkObject>();
+            if (!IsHosting())
+            {
+                grab.SetScrapValue(value);
+                continue;
+            }
             net.Spawn(false);
             refs.Add(net);
             values.Add(value);

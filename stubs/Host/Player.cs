@@ -56,6 +56,16 @@ namespace Host
             var pre = UnityEngine.Object.FindObjectOfType<PreInitSceneScript>();
             if (pre != null) { pre.ChooseLaunchOption(false); Program.Run(0.5f); }
             var gnm = GameNetworkManager.Instance;
+            var nm = Unity.Netcode.NetworkManager.Singleton;
+            if (Program.JoinPort > 0)
+            {
+                nm.MessageTransport = Unity.Netcode.LoopbackTransport.Join(nm, Program.JoinPort);
+                gnm.StartClient();
+                Program.Run(1f);
+                Console.WriteLine($"Joined the game on port {Program.JoinPort} as client {nm.LocalClientId}: the ship is in orbit.");
+                return;
+            }
+            if (Program.ListenPort > 0) nm.MessageTransport = Unity.Netcode.LoopbackTransport.Listen(nm, Program.ListenPort);
             gnm.currentSaveFileName = "LCSaveFile" + slot;
             gnm.lobbyHostSettings = new HostSettings("Host", false);
             gnm.StartHost();

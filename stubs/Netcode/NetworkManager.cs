@@ -26,7 +26,7 @@ namespace Unity.Netcode
         public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
-        /// <summary>Every connected client, the host's own client included. Only the host knows them all.</summary>
+        /// <summary>Every connected client, the host's own client included; a client has the host's list.</summary>
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         /// <summary>Exists while a session runs.</summary>
@@ -60,6 +60,24 @@ namespace Unity.Netcode
             MessageTransport ??= new LocalMessageTransport(this);
             CustomMessagingManager = new CustomMessagingManager(this);
             return true;
+        }
+
+        /// <summary>Joins a session hosted elsewhere through MessageTransport, which sets this client's id and the client list.</summary>
+        public bool StartClient()
+        {
+            if (IsListening || MessageTransport == null) return false;
+            IsClient = IsListening = true;
+            IsServer = IsHost = false;
+            CustomMessagingManager = new CustomMessagingManager(this);
+            return true;
+        }
+
+        /// <summary>The transport's word on who is connected, and this peer's own id.</summary>
+        internal void SetConnectedClients(ulong localClientId, IEnumerable<ulong> ids)
+        {
+            LocalClientId = localClientId;
+            connectedClientsIds.Clear();
+            connectedClientsIds.AddRange(ids);
         }
 
         /// <summary>Ends the session: everything spawned is despawned and nobody is connected.</summary>

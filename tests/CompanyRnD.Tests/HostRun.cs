@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
+using System.Threading;
 
 namespace CompanyRnD.Tests
 {
@@ -9,6 +11,10 @@ namespace CompanyRnD.Tests
     {
         public string GameDir { get; }
         public string Output { get; private set; } = "";
+
+        private Process live;
+        private readonly StringBuilder seen = new StringBuilder();
+        private int shown, states;
 
         public HostRun(string gameDir = null)
         {
@@ -23,16 +29,70 @@ namespace CompanyRnD.Tests
         {
             string script = Path.Combine(GameDir, "script.txt");
             File.WriteAllText(script, commands);
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
-            foreach (string a in new[] { "--game-dir", GameDir, "--script", script }) info.ArgumentList.Add(a);
-            foreach (string w in words) info.ArgumentList.Add(w);
-            using var p = Process.Start(info);
+            using var p = Process.Start(Info(words, "--script", script));
             var err = p.StandardError.ReadToEndAsync();
             Output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             Output += err.Result;
             return Output;
+        }
+
+        /// <summary>Starts the Host with the start words and keeps it running for Step; ends at Dispose.</summary>
+        public void Start(params string[] words)
+        {
+            var info = Info(words);
+            info.RedirectStandardInput = true;
+            live = Process.Start(info);
+            DataReceivedEventHandler keep = (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (seen)
+                {
+                    seen.AppendLine(e.Data);
+                    if (e.Data.StartsWith("Moon: ")) states++;
+                    Monitor.PulseAll(seen);
+                }
+            };
+            live.OutputDataReceived += keep;
+            live.ErrorDataReceived += keep;
+            live.BeginOutputReadLine();
+            live.BeginErrorReadLine();
+        }
+
+        /// <summary>Sends the commands and waits until they have run (a `show state` sent after them answers);
+        /// returns what was printed since the last step.</summary>
+        public string Step(string commands)
+        {
+            lock (seen)
+            {
+                int want = states + 1;
+                live.StandardInput.Write(commands + "show state\n");
+                live.StandardInput.Flush();
+                var until = DateTime.UtcNow.AddMinutes(2);
+                while (states < want && !live.HasExited && DateTime.UtcNow < until) Monitor.Wait(seen, 1000);
+                Output = seen.ToString();
+                string now = Output.Substring(shown);
+                shown = Output.Length;
+                return now;
+            }
+        }
+
+        /// <summary>Quits the running Host.</summary>
+        public void Stop()
+        {
+            live.StandardInput.Write("quit\n");
+            live.StandardInput.Close();
+            if (!live.WaitForExit(30000)) live.Kill();
+        }
+
+        private ProcessStartInfo Info(string[] words, params string[] more)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Host.dll"));
+            foreach (string a in new[] { "--game-dir", GameDir }) info.ArgumentList.Add(a);
+            foreach (string a in more) info.ArgumentList.Add(a);
+            foreach (string w in words) info.ArgumentList.Add(w);
+            return info;
         }
     }
 }
