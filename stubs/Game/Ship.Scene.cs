@@ -90,6 +90,12 @@ public static class ShipScene
         dropship.itemSpawnPositions = spots.ToArray();
 
         PlayerControllerB player = MakePlayer(spawn.position);
+        // A joining player is the client the network gave it, with a name of its own.
+        player.playerClientId = NetworkManager.Singleton != null ? NetworkManager.Singleton.LocalClientId : 0;
+        if (player.playerClientId != 0)
+        {
+            player.playerUsername += " #" + player.playerClientId;
+        }
         sor.allPlayerScripts = new[] { player };
         sor.localPlayerController = player;
         if (GameNetworkManager.Instance != null)
