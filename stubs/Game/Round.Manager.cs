@@ -120,9 +120,10 @@ public class RoundManager : NetworkBehaviour
             door.transform.position = facilityOrigin + new Vector3(0f, 1f, -20f);
             door.AddComponent<BoxCollider>().size = new Vector3(1.2f, 2f, 0.2f);
             door.AddComponent<DoorLock>().isLocked = true;
+            // Object replication isn't rebuilt here: a client's own world gets its own scrap, not networked.
+            SpawnScrapInLevel();
             if (IsHosting())
             {
-                SpawnScrapInLevel();
                 SpawnMapObjects();
                 SpawnEnemiesAtStart();
             }
@@ -245,6 +246,11 @@ public class RoundManager : NetworkBehaviour
             grab.fallTime = 0f;
             int value = (int)(levelRandom.Next(item.minValue, item.maxValue) * scrapValueMultiplier);
             NetworkObject net = go.GetComponent<NetworkObject>();
+            if (!IsHosting())
+            {
+                grab.SetScrapValue(value);
+                continue;
+            }
             net.Spawn(false);
             refs.Add(net);
             values.Add(value);
