@@ -31,6 +31,12 @@ namespace CompanyRnD.Tests
             string log = run.Play("host 2\ntype rnd status\nquit\n");
             Assert.Contains("New game in this slot: R&D data reset.", log);
             Assert.Equal(1, Robots(log));
+            // Deleting the slot with the main menu's button takes its R&D file with it.
+            run.Play("host 2\nsave\nquit\n");
+            Assert.True(File.Exists(RndFile(run, 2)));
+            ExampleMod.Install(run);
+            run.Play("host 1\nchat delete 2\nquit\n");
+            Assert.False(File.Exists(RndFile(run, 2)));
         }
 
         [Fact]

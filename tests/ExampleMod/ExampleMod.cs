@@ -40,7 +40,8 @@ namespace ExampleMod
             new Harmony("example.companyrnd.caller").PatchAll(typeof(ExamplePlugin).Assembly);
         }
 
-        /// <summary>`api NAME`: the Api's answers now. `set Section/Key value`: changes that setting of Company R&D.</summary>
+        /// <summary>`api NAME`: the Api's answers now. `set Section/Key value`: changes that setting of Company R&D.
+        /// `delete N`: presses the main menu's delete button of save slot N.</summary>
         internal void Said(string text)
         {
             if (text.StartsWith("api "))
@@ -61,6 +62,13 @@ namespace ExampleMod
                     : Convert.ChangeType(a[1], entry.SettingType, CultureInfo.InvariantCulture);
                 Logger.LogInfo($"Set {a[0]} to {a[1]}");
             }
+            else if (text.StartsWith("delete "))
+            {
+                var button = new GameObject("DeleteFileButton").AddComponent<DeleteFileButton>();
+                button.fileToDelete = int.Parse(text.Substring(7)) - 1;
+                button.DeleteFile();
+                Destroy(button.gameObject);
+            }
         }
     }
 
@@ -70,7 +78,7 @@ namespace ExampleMod
         private static void Prefix(HUDManager __instance)
         {
             string text = __instance.chatTextField.text ?? "";
-            if (!text.StartsWith("api ") && !text.StartsWith("set ")) return;
+            if (!text.StartsWith("api ") && !text.StartsWith("set ") && !text.StartsWith("delete ")) return;
             __instance.chatTextField.text = "";
             ExamplePlugin.Me.Said(text);
         }
