@@ -43,7 +43,7 @@ public class EnemyAICollisionDetect : MonoBehaviour, IHittable
     }
 }
 
-/// <summary>A creature: health, stuns, death and sight. It does not walk (no navigation here).</summary>
+/// <summary>A creature: health, stuns, death and sight (it watches the nearest player it sees). It does not walk (no navigation here).</summary>
 public class EnemyAI : NetworkBehaviour
 {
     /// <summary>Seconds after a stun during which another stun does not take.</summary>
@@ -56,9 +56,12 @@ public class EnemyAI : NetworkBehaviour
     public float postStunInvincibilityTimer;
     public NavMeshAgent agent;
     public Transform eye;
+    /// <summary>The nearest player the creature sees, looked for each frame.</summary>
+    public PlayerControllerB targetPlayer;
 
     public virtual void Update()
     {
+        targetPlayer = isEnemyDead ? null : CheckLineOfSightForClosestPlayer();
         if (stunNormalizedTimer > 0f)
         {
             stunNormalizedTimer = Mathf.Max(0f, stunNormalizedTimer - Time.deltaTime);

@@ -1,4 +1,5 @@
-// Stand-in for the game: the player (holding, grabbing, dropping, damage, death, moving).
+// Stand-in for the game: the player (holding, grabbing, dropping, damage, death, moving, sinking in water).
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.Netcode;
@@ -79,9 +80,23 @@ namespace GameNetcodeStuff
                 isInElevator = isInHangarShipRoom;
             }
             Fall();
+            Swim();
             if (GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this)
             {
                 SetHoverTipAndCurrentInteractTrigger();
+            }
+        }
+
+        /// <summary>In water (a QuicksandTrigger's box) the player sinks, 0.2 a second, and the local player's air
+        /// runs down, a tenth a second; out of it both are back at rest.</summary>
+        private void Swim()
+        {
+            bool wet = Object.FindObjectsOfType<QuicksandTrigger>().Any(w => w.GetComponent<Collider>().bounds.Contains(transform.position));
+            bool mine = GameNetworkManager.Instance != null && GameNetworkManager.Instance.localPlayerController == this;
+            sinkingValue = wet ? Mathf.Min(1f, sinkingValue + 0.2f * Time.deltaTime) : 0f;
+            if (mine && StartOfRound.Instance != null)
+            {
+                StartOfRound.Instance.drowningTimer = wet ? Mathf.Max(0f, StartOfRound.Instance.drowningTimer - 0.1f * Time.deltaTime) : 1f;
             }
         }
 

@@ -6,6 +6,8 @@ using System.Runtime.CompilerServices;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 
 public class RoundManager : NetworkBehaviour
@@ -83,6 +85,7 @@ public class RoundManager : NetworkBehaviour
             SceneManager.LoadScene(level.sceneName, LoadSceneMode.Additive);
         }
         MakeGround("OutsideGround", Vector3.down * 0.5f);
+        MakeWeather(Moons.All.FirstOrDefault(m => level != null && m.sceneName == level.sceneName));
         if (level != null && level.sceneName == Moons.CompanyScene)
         {
             ShipScene.MakeCompanyDesk(map.transform);
@@ -187,6 +190,40 @@ public class RoundManager : NetworkBehaviour
         locked.transform.position = facilityOrigin + new Vector3(0f, 1f, 15f);
         locked.AddComponent<BoxCollider>().size = new Vector3(1.5f, 2f, 0.2f);
         locked.AddComponent<DoorLock>().isLocked = true;
+    }
+
+    // Each moon's fog profile, made once and shared by every visit, as a scene's asset is.
+    private static readonly Dictionary<string, VolumeProfile> fogProfiles = new Dictionary<string, VolumeProfile>();
+
+    /// <summary>The moon's fog volume (its profile shared across visits) and its pond, a water box west of the ship.</summary>
+    private void MakeWeather(Moons.Moon moon)
+    {
+        if (moon == null)
+        {
+            return;
+        }
+        if (moon.fog > 0f)
+        {
+            if (!fogProfiles.TryGetValue(moon.sceneName, out VolumeProfile profile))
+            {
+                profile = ScriptableObject.CreateInstance<VolumeProfile>();
+                profile.Add<Fog>().meanFreePath.value = moon.fog;
+                fogProfiles[moon.sceneName] = profile;
+            }
+            var fog = new GameObject("Fog");
+            fog.transform.SetParent(map.transform, false);
+            fog.AddComponent<Volume>().sharedProfile = profile;
+        }
+        if (moon.water)
+        {
+            var pond = new GameObject("Pond");
+            pond.transform.SetParent(map.transform, false);
+            pond.transform.position = new Vector3(-40f, -1f, 20f);
+            var box = pond.AddComponent<BoxCollider>();
+            box.size = new Vector3(10f, 4f, 10f);
+            box.isTrigger = true;
+            pond.AddComponent<QuicksandTrigger>();
+        }
     }
 
     private void MakeGround(string name, Vector3 at)
@@ -389,7 +426,7 @@ public class RoundManager : NetworkBehaviour
 
     // ---- Noise ----
 
-    /// <summary>A noise at noisePosition heard within noiseRange; it is recorded as the last noise made.</summary>
+    /// <summary>A noise at noisePosition heard within noiseRange (creatures there turn to it); it is recorded as the last noise made.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f,
         int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
@@ -397,6 +434,20 @@ public class RoundManager : NetworkBehaviour
         if (noiseIsInsideClosedShip)
         {
             noiseRange /= 2f;
+        }
+        // Every live creature within range hears it and turns to face it.
+        foreach (EnemyAI ai in SpawnedEnemies)
+        {
+            if (ai == null || ai.isEnemyDead)
+            {
+                continue;
+            }
+            Vector3 to = noisePosition - ai.transform.position;
+            to.y = 0f;
+            if (to.magnitude <= noiseRange && to.sqrMagnitude > 0f)
+            {
+                ai.transform.rotation = Quaternion.LookRotation(to);
+            }
         }
         lastNoisePosition = noisePosition;
         lastNoiseRange = noiseRange;

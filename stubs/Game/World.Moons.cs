@@ -15,6 +15,10 @@ public static class Moons
         public int maxScrap;
         public bool creatures;
         public bool traps;
+        /// <summary>How far one sees through the moon's fog (its mean free path, metres); 0 is none.</summary>
+        public float fog;
+        /// <summary>Whether the moon has a pond.</summary>
+        public bool water;
     }
 
     public const string CompanyScene = "CompanyBuilding";
@@ -24,7 +28,7 @@ public static class Moons
         new Moon
         {
             PlanetName = "41 Experimentation", sceneName = "Level1Experimentation", spawnEnemiesAndScrap = true,
-            minScrap = 8, maxScrap = 12, creatures = true, traps = true,
+            minScrap = 8, maxScrap = 12, creatures = true, traps = true, fog = 40f, water = true,
         },
         new Moon
         {

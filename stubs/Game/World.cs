@@ -1,4 +1,4 @@
-// Stand-in for the game: levels (moons), their spawn tables and the map's spawn points.
+// Stand-in for the game: levels (moons), their spawn tables, the map's spawn points and its water.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,4 +58,9 @@ public class RandomScrapSpawn : MonoBehaviour
     public bool spawnedItemsCopyPosition;
     public float itemSpawnRange = 2f;
     public Transform spawnWithParent;
+}
+
+// Water on the map: a trigger box the player sinks in (PlayerControllerB.Swim).
+public class QuicksandTrigger : MonoBehaviour
+{
 }

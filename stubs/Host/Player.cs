@@ -277,7 +277,19 @@ namespace Host
             var sor = StartOfRound.Instance;
             int credits = UnityEngine.Object.FindObjectOfType<Terminal>()?.groupCredits ?? 0;
             return $"Moon: {sor?.currentLevel?.PlanetName}, landed: {sor?.shipHasLanded}, credits: {credits}, "
-                + $"quota: {time?.quotaFulfilled}/{time?.profitQuota}, days left: {time?.daysUntilDeadline}";
+                + $"quota: {time?.quotaFulfilled}/{time?.profitQuota}, days left: {time?.daysUntilDeadline}{Weather()}";
+        }
+
+        /// <summary>The fog around the player and, in water, how far they have sunk and the air they have left.</summary>
+        private static string Weather()
+        {
+            string said = "";
+            foreach (var v in All<UnityEngine.Rendering.Volume>())
+                if (v.sharedProfile != null && v.sharedProfile.TryGet<UnityEngine.Rendering.HighDefinition.Fog>(out var fog))
+                    said += $", fog: {fog.meanFreePath.value:0} m";
+            if (Me != null && Me.sinkingValue > 0f)
+                said += $", sunk: {Me.sinkingValue * 100f:0}%, air: {StartOfRound.Instance.drowningTimer * 100f:0}%";
+            return said;
         }
 
         private static void Held()
@@ -309,12 +321,16 @@ namespace Host
                     foreach (var p in All<PlaceableShipObject>().Where(p => p.mainMesh != null && p.mainMesh.GetComponent<Renderer>().enabled
                                  && Vector3.Distance(p.mainMesh.transform.position, me.transform.position) < 15f))
                         Console.WriteLine($"{p.mainTransform.name} (furniture) at {Vector3.Distance(p.mainMesh.transform.position, me.transform.position):0.0} m");
-                    foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 30f))
-                        Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : e.stunNormalizedTimer > 0f ? " (stunned)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m");
+                    foreach (var e in All<EnemyAI>().Where(e => Vector3.Distance(e.transform.position, me.transform.position) < 60f))
+                        Console.WriteLine($"{e.enemyType.enemyName}{(e.isEnemyDead ? " (dead)" : e.stunNormalizedTimer > 0f ? " (stunned)" : "")} at {Vector3.Distance(e.transform.position, me.transform.position):0.0} m{(e.targetPlayer == me ? ", watching you" : "")}");
                     foreach (var l in All<Light>().Where(l => l.isActiveAndEnabled && !l.transform.IsChildOf(me.transform) && Vector3.Distance(l.transform.position, me.transform.position) < 30f))
                         Console.WriteLine($"A light at {Vector3.Distance(l.transform.position, me.transform.position):0.0} m");
                     break;
-                case "effects": Screen.Texts("Effects"); break;
+                case "effects":
+                    Screen.Texts("Effects");
+                    foreach (var t in All<TMPro.TextMeshProUGUI>().Where(t => t.isActiveAndEnabled && t.transform.parent?.parent?.name == "CompanyRnD.Wayfinder"))
+                        Console.WriteLine($"Compass: {t.text.Replace("\n", " ")} at {t.rectTransform.anchoredPosition.x:+0;-0;0} px");
+                    break;
                 case "menu": Screen.Texts("Menu"); break;
                 case "tips":
                     Console.WriteLine("Prompt: " + me.cursorTip?.text);
