@@ -1,15 +1,22 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CompanyRnD.Tests
 {
     public class KitTests
     {
-        private static HostRun Run(string cfg = "")
+        // gear: research levels written to the R&D save before the run, e.g. "\"featherfall\":{\"EffectLevel\":5}".
+        private static HostRun Run(string cfg = "", string gear = null)
         {
             var run = new HostRun();
             Directory.CreateDirectory(run.Config);
             File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\nTestLog = true\n" + cfg);
+            if (gear == null) return run;
+            string save = Path.Combine(run.GameDir, "save");
+            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
+            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
+            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
             return run;
         }
 
@@ -29,6 +36,50 @@ namespace CompanyRnD.Tests
             // 38 from that height without them; 0.6 x 0.85 of it with both.
             Assert.Contains("damage_taken=19 fall=True cause=Gravity", log);
             Assert.Contains("(nothing shown)", After(log, "show effects"));
+        }
+
+        [Fact]
+        public void Featherfall_5_takes_no_fall_damage_and_a_one_quota_kit_ends_on_the_deadline_day()
+        {
+            string log = Run(gear: "\"featherfall\":{\"EffectLevel\":5,\"DurationLevel\":1}").Play(Delivered("type crd store featherfall\ntype confirm\n")
+                + "goto featherfall kit\ngrab\nclick\ngoto 0 20 -30\nwait 4\nleave\nland\nleave\nshow effects\nland\nleave\nshow effects\nquit\n");
+            Assert.Contains("damage_taken=0 fall=True cause=Gravity", log);
+            Assert.Contains("days left: 1\n> show effects\nEFFECTS  [J]\nFeatherfall: 1 quota left", log);
+            Assert.Contains("days left: 0\n> show effects\n(nothing shown)", log);
+        }
+
+        // What the first line after each `show` of the kind says.
+        private static string[] Shown(string log, string command) =>
+            log.Split("> " + command + "\n").Skip(1).Select(s => s.Substring(0, s.IndexOf('\n'))).ToArray();
+
+        [Fact]
+        public void Low_profile_and_hushed_steps_keep_a_creature_from_seeing_and_hearing_you()
+        {
+            string log = Run().Play(Delivered("type crd store hushed\ntype confirm\ntype crd store low profile\ntype confirm\n")
+                + "goto hushed steps kit\ngrab\nchat crd gear scare\nchat crd gear scare\nlook scare horn\ngrab\nlook scare horn\ngrab\n"
+                + "goto low profile kit\ngrab\ngoto 60 0 10\nlook 60 1 20\nchat crd enemy hoarding bug\ngoto 60 0 -40\nshow near\nclick\nshow near\n"
+                + "goto 60 0 40\nslot 2\nclick\nshow near\ngoto 60 0 -12\nslot 1\nclick\nslot 3\nclick\nshow near\nquit\n");
+            // Sight 60 m, 48 with Low Profile; the horn carries 30 m behind it, 22.5 with Hushed Steps.
+            Assert.Equal(new[] { "Hoarding bug at 54.0 m, watching you", "Hoarding bug at 54.0 m",
+                "Hoarding bug at 26.0 m, watching you", "Hoarding bug at 26.0 m" }, Shown(log, "show near"));
+        }
+
+        [Fact]
+        public void Wayfinder_fog_vision_and_float_vest_show_on_the_moon()
+        {
+            string log = Run().Play(Delivered("type crd store wayfinder\ntype confirm\ntype crd store fog vision\ntype confirm\ntype crd store float vest\ntype confirm\n")
+                + "goto wayfinder kit\ngrab\nclick\ngoto fog vision kit\ngrab\nshow state\nclick\nwait 1\nshow state\ngoto float vest kit\ngrab\n"
+                + "goto -40 0 20\nwait 3\nshow state\ngoto -40 0 40\nclick\ngoto -40 0 20\nwait 3\nshow state\n"
+                + "goto 30 0 30\nlook 30 1 60\nshow effects\nleave\ntravel experimentation\nland\nshow state\nquit\n");
+            string[] state = Shown(log, "show state");
+            // Fog 2.5 times thinner, back as it was on the next visit; in the pond, sinking and air loss at 0.6 the pace.
+            Assert.EndsWith("fog: 40 m", state[0]);
+            Assert.EndsWith("fog: 100 m", state[1]);
+            Assert.EndsWith("sunk: 62%, air: 69%", state[2]);
+            Assert.EndsWith("sunk: 37%, air: 81%", state[3]);
+            Assert.EndsWith("fog: 40 m", state[4]);
+            // The main entrance, 45 degrees to the left, on the compass bar.
+            Assert.Contains("Compass: v MAIN at -160 px", log);
         }
 
         [Fact]

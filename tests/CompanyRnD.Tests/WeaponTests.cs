@@ -8,11 +8,19 @@ namespace CompanyRnD.Tests
         // Lands on a moon and holds the gear the debug command hands out.
         private const string Landed = "host\ntravel experimentation\nland\n";
 
-        private static string Play(string script, string cfg = "")
+        // gear: research levels written to the R&D save before the run.
+        private static string Play(string script, string cfg = "", string gear = null)
         {
             var run = new HostRun();
             Directory.CreateDirectory(run.Config);
             File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\nTestLog = true\n" + cfg);
+            if (gear != null)
+            {
+                string save = Path.Combine(run.GameDir, "save");
+                Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
+                File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
+                File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
+            }
             return run.Play(script);
         }
 
@@ -62,6 +70,16 @@ namespace CompanyRnD.Tests
                 + Holding("freeze", "freeze ray") + five + "click\nwait 1\nshow held\nclick\nquit\n");
             // Five shots empty the shrink ray; six leave the freeze ray less than a shot.
             Assert.Matches(@"Shrink Ray, battery 0% \(in hand\)\n> click\n(.*\n)?\[Tip\] Shrink Ray: Battery empty\. Charge it on the ship\.", log);
+            Assert.Matches(@"Freeze Ray, battery 10% \(in hand\)\n> click\n(.*\n)?\[Tip\] Freeze Ray: Battery empty\.", log);
+        }
+
+        [Fact]
+        public void At_cooldown_level_1_the_freeze_ray_keeps_its_exact_charge_for_eight_shots()
+        {
+            string eight = string.Concat(System.Linq.Enumerable.Repeat("click\nwait 1\n", 8));
+            string log = Play(Landed + Holding("freeze", "freeze ray") + eight + "show held\nclick\nquit\n", gear: "\"freeze\":{\"CooldownLevel\":1}");
+            // 0.1125 a shot: eight leave exactly 0.1, less than a ninth, however the whole percents round.
+            Assert.Contains("battery_after=0.100", log);
             Assert.Matches(@"Freeze Ray, battery 10% \(in hand\)\n> click\n(.*\n)?\[Tip\] Freeze Ray: Battery empty\.", log);
         }
 
