@@ -58,7 +58,7 @@ namespace CompanyRnD.Tests
 
                 FetchScrap(client);
                 // Take: the made kit leaves the host's bench for this player, who is told so.
-                string took = client.Step("goto bench 1\nlook 0 1.1 28.05\nshow tips\npress E\nwait 1\nshow effects\n");
+                string took = client.Step("goto bench 1\nlook bench 1\nshow tips\npress E\nwait 1\nshow effects\n");
                 Assert.Contains($"1 on {robot}'s bench", took);
                 Assert.Contains("You took Featherfall (one moon)", took);
                 Assert.Contains("Featherfall", took.Substring(took.IndexOf("> show effects")));
@@ -73,7 +73,7 @@ namespace CompanyRnD.Tests
 
                 string seen = host.Step("goto bench 2\nshow tips\n");
                 Assert.Contains(renamed + " started researching", seen);
-                Assert.Contains("Tip: " + renamed, seen);
+                Assert.Contains("Take back : [E]", seen);
                 Assert.Contains("credits: 25", seen);
             }
             finally
@@ -87,7 +87,7 @@ namespace CompanyRnD.Tests
         public void With_AnyoneCanUse_off_the_host_refuses_a_clients_start_cancel_and_rename_but_not_its_own()
         {
             var (host, client) = Pair("[Multiplayer]\nAnyoneCanUse = false\n[Debug]\nCommands = true\n", "");
-            const string sample = "look 0 1.1 28.05\n";
+            const string sample = "look bench 1\n";
             try
             {
                 Assert.Contains("started researching", host.Step("host\nchat crd robot\nchat crd scrap\nchat crd company\nwait 5\ngoto Fancy lamp\ngrab\ngoto bench 1\npress E\n"));
