@@ -10,7 +10,7 @@ namespace CompanyRnD.Tests
     public class MultiplayerTests
     {
         /// <summary>A host listening on a free loopback port and a second Host joining it, each with its own settings.</summary>
-        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n")
+        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n", bool mod = false)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -20,6 +20,7 @@ namespace CompanyRnD.Tests
             var client = new HostRun();
             foreach (var (run, cfg) in new[] { (host, hostCfg), (client, clientCfg) })
             {
+                if (mod) ExampleMod.Install(run);
                 Directory.CreateDirectory(run.Config);
                 File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
             }
@@ -107,6 +108,26 @@ namespace CompanyRnD.Tests
                 Assert.Contains("stopped researching and returned", own);
                 Assert.DoesNotContain("Tip: " + names[0].Groups[1].Value, own);
                 Assert.Contains("stopped researching and returned", client.Step("wait 1\n"));
+            }
+            finally
+            {
+                client.Stop();
+                host.Stop();
+            }
+        }
+
+        [Fact]
+        public void A_clients_own_settings_leave_the_crews_rules_but_a_live_change_on_the_host_reaches_it()
+        {
+            var (host, client) = Pair("[Debug]\nCommands = true\n", "", mod: true);
+            const string off = "chat set Gear - Recall Beacon/Enabled false\n", ask = "type crd store recall beacon\n";
+            try
+            {
+                host.Step("host\nchat crd unlock\n");
+                client.Step("host\nwait 1\n");
+                Assert.Contains("1 x Recall Beacon costs $70", client.Step(off + ask));
+                Assert.Contains("Nothing for sale matches", host.Step(off + ask));
+                Assert.Contains("Nothing for sale matches", client.Step("wait 1\n" + ask));
             }
             finally
             {
