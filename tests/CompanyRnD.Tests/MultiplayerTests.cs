@@ -10,7 +10,7 @@ namespace CompanyRnD.Tests
     public class MultiplayerTests
     {
         /// <summary>A host listening on a free loopback port and a second Host joining it, each with its own settings.</summary>
-        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n")
+        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n", bool mod = false)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -20,6 +20,7 @@ namespace CompanyRnD.Tests
             var client = new HostRun();
             foreach (var (run, cfg) in new[] { (host, hostCfg), (client, clientCfg) })
             {
+                if (mod) ExampleMod.Install(run);
                 Directory.CreateDirectory(run.Config);
                 File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
             }
@@ -58,7 +59,7 @@ namespace CompanyRnD.Tests
 
                 FetchScrap(client);
                 // Take: the made kit leaves the host's bench for this player, who is told so.
-                string took = client.Step("goto bench 1\nlook 0 1.1 28.05\nshow tips\npress E\nwait 1\nshow effects\n");
+                string took = client.Step("goto bench 1\nlook bench 1\nshow tips\npress E\nwait 1\nshow effects\n");
                 Assert.Contains($"1 on {robot}'s bench", took);
                 Assert.Contains("You took Featherfall (one moon)", took);
                 Assert.Contains("Featherfall", took.Substring(took.IndexOf("> show effects")));
@@ -73,7 +74,7 @@ namespace CompanyRnD.Tests
 
                 string seen = host.Step("goto bench 2\nshow tips\n");
                 Assert.Contains(renamed + " started researching", seen);
-                Assert.Contains("Tip: " + renamed, seen);
+                Assert.Contains("Take back : [E]", seen);
                 Assert.Contains("credits: 25", seen);
             }
             finally
@@ -87,7 +88,7 @@ namespace CompanyRnD.Tests
         public void With_AnyoneCanUse_off_the_host_refuses_a_clients_start_cancel_and_rename_but_not_its_own()
         {
             var (host, client) = Pair("[Multiplayer]\nAnyoneCanUse = false\n[Debug]\nCommands = true\n", "");
-            const string sample = "look 0 1.1 28.05\n";
+            const string sample = "look bench 1\n";
             try
             {
                 Assert.Contains("started researching", host.Step("host\nchat crd robot\nchat crd scrap\nchat crd company\nwait 5\ngoto Fancy lamp\ngrab\ngoto bench 1\npress E\n"));
@@ -107,6 +108,26 @@ namespace CompanyRnD.Tests
                 Assert.Contains("stopped researching and returned", own);
                 Assert.DoesNotContain("Tip: " + names[0].Groups[1].Value, own);
                 Assert.Contains("stopped researching and returned", client.Step("wait 1\n"));
+            }
+            finally
+            {
+                client.Stop();
+                host.Stop();
+            }
+        }
+
+        [Fact]
+        public void A_clients_own_settings_leave_the_crews_rules_but_a_live_change_on_the_host_reaches_it()
+        {
+            var (host, client) = Pair("[Debug]\nCommands = true\n", "", mod: true);
+            const string off = "chat set Gear - Recall Beacon/Enabled false\n", ask = "type crd store recall beacon\n";
+            try
+            {
+                host.Step("host\nchat crd unlock\n");
+                client.Step("host\nwait 1\n");
+                Assert.Contains("1 x Recall Beacon costs $70", client.Step(off + ask));
+                Assert.Contains("Nothing for sale matches", host.Step(off + ask));
+                Assert.Contains("Nothing for sale matches", client.Step("wait 1\n" + ask));
             }
             finally
             {
