@@ -5,13 +5,7 @@ namespace CompanyRnD.Tests
 {
     public class DebugTests
     {
-        private static HostRun With(string cfg)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
-            return run;
-        }
+        private static HostRun With(string cfg) => HostRun.With(cfg);
 
         [Fact]
         public void Chat_commands_do_their_work()

@@ -7,39 +7,16 @@ namespace CompanyRnD.Tests
     {
         private const string Debug = "[Debug]\nCommands = true\nTestLog = true\n";
 
-        private static HostRun Run(string cfg = "")
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), Debug + cfg);
-            return run;
-        }
+        private static HostRun Run(string cfg = "") => HostRun.With(Debug + cfg);
 
         /// <summary>The gear item in the hand: spawned at your feet with the debug command, then picked up.</summary>
         private static string Take(string id, string name) => $"chat crd gear {id}\nlook {name}\ngrab\n";
 
         /// <summary>A game saved with the given research on its gear, as the R&amp;D save holds it.</summary>
-        private static HostRun Saved(string gear)
-        {
-            var run = Run();
-            string save = Path.Combine(run.GameDir, "save");
-            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
-            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
-            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
-            return run;
-        }
+        private static HostRun Saved(string gear) => Run().Saved(gear);
 
         /// <summary>Each text appears in the output, in this order.</summary>
-        private static void InOrder(string log, params string[] texts)
-        {
-            int at = 0;
-            foreach (string t in texts)
-            {
-                int i = log.IndexOf(t, at, System.StringComparison.Ordinal);
-                Assert.True(i >= 0, $"missing after {at}: {t}\n{log}");
-                at = i + t.Length;
-            }
-        }
+        private static void InOrder(string log, params string[] texts) => HostRun.InOrder(log, texts);
 
         /// <summary>On a moon: the setup, then click with the item in hand, then the rest.</summary>
         [Theory]

@@ -24,6 +24,37 @@ namespace CompanyRnD.Tests
 
         public string Config => Path.Combine(GameDir, "BepInEx", "config");
 
+        /// <summary>A new game folder whose plug-in settings file starts with these lines.</summary>
+        public static HostRun With(string cfg)
+        {
+            var run = new HostRun();
+            Directory.CreateDirectory(run.Config);
+            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
+            return run;
+        }
+
+        /// <summary>Slot 1 saved, its R&amp;D save holding this progress of the gear (JSON members).</summary>
+        public HostRun Saved(string gear)
+        {
+            string save = Path.Combine(GameDir, "save");
+            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
+            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
+            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
+            return this;
+        }
+
+        /// <summary>Each text appears in the log, in this order.</summary>
+        public static void InOrder(string log, params string[] texts)
+        {
+            int at = 0;
+            foreach (string t in texts)
+            {
+                int i = log.IndexOf(t, at, StringComparison.Ordinal);
+                Xunit.Assert.True(i >= 0, $"missing after {at}: {t}\n{log}");
+                at = i + t.Length;
+            }
+        }
+
         /// <summary>Runs the commands (one a line) with the start words given; returns what was printed.</summary>
         public string Play(string commands, params string[] words)
         {

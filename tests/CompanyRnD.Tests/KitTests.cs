@@ -9,15 +9,8 @@ namespace CompanyRnD.Tests
         // gear: research levels written to the R&D save before the run, e.g. "\"featherfall\":{\"EffectLevel\":5}".
         private static HostRun Run(string cfg = "", string gear = null)
         {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\nTestLog = true\n" + cfg);
-            if (gear == null) return run;
-            string save = Path.Combine(run.GameDir, "save");
-            Directory.CreateDirectory(Path.Combine(save, "CompanyRnD"));
-            File.WriteAllText(Path.Combine(save, "LCSaveFile1"), "{}");
-            File.WriteAllText(Path.Combine(save, "CompanyRnD", "LCSaveFile1.json"), "{\"PlaceVersion\":3,\"Gear\":{" + gear + "}}");
-            return run;
+            var run = HostRun.With("[Debug]\nCommands = true\nTestLog = true\n" + cfg);
+            return gear == null ? run : run.Saved(gear);
         }
 
         // Orders kits at the terminal, lands, and opens the dropship that brings them.

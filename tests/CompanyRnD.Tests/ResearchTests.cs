@@ -15,25 +15,10 @@ namespace CompanyRnD.Tests
         /// <summary>Three days pass, landing at the Company between them: the third leave is on the deadline day.</summary>
         internal const string ToDeadline = "leave\nland\nleave\nland\nleave\nland\n";
 
-        internal static HostRun WithConfig(string cfg)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
-            return run;
-        }
+        internal static HostRun WithConfig(string cfg) => HostRun.With(cfg);
 
         /// <summary>Each text is found in the output after the one before it.</summary>
-        internal static void InOrder(string log, params string[] texts)
-        {
-            int at = 0;
-            foreach (string t in texts)
-            {
-                int i = log.IndexOf(t, at, System.StringComparison.Ordinal);
-                Assert.True(i >= 0, "missing, in order: " + t);
-                at = i + t.Length;
-            }
-        }
+        internal static void InOrder(string log, params string[] texts) => HostRun.InOrder(log, texts);
 
         [Fact]
         public void Research_starts_cycles_is_taken_back_and_completes_on_the_deadline()

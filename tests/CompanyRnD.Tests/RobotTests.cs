@@ -6,13 +6,7 @@ namespace CompanyRnD.Tests
 {
     public class RobotTests
     {
-        private static HostRun With(string cfg)
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
-            return run;
-        }
+        private static HostRun With(string cfg) => HostRun.With(cfg);
 
         [Fact]
         public void A_moon_has_a_broken_robot_to_carry()

@@ -6,13 +6,7 @@ namespace CompanyRnD.Tests
 {
     public class SaveTests
     {
-        private static HostRun Game()
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n");
-            return run;
-        }
+        private static HostRun Game() => HostRun.With("[Debug]\nCommands = true\n");
 
         private static string RndFile(HostRun run, int slot) => Path.Combine(run.GameDir, "save", "CompanyRnD", "LCSaveFile" + slot + ".json");
 

@@ -6,13 +6,7 @@ namespace CompanyRnD.Tests
     /// <summary>Job 14: the Specimen Jar, its specimens and samples, and the collection.</summary>
     public class SpecimenTests
     {
-        private static HostRun Game(string settings = "")
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n" + settings);
-            return run;
-        }
+        private static HostRun Game(string settings = "") => HostRun.With("[Debug]\nCommands = true\n" + settings);
 
         [Fact]
         public void Jar_catches_a_killed_bug_and_samples_a_giant_and_the_bench_adds_it_to_the_collection()

@@ -6,13 +6,7 @@ namespace CompanyRnD.Tests
 {
     public class StoreTests
     {
-        private static HostRun WithSettings(string extra = "")
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n" + extra);
-            return run;
-        }
+        private static HostRun WithSettings(string extra = "") => HostRun.With("[Debug]\nCommands = true\n" + extra);
 
         [Fact]
         public void Buys_gear_and_the_dropship_brings_it_on_the_next_moon()

@@ -6,13 +6,7 @@ namespace CompanyRnD.Tests
     /// <summary>Job 13: packing up switched-off turrets and landmines with a held E.</summary>
     public class TrapTests
     {
-        private static HostRun Game(string settings = "")
-        {
-            var run = new HostRun();
-            Directory.CreateDirectory(run.Config);
-            File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n" + settings);
-            return run;
-        }
+        private static HostRun Game(string settings = "") => HostRun.With("[Debug]\nCommands = true\n" + settings);
 
         [Fact]
         public void Jammed_traps_pack_up_into_scrap_that_is_carried_researched_and_sold()
