@@ -117,7 +117,7 @@ internal static partial class SelfTest
 
         ulong id = trap.NetworkObjectId;
         string why = null;
-        Check($"pack up a {name}: not while it's on", () => why ?? "it answered while switched on");
+        Check($"pack up a {name}: not while it's on", () => TrapItems.ItemFor(trap, out string on) != null && on != null ? null : "it answered while switched on");
 
         // Ask while it's armed: the host refuses, and says why.
         Net.Send(new Request { Type = "packup", Name = id.ToString() });
@@ -137,8 +137,8 @@ internal static partial class SelfTest
         else GearUse.OnHost(new Request { Type = "use", GearId = "jammer", Value = 1, Pos = new[] { at.x, at.y, at.z } });
         yield return new WaitForSecondsRealtime(1f);
 
-        why = null;
-        Check($"pack up a {name}: ready once the {(byTerminal ? "terminal" : "Trap Jammer")} switches it off", () => why ?? "it still refuses");
+        string item = TrapItems.ItemFor(trap, out why);
+        Check($"pack up a {name}: ready once the {(byTerminal ? "terminal" : "Trap Jammer")} switches it off", () => item != null && why == null ? null : "it still refuses");
 
         // Look away first: the point of TrapItems.Target is that it counts only what you're looking
         // at. Position alone made the trap you were standing by answer even when you aimed the
@@ -170,7 +170,7 @@ internal static partial class SelfTest
         List<GrabbableObject> items = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(o => !oldItems.Contains(o)).ToList();
         Check($"pack up a {name}: the trap is gone", () => trap != null && trap.IsSpawned ? "the host refused" : null);
         Check($"pack up a {name}: the game's searches find it", () =>
-            aimed == null ? "null, so Trap Jammer refused it for R.Y.A.N." : away != null ? "found when you weren't looking at it" : null);
+            (object)aimed == null ? "null, so Trap Jammer refused it for R.Y.A.N." : (object)away != null ? "found when you weren't looking at it" : null);
         Check($"pack up a {name}: exactly one item appears", () => items.Count == 1 ? null : items.Count == 0 ? "the host answered with nothing" : $"{items.Count} new items");
 
         if (items.Count > 0)

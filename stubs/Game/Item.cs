@@ -140,6 +140,9 @@ public class GrabbableObject : NetworkBehaviour
             fallTime = Mathf.Min(1f, fallTime + Time.deltaTime / FallSeconds);
             float share = (fallTime - before) / (1f - before);
             transform.localPosition = Vector3.Lerp(transform.localPosition, targetFloorPosition, share);
+            // On the floor it lies the way its item rests, keeping only its heading.
+            Vector3 rest = itemProperties != null ? itemProperties.restingRotation : Vector3.zero;
+            transform.rotation = Quaternion.Euler(rest.x, transform.eulerAngles.y, rest.z);
         }
         // A battery runs down while the item is in use (batteryUsage is the seconds a full charge lasts); an empty one stops it.
         if (isBeingUsed && itemProperties != null && itemProperties.requiresBattery && insertedBattery != null

@@ -58,6 +58,7 @@ namespace Host
             look.name = "Look";
             look.transform.SetParent(prefab.transform, false);
             look.transform.localScale = Vector3.one * 0.3f;
+            item.verticalOffset = 0.15f;   // it rests on the bottom of its look
             Object.DestroyImmediate(look.GetComponent<Collider>());
             var grab = (GrabbableObject)prefab.AddComponent(row.Kind);
             grab.itemProperties = item;
@@ -112,6 +113,11 @@ namespace Host
             trap.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
             var turret = trap.AddComponent<Turret>();
             trap.AddComponent<TerminalAccessibleObject>();
+            var stand = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            stand.transform.SetParent(trap.transform, false);
+            stand.transform.localPosition = Vector3.up * 0.4f;
+            stand.transform.localScale = new Vector3(0.5f, 0.8f, 0.5f);
+            Object.DestroyImmediate(stand.GetComponent<Collider>());
             turret.centerPoint = Node(trap.transform, "CenterPoint", Vector3.up * 0.9f);
             turret.turretRod = Node(turret.centerPoint, "TurretRod", Vector3.zero);
             var gun = GameObject.CreatePrimitive(PrimitiveType.Cube);
