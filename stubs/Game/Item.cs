@@ -124,10 +124,10 @@ public class GrabbableObject : NetworkBehaviour
         {
             insertedBattery = new Battery(false, 1f);
         }
-        // A fresh item that has not been placed drops to the floor below it.
+        // A fresh item that has not been placed drops to the floor below it; only the level's own, made before the ship lands, is just spawned.
         if (!isHeld && fallTime < 1f)
         {
-            FallToGround(false, true);
+            FallToGround(false, StartOfRound.Instance == null || !StartOfRound.Instance.shipHasLanded);
         }
     }
 

@@ -192,6 +192,7 @@ public class RoundManager : NetworkBehaviour
     private void MakeGround(string name, Vector3 at)
     {
         var ground = new GameObject(name);
+        ground.layer = LayerMask.NameToLayer("Room");
         ground.transform.SetParent(map.transform, false);
         ground.transform.position = at;
         ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
