@@ -170,7 +170,7 @@ namespace UnityEngine
             return copy;
         }
 
-        /// <summary>Copies every instance field declared below <paramref name="stopAt"/> (shallow), remapping
+        /// <summary>Copies every instance field but readonly ones declared below <paramref name="stopAt"/> (shallow), remapping
         /// references into the copied hierarchy; arrays and lists get a new container, other containers
         /// and events are left as the copy's constructor made them.</summary>
         private static void CopyFields(object from, object to, Type stopAt, Dictionary<Object, Object> map)
@@ -180,6 +180,8 @@ namespace UnityEngine
                 if (type == typeof(MonoBehaviour)) continue;
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // A readonly field is never serialized: the copy keeps the one its constructor made.
+                    if (f.IsInitOnly) continue;
                     object value = f.GetValue(from);
                     // Events and other containers are not shared: the copy keeps the ones its constructor made.
                     if (value is Delegate || (value is IEnumerable && !(value is string) && !(value is Array) && !IsList(value))) continue;
