@@ -119,7 +119,7 @@ namespace CompanyRnD.Tests
         [Fact]
         public void A_clients_own_settings_leave_the_crews_rules_but_a_live_change_on_the_host_reaches_it()
         {
-            var (host, client) = Pair("[Debug]\nCommands = true\n", "", mod: true);
+            var (host, client) = Pair("[Debug]\nCommands = true\n", "[Debug]\nCommands = true\n", mod: true);
             const string off = "chat set Gear - Recall Beacon/Enabled false\n", ask = "type crd store recall beacon\n";
             try
             {
@@ -128,6 +128,8 @@ namespace CompanyRnD.Tests
                 Assert.Contains("1 x Recall Beacon costs $70", client.Step(off + ask));
                 Assert.Contains("Nothing for sale matches", host.Step(off + ask));
                 Assert.Contains("Nothing for sale matches", client.Step("wait 1\n" + ask));
+                // Debug commands are the host's alone, whatever the client's own setting says.
+                Assert.Contains("Only the host can run debug commands.", client.Step("chat crd credits 999\n"));
             }
             finally
             {
