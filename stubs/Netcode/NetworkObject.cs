@@ -1,4 +1,4 @@
-// Stand-in for Unity Netcode: network objects, network behaviours, object references and RPC markers.
+// Stand-in for Unity Netcode: network objects, network behaviours and object references.
 using System;
 using UnityEngine;
 
@@ -12,14 +12,12 @@ namespace Unity.Netcode
     {
         private ulong networkObjectId;
         private ulong ownerClientId;
-        private bool destroyWithScene;
         private NetworkManager spawnedBy;
 
         public ulong NetworkObjectId => networkObjectId;
         /// <summary>Listed under its id by the manager that spawned it (so an Instantiate copy of a spawned object is not).</summary>
         public bool IsSpawned => spawnedBy != null && spawnedBy.SpawnManager.SpawnedObjects.TryGetValue(networkObjectId, out var listed) && listed == this;
         public ulong OwnerClientId => ownerClientId;
-        public bool DestroyWithScene => destroyWithScene;
 
         /// <summary>Spawns the object for everyone, owned by the host.</summary>
         public void Spawn(bool destroyWithScene = false)
@@ -30,7 +28,6 @@ namespace Unity.Netcode
             if (IsSpawned) throw new InvalidOperationException(name + " is already spawned");
             networkObjectId = nm.SpawnManager.NextNetworkObjectId();
             ownerClientId = NetworkManager.ServerClientId;
-            this.destroyWithScene = destroyWithScene;
             spawnedBy = nm;
             nm.SpawnManager.SpawnedObjects[networkObjectId] = this;
             foreach (var nb in GetComponentsInChildren<NetworkBehaviour>(true))
@@ -83,8 +80,6 @@ namespace Unity.Netcode
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public bool IsOwner => IsSpawned && NetworkManager.Singleton != null && OwnerClientId == NetworkManager.Singleton.LocalClientId;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
 
         /// <summary>Called when its NetworkObject is spawned.</summary>
         public virtual void OnNetworkSpawn()
@@ -120,22 +115,5 @@ namespace Unity.Netcode
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-
-        public static implicit operator NetworkObjectReference(GameObject gameObject)
-            => new NetworkObjectReference(gameObject != null ? gameObject.GetComponent<NetworkObject>() : null);
-    }
-
-    /// <summary>Marks a method a client asks the host to run; here it runs as a plain call.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute
-    {
-        /// <summary>Only the owner of the object may call it.</summary>
-        public bool RequireOwnership = true;
-    }
-
-    /// <summary>Marks a method the host runs on every client; here it runs as a plain call.</summary>
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute
-    {
     }
 }

@@ -55,8 +55,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Write(message?.ToString() ?? "Null", LogType.Log, Environment.StackTrace);
 
-        public static void LogWarning(object message) => Write(message?.ToString() ?? "Null", LogType.Warning, Environment.StackTrace);
-
         public static void LogError(object message) => Write(message?.ToString() ?? "Null", LogType.Error, Environment.StackTrace);
 
         public static void LogException(Exception exception) => Write(exception.GetType().Name + ": " + exception.Message, LogType.Exception, exception.StackTrace ?? "");
@@ -109,15 +107,6 @@ namespace UnityEngine.SceneManagement
 
         public static Scene GetSceneByName(string name) => loaded.Contains(name) ? new Scene(name) : default;
 
-        public static Scene GetActiveScene() => new Scene(active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            active = scene.name;
-            return true;
-        }
-
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
             if (mode == LoadSceneMode.Single)
@@ -145,13 +134,6 @@ namespace UnityEngine.SceneManagement
             {
                 if (!go.destroyed && go.transform.parent == null && go.sceneName == sceneName) Engine.DestroyNow(go);
             }
-        }
-
-        internal static void Reset()
-        {
-            loaded.Clear();
-            loaded.Add(FirstScene);
-            active = FirstScene;
         }
     }
 }

@@ -9,19 +9,11 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
 
-        public string tag
-        {
-            get => gameObject.tag;
-            set => gameObject.tag = value;
-        }
-
         internal override string GetName() => gameObject.name;
 
         internal override void SetName(string value) => gameObject.name = value;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 

@@ -3,15 +3,8 @@ using System;
 
 namespace UnityEngine.Serialization
 {
-    /// <summary>Names a field's former name, so old saved data still fills it.</summary>
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
+    /// <summary>Names a field's former name. Nothing uses it; the type only gives the namespace a member.</summary>
     public class FormerlySerializedAsAttribute : Attribute
     {
-        public FormerlySerializedAsAttribute(string oldName)
-        {
-            this.oldName = oldName;
-        }
-
-        public string oldName { get; }
     }
 }

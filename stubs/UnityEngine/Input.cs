@@ -160,7 +160,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    /// <summary>The mouse. The Host presses buttons, moves and scrolls it, then calls NextFrame once the
+    /// <summary>The mouse. The Host presses buttons, then calls NextFrame once the
     /// frame is over (which ends the "this frame" flags and zeroes delta and scroll).</summary>
     public class Mouse
     {
@@ -180,19 +180,6 @@ namespace UnityEngine.InputSystem
 
         /// <summary>How far the wheel turned this frame.</summary>
         public Vector2Control scroll { get; } = new Vector2Control();
-
-        /// <summary>Host: moves the pointer to a screen point; the move adds to this frame's delta.</summary>
-        public void MoveTo(Vector2 to)
-        {
-            delta.value += to - position.value;
-            position.value = to;
-        }
-
-        /// <summary>Host: turns the wheel (y up is positive) this frame.</summary>
-        public void Scroll(Vector2 amount)
-        {
-            scroll.value += amount;
-        }
 
         /// <summary>Host: the frame is over.</summary>
         public void NextFrame()

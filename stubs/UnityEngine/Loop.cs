@@ -118,22 +118,6 @@ namespace UnityEngine
             return root;
         }
 
-        /// <summary>Destroys every object and starts again from an empty scene at time zero.</summary>
-        public static void Reset()
-        {
-            foreach (GameObject go in GameObjects.ToArray())
-            {
-                if (go.transform.parent == null) DestroyNow(go);
-            }
-            GameObjects.Clear();
-            coroutines.Clear();
-            pendingDestroys.Clear();
-            SceneManager.Reset();
-            Time.frameCount = 0;
-            Time.time = Time.deltaTime = Time.realtimeSinceStartup = 0f;
-            QuitRequested = false;
-        }
-
         private static bool Runs(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.IsLive;
 
         private static List<MonoBehaviour> LiveBehaviours()

@@ -44,8 +44,6 @@ namespace UnityEngine
         public static bool operator ==(Color lhs, Color rhs) => lhs.Equals(rhs);
         public static bool operator !=(Color lhs, Color rhs) => !lhs.Equals(rhs);
 
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);

@@ -192,20 +192,6 @@ namespace UnityEngine
         internal override Shape Shape() => UnityEngine.Shape.Box(transform, center, size);
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; } = Vector3.zero;
-
-        public float radius { get; set; } = 0.5f;
-
-        internal override Shape Shape()
-        {
-            Vector3 s = transform.lossyScale;
-            float scale = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            return UnityEngine.Shape.Capsule(transform.TransformPoint(center), transform.TransformPoint(center), radius * scale);
-        }
-    }
-
     public class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; } = Vector3.zero;

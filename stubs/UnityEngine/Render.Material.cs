@@ -8,11 +8,8 @@ namespace UnityEngine
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
         RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
+        EmissiveIsBlack = 4
     }
 
     /// <summary>A shader known by name. The game's own shader is loaded from the start; an asset bundle

@@ -24,14 +24,6 @@ namespace UnityEngine
     {
     }
 
-    /// <summary>What an animator's layer is in: the state it was last sent to.</summary>
-    public struct AnimatorStateInfo
-    {
-        internal string state;
-
-        public bool IsName(string name) => state == name;
-    }
-
     /// <summary>Holds the state it is told to go to and its speed; nothing plays.</summary>
     public class Animator : Behaviour
     {
@@ -44,7 +36,5 @@ namespace UnityEngine
         {
             state = stateName;
         }
-
-        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { state = state };
     }
 }
