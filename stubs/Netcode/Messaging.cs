@@ -141,8 +141,6 @@ namespace Unity.Netcode
             maxCapacity = Math.Max(size, maxSize);
         }
 
-        public int Length => length;
-
         /// <summary>The bytes WriteValueSafe uses for the string.</summary>
         public static int GetWriteSize(string s) => sizeof(int) + (s ?? "").Length * sizeof(char);
 

@@ -15,7 +15,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Warning = 2,
         Log = 3,
         Exception = 4
     }
@@ -84,8 +83,6 @@ namespace UnityEngine.SceneManagement
         {
             sceneName = name;
         }
-
-        public string name => sceneName;
 
         public bool isLoaded => sceneName != null && SceneManager.loaded.Contains(sceneName);
 
