@@ -27,7 +27,6 @@ public class HUDManager : NetworkBehaviour
     public List<Tip> tipsShown = new List<Tip>();
     public List<string> controlTipLines = new List<string>();
     public List<string> chatMessages = new List<string>();
-    public List<ScreenShakeType> shakes = new List<ScreenShakeType>();
 
     // The chat box the local player types into.
     public TMP_InputField chatTextField;
@@ -70,7 +69,6 @@ public class HUDManager : NetworkBehaviour
 
     public void ShakeCamera(ScreenShakeType shakeType)
     {
-        shakes.Add(shakeType);
     }
 
     /// <summary>The local player presses enter in the chat box: what they typed goes to the chat.</summary>

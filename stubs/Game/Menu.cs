@@ -23,11 +23,8 @@ public class HostSettings
 /// <summary>The first screen: online or LAN. Choosing goes on to the main menu.</summary>
 public class PreInitSceneScript : MonoBehaviour
 {
-    public bool chosenOnline;
-
     public void ChooseLaunchOption(bool online)
     {
-        chosenOnline = online;
         MenuManager.OpenMainMenu();
         Object.Destroy(gameObject);
     }

@@ -26,8 +26,6 @@ namespace GameNetcodeStuff
         public bool inSpecialInteractAnimation;
         public bool inTerminalMenu;
         public bool activatingItem;
-        public bool isJumping;
-        public bool isCrouching;
         public bool disableMoveInput;
         public bool disableLookInput;
         public bool disableInteract;
@@ -164,24 +162,15 @@ namespace GameNetcodeStuff
             }
         }
 
+        // Input handlers src's patches name; the Host's player neither jumps nor crouches.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Jump_performed()
         {
-            if (isPlayerDead || disableMoveInput || inSpecialInteractAnimation || isTypingChat)
-            {
-                return;
-            }
-            isJumping = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Crouch_performed()
         {
-            if (isPlayerDead || disableMoveInput || inSpecialInteractAnimation || isTypingChat)
-            {
-                return;
-            }
-            isCrouching = !isCrouching;
         }
 
         // ---- Damage and death ----

@@ -33,11 +33,6 @@ public class RoundManager : NetworkBehaviour
     public int insideNodeCount = 12;
     public int outsideNodeCount = 8;
 
-    // The last noise made, as the Host may show it.
-    public Vector3 lastNoisePosition;
-    public float lastNoiseRange;
-    public float lastNoiseLoudness;
-
     private GameObject map;
     private System.Random levelRandom = new System.Random();
 
@@ -170,7 +165,7 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
-    /// <summary>The building's main entrance (id 0) and fire exit (id 1), outside and inside, and one locked door inside.</summary>
+    /// <summary>The building's main entrance (id 0) and fire exit (id 1), outside and inside.</summary>
     private void MakeDoors()
     {
         for (int id = 0; id < 2; id++)
@@ -185,11 +180,6 @@ public class RoundManager : NetworkBehaviour
                 door.entranceId = id;
             }
         }
-        var locked = new GameObject("LockedDoor");
-        locked.transform.SetParent(map.transform, false);
-        locked.transform.position = facilityOrigin + new Vector3(0f, 1f, 15f);
-        locked.AddComponent<BoxCollider>().size = new Vector3(1.5f, 2f, 0.2f);
-        locked.AddComponent<DoorLock>().isLocked = true;
     }
 
     // Each moon's fog profile, made once and shared by every visit, as a scene's asset is.
@@ -427,7 +417,7 @@ public class RoundManager : NetworkBehaviour
 
     // ---- Noise ----
 
-    /// <summary>A noise at noisePosition heard within noiseRange (creatures there turn to it); it is recorded as the last noise made.</summary>
+    /// <summary>A noise at noisePosition heard within noiseRange (creatures there turn to it).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f,
         int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)
@@ -450,8 +440,5 @@ public class RoundManager : NetworkBehaviour
                 ai.transform.rotation = Quaternion.LookRotation(to);
             }
         }
-        lastNoisePosition = noisePosition;
-        lastNoiseRange = noiseRange;
-        lastNoiseLoudness = noiseLoudness;
     }
 }

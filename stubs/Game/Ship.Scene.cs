@@ -29,8 +29,6 @@ public static class ShipScene
 
     private static readonly List<GameObject> roots = new List<GameObject>();
 
-    public static bool IsLoaded => roots.Count > 0;
-
     public static void Load()
     {
         Unload();

@@ -86,7 +86,7 @@ namespace CompanyRnD.Tests
         [Fact]
         public void Breaching_hammer_breaks_a_locked_door()
         {
-            string log = Play(Landed + Holding("hammer", "breaching hammer") + "goto 0 -200 13.6\nlook 0 -199 15\nclick\nwait 1\nquit\n");
+            string log = Play(Landed + Holding("hammer", "breaching hammer") + "goto 0 -200 -18.6\nlook 0 -199 -20\nclick\nwait 1\nquit\n");
             Assert.Contains("[Tip] Breaching Hammer: The lock gives way.", log);
         }
 
