@@ -20,7 +20,6 @@ public class HUDManager : NetworkBehaviour
     {
         public string header;
         public string body;
-        public bool isWarning;
     }
 
     // What is shown, in order.
@@ -49,7 +48,7 @@ public class HUDManager : NetworkBehaviour
             }
             tipsSeen.Add(prefsKey);
         }
-        tipsShown.Add(new Tip { header = headerText, body = bodyText, isWarning = isWarning });
+        tipsShown.Add(new Tip { header = headerText, body = bodyText });
     }
 
     /// <summary>The control tips in the corner become allLines.</summary>

@@ -140,10 +140,6 @@ public class ShotgunItem : GrabbableObject
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward)
     {
         shellsLoaded = Mathf.Clamp(shellsLoaded - 1, 0, 2);
-        if (gunShootSFX != null && gunShootSFX.Length > 0)
-        {
-            PlaySound(gunShootSFX[0]);
-        }
         foreach (var (target, distance) in ItemReach.Hittables(shotgunPosition, shotgunForward, 1.5f, 15f, playerHeldBy))
         {
             int damage = distance < 3.7f ? 5 : distance < 6f ? 3 : 2;
@@ -216,15 +212,6 @@ public class ShotgunItem : GrabbableObject
         if (!start && !reloadingHere)
         {
             shellsLoaded = Mathf.Clamp(shellsLoaded + 1, 0, 2);
-        }
-    }
-
-    private void PlaySound(AudioClip clip)
-    {
-        AudioSource source = GetComponent<AudioSource>();
-        if (source != null && clip != null)
-        {
-            source.PlayOneShot(clip);
         }
     }
 }
@@ -507,11 +494,6 @@ public class PatcherTool : GrabbableObject
         }
         if (insertedBattery == null || insertedBattery.empty)
         {
-            AudioSource source = GetComponent<AudioSource>();
-            if (source != null && outOfBatteriesClip != null)
-            {
-                source.PlayOneShot(outOfBatteriesClip);
-            }
             return;
         }
         StartCoroutine(ScanGun());
@@ -545,14 +527,6 @@ public class PatcherTool : GrabbableObject
     {
         isShocking = true;
         isBeingUsed = true;
-        if (beginShockClips != null && beginShockClips.Length > 0)
-        {
-            AudioSource source = GetComponent<AudioSource>();
-            if (source != null)
-            {
-                source.PlayOneShot(beginShockClips[0]);
-            }
-        }
         yield return new WaitForSeconds(0.8f);
         if (target != null && !target.isEnemyDead && isHeld)
         {

@@ -364,7 +364,7 @@ namespace GameNetcodeStuff
                 return;
             }
             LetGo(held);
-            RemoveFromWorld(held);
+            RoundManager.Despawn(held.gameObject);
         }
 
         /// <summary>Removes the item in itemSlot from the player and from the world.</summary>
@@ -376,7 +376,7 @@ namespace GameNetcodeStuff
             }
             GrabbableObject item = ItemSlots[itemSlot];
             LetGo(item);
-            RemoveFromWorld(item);
+            RoundManager.Despawn(item.gameObject);
         }
 
         /// <summary>Drops everything the player carries where they stand.</summary>
@@ -438,19 +438,6 @@ namespace GameNetcodeStuff
             if (item.itemProperties != null)
             {
                 carryWeight = Mathf.Max(1f, carryWeight - Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f));
-            }
-        }
-
-        private static void RemoveFromWorld(GrabbableObject item)
-        {
-            NetworkObject net = item.GetComponent<NetworkObject>();
-            if (net != null && net.IsSpawned)
-            {
-                net.Despawn(true);
-            }
-            else
-            {
-                Object.Destroy(item.gameObject);
             }
         }
 

@@ -227,7 +227,7 @@ public class RoundManager : NetworkBehaviour
 
     private static bool IsHosting() => NetworkManager.Singleton == null || NetworkManager.Singleton.IsServer;
 
-    private static void Despawn(GameObject go)
+    internal static void Despawn(GameObject go)
     {
         NetworkObject net = go.GetComponent<NetworkObject>();
         if (net != null && net.IsSpawned)

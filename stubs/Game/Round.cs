@@ -260,7 +260,7 @@ public class StartOfRound : NetworkBehaviour
         {
             if (g != null && !g.isHeld)
             {
-                Remove(g);
+                RoundManager.Despawn(g.gameObject);
             }
         }
         Terminal terminal = Object.FindObjectOfType<Terminal>();
@@ -274,19 +274,6 @@ public class StartOfRound : NetworkBehaviour
         }
         inShipPhase = true;
         shipHasLanded = false;
-    }
-
-    private static void Remove(GrabbableObject g)
-    {
-        NetworkObject net = g.GetComponent<NetworkObject>();
-        if (net != null && net.IsSpawned)
-        {
-            net.Despawn(true);
-        }
-        else
-        {
-            Object.Destroy(g.gameObject);
-        }
     }
 
     // ---- Players and the ship's items ----

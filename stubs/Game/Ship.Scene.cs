@@ -218,10 +218,7 @@ public static class ShipScene
 
     private static BoxCollider Box(Transform parent, string name, Vector3 local, Vector3 size, bool trigger)
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        go.transform.localPosition = local;
-        var box = go.AddComponent<BoxCollider>();
+        var box = Node(parent, name, local).gameObject.AddComponent<BoxCollider>();
         box.size = size;
         box.isTrigger = trigger;
         return box;
