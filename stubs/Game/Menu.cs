@@ -62,7 +62,7 @@ public class DeleteFileButton : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DeleteFile()
     {
-        string path = Path.Combine(Application.persistentDataPath, "LCSaveFile" + (fileToDelete + 1));
+        string path = GameSave.PathOf("LCSaveFile" + (fileToDelete + 1));
         if (File.Exists(path))
         {
             File.Delete(path);
@@ -109,9 +109,6 @@ public class IngamePlayerSettings : MonoBehaviour
             movement.AddAction("Interact", "<Keyboard>/e");
             movement.AddAction("BuildMode", "<Keyboard>/b");
             movement.AddAction("OpenMenu", "<Keyboard>/escape");
-            movement.AddAction("Jump", "<Keyboard>/space");
-            movement.AddAction("Crouch", "<Keyboard>/leftCtrl");
-            movement.AddAction("ActivateItem", "<Mouse>/leftButton");
             playerInput.actions = actions;
         }
     }

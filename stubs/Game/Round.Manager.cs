@@ -67,14 +67,6 @@ public class RoundManager : NetworkBehaviour
         scrapCollectedInLevel = 0;
         valueOfFoundScrapItems = 0;
         map = new GameObject("Map " + (level != null ? level.sceneName : ""));
-        if (mapPropsContainer == null)
-        {
-            mapPropsContainer = new GameObject("MapPropsContainer");
-        }
-        if (spawnedScrapContainer == null)
-        {
-            spawnedScrapContainer = new GameObject("SpawnedScrapContainer").transform;
-        }
         if (level != null && !string.IsNullOrEmpty(level.sceneName))
         {
             SceneManager.LoadScene(level.sceneName, LoadSceneMode.Additive);

@@ -55,9 +55,7 @@ public static class ShipScene
         var props = Root("PropsContainer");
         props.AddComponent<NetworkObject>();
 
-        var terminalObject = new GameObject("Terminal");
-        terminalObject.transform.SetParent(ship.transform, false);
-        terminalObject.transform.localPosition = TerminalLocal;
+        var terminalObject = Node(ship.transform, "Terminal", TerminalLocal).gameObject;
         terminalObject.AddComponent<NetworkObject>();
         terminalObject.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 0.5f);
         terminalObject.AddComponent<InteractTrigger>().hoverTip = "Use terminal : [E]";
@@ -136,18 +134,13 @@ public static class ShipScene
         player.isInElevator = true;
         player.isInHangarShipRoom = true;
 
-        var cam = new GameObject("PlayerCamera");
-        cam.transform.SetParent(body.transform, false);
-        cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        player.gameplayCamera = cam.AddComponent<Camera>();
-        var lamp = new GameObject("HelmetLight");
-        lamp.transform.SetParent(cam.transform, false);
-        player.helmetLight = lamp.AddComponent<Light>();
+        Transform cam = Node(body.transform, "PlayerCamera", new Vector3(0f, 1.6f, 0f));
+        player.gameplayCamera = cam.gameObject.AddComponent<Camera>();
+        player.helmetLight = Node(cam, "HelmetLight", Vector3.zero).gameObject.AddComponent<Light>();
         player.helmetLight.enabled = false;
         player.allHelmetLights = new[] { player.helmetLight };
 
-        var tip = new GameObject("CursorTip");
-        tip.transform.SetParent(body.transform, false);
+        var tip = Node(body.transform, "CursorTip", Vector3.zero).gameObject;
         player.cursorTip = tip.AddComponent<TextMeshProUGUI>();
         player.cursorIcon = tip.AddComponent<Image>();
         return player;

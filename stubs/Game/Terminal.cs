@@ -72,29 +72,26 @@ public class Terminal : NetworkBehaviour
     private static TerminalNodesList DefaultNodes()
     {
         var list = ScriptableObject.CreateInstance<TerminalNodesList>();
-        var welcome = ScriptableObject.CreateInstance<TerminalNode>();
-        welcome.displayText = "Welcome to the ship's terminal.\nType \"help\" for a list of commands.\n\n";
-        welcome.clearPreviousText = true;
-        var help = ScriptableObject.CreateInstance<TerminalNode>();
-        help.displayText = ">MOONS\nTo see the list of moons the autopilot can route to.\n\n"
+        TerminalNode welcome = Page("Welcome to the ship's terminal.\nType \"help\" for a list of commands.\n\n");
+        TerminalNode help = Page(">MOONS\nTo see the list of moons the autopilot can route to.\n\n"
             + ">STORE\nTo see the company store's selection of useful items.\n\n"
-            + "[numberOfItemsOnRoute]\n";
-        help.clearPreviousText = true;
-        var moons = ScriptableObject.CreateInstance<TerminalNode>();
-        moons.displayText = "[moonsList]\n\n";
-        moons.clearPreviousText = true;
-        var store = ScriptableObject.CreateInstance<TerminalNode>();
-        store.displayText = "[storeList]\n\n";
-        store.clearPreviousText = true;
-        var flash = ScriptableObject.CreateInstance<TerminalNode>();
-        flash.displayText = "[flashRadarBooster]\n\n";
-        flash.clearPreviousText = true;
-        var unknown = ScriptableObject.CreateInstance<TerminalNode>();
-        unknown.displayText = "[There was no action supplied with the word.]\n\n";
-        unknown.clearPreviousText = true;
+            + "[numberOfItemsOnRoute]\n");
+        TerminalNode moons = Page("[moonsList]\n\n");
+        TerminalNode store = Page("[storeList]\n\n");
+        TerminalNode flash = Page("[flashRadarBooster]\n\n");
+        TerminalNode unknown = Page("[There was no action supplied with the word.]\n\n");
         list.allKeywords = new[] { Keyword("help", help), Keyword("moons", moons), Keyword("store", store), Keyword("flash", flash) };
         list.specialNodes = new List<TerminalNode> { welcome, unknown };
         return list;
+    }
+
+    // A page that clears the screen before it shows.
+    private static TerminalNode Page(string text)
+    {
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        node.displayText = text;
+        node.clearPreviousText = true;
+        return node;
     }
 
     private static TerminalKeyword Keyword(string word, TerminalNode result)
@@ -191,10 +188,6 @@ public class Terminal : NetworkBehaviour
         {
             text = text.Replace("[numberOfItemsOnRoute]",
                 numberOfItemsInDropship > 0 ? $"{numberOfItemsInDropship} purchased items on route." : "");
-        }
-        if (text.Contains("[playerCredits]"))
-        {
-            text = text.Replace("[playerCredits]", "$" + groupCredits);
         }
         if (text.Contains("[moonsList]"))
         {
