@@ -157,15 +157,7 @@ public class DepositItemsDesk : NetworkBehaviour
         int value = Mathf.RoundToInt(itemsOnCounter.Where(g => g != null).Sum(g => g.scrapValue) * rate);
         foreach (GrabbableObject g in itemsOnCounter.Where(g => g != null))
         {
-            NetworkObject net = g.GetComponent<NetworkObject>();
-            if (net != null && net.IsSpawned)
-            {
-                net.Despawn(true);
-            }
-            else
-            {
-                Object.Destroy(g.gameObject);
-            }
+            RoundManager.Despawn(g.gameObject);
         }
         itemsOnCounter.Clear();
         lastSaleValue = value;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public static class Moons
 {
-    /// <summary>One moon: its names, whether it has a facility, how much scrap, and its creatures by name.</summary>
+    /// <summary>One moon: its names, whether it has a facility, how much scrap, its fog and its pond.</summary>
     public class Moon
     {
         public string PlanetName;
@@ -13,8 +13,6 @@ public static class Moons
         public bool spawnEnemiesAndScrap;
         public int minScrap;
         public int maxScrap;
-        public bool creatures;
-        public bool traps;
         /// <summary>How far one sees through the moon's fog (its mean free path, metres); 0 is none.</summary>
         public float fog;
         /// <summary>Whether the moon has a pond.</summary>
@@ -28,7 +26,7 @@ public static class Moons
         new Moon
         {
             PlanetName = "41 Experimentation", sceneName = "Level1Experimentation", spawnEnemiesAndScrap = true,
-            minScrap = 8, maxScrap = 12, creatures = true, traps = true, fog = 40f, water = true,
+            minScrap = 8, maxScrap = 12, fog = 40f, water = true,
         },
         new Moon
         {
@@ -59,15 +57,9 @@ public static class Moons
             if (m.spawnEnemiesAndScrap)
             {
                 level.spawnableScrap = scrap.Select(i => new SpawnableItemWithRarity { spawnableItem = i, rarity = 20 }).ToList();
-                if (m.creatures)
-                {
-                    level.Enemies = known.Select(e => new SpawnableEnemyWithRarity { enemyType = e, rarity = 10 }).ToList();
-                }
+                level.Enemies = known.Select(e => new SpawnableEnemyWithRarity { enemyType = e, rarity = 10 }).ToList();
                 level.dungeonFlowTypes = new[] { new IntWithRarity { id = 0, rarity = 300 } };
-                if (m.traps)
-                {
-                    level.spawnableMapObjects = hazards.Select(h => new SpawnableMapObject { prefabToSpawn = h }).ToArray();
-                }
+                level.spawnableMapObjects = hazards.Select(h => new SpawnableMapObject { prefabToSpawn = h }).ToArray();
             }
             levels.Add(level);
         }

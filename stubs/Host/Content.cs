@@ -67,8 +67,7 @@ namespace Host
             if (item.requiresBattery) grab.insertedBattery = new Battery(false, 1f);
             if (grab is FlashlightItem light)
             {
-                var bulb = new GameObject("Bulb").AddComponent<Light>();
-                bulb.transform.SetParent(prefab.transform, false);
+                var bulb = Node(prefab.transform, "Bulb", Vector3.zero).gameObject.AddComponent<Light>();
                 bulb.type = LightType.Spot;
                 bulb.enabled = false;
                 light.flashlightBulb = bulb;
@@ -90,16 +89,11 @@ namespace Host
             ai.enemyHP = row.HP;
             ai.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
             float size = row.Big ? 3f : 1f;
-            var body = new GameObject("Collision");
+            var body = Node(prefab.transform, "Collision", Vector3.up * size / 2f).gameObject;
             body.layer = prefab.layer;
-            body.transform.SetParent(prefab.transform, false);
-            body.transform.localPosition = Vector3.up * size / 2f;
             body.AddComponent<BoxCollider>().size = Vector3.one * size;
             body.AddComponent<EnemyAICollisionDetect>().mainScript = ai;
-            var eye = new GameObject("Eye").transform;
-            eye.SetParent(prefab.transform, false);
-            eye.localPosition = Vector3.up * size * 0.8f;
-            ai.eye = eye;
+            ai.eye = Node(prefab.transform, "Eye", Vector3.up * size * 0.8f);
             type.enemyPrefab = prefab;
             return type;
         }
@@ -108,8 +102,7 @@ namespace Host
         {
             var prefab = Engine.MakeAsset(new GameObject("TurretContainer"));
             prefab.AddComponent<NetworkObject>();
-            var trap = new GameObject("Turret");
-            trap.transform.SetParent(prefab.transform, false);
+            var trap = Node(prefab.transform, "Turret", Vector3.zero).gameObject;
             trap.AddComponent<BoxCollider>().size = new Vector3(0.8f, 1.2f, 0.8f);
             var turret = trap.AddComponent<Turret>();
             trap.AddComponent<TerminalAccessibleObject>();
@@ -130,8 +123,7 @@ namespace Host
         {
             var prefab = Engine.MakeAsset(new GameObject("Landmine"));
             prefab.AddComponent<NetworkObject>();
-            var mine = new GameObject("Mine");
-            mine.transform.SetParent(prefab.transform, false);
+            var mine = Node(prefab.transform, "Mine", Vector3.zero).gameObject;
             var box = mine.AddComponent<BoxCollider>();
             box.size = new Vector3(0.6f, 0.15f, 0.6f);
             box.center = Vector3.up * 0.075f;
