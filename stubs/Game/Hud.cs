@@ -1,4 +1,4 @@
-// Stand-in for the game: the HUD (tips, control tips, chat, camera shake), kept as lists the Host can print.
+// Stand-in for the game: the HUD (tips, control tips, chat, camera shake), the shown ones kept as lists the Host can print.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -7,15 +7,14 @@ using UnityEngine;
 
 public enum ScreenShakeType
 {
-    Small,
-    Big
+    Small
 }
 
 public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance;
 
-    /// <summary>One tip as shown in the corner: header, body and whether it was a warning.</summary>
+    /// <summary>One tip as shown in the corner: header and body.</summary>
     public class Tip
     {
         public string header;
