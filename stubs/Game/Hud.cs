@@ -1,4 +1,4 @@
-// Stand-in for the game: the HUD (tips, control tips, chat, camera shake), kept as lists the Host can print.
+// Stand-in for the game: the HUD (tips, control tips, chat, camera shake), the shown ones kept as lists the Host can print.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -7,27 +7,24 @@ using UnityEngine;
 
 public enum ScreenShakeType
 {
-    Small,
-    Big
+    Small
 }
 
 public class HUDManager : NetworkBehaviour
 {
     public static HUDManager Instance;
 
-    /// <summary>One tip as shown in the corner: header, body and whether it was a warning.</summary>
+    /// <summary>One tip as shown in the corner: header and body.</summary>
     public class Tip
     {
         public string header;
         public string body;
-        public bool isWarning;
     }
 
     // What is shown, in order.
     public List<Tip> tipsShown = new List<Tip>();
     public List<string> controlTipLines = new List<string>();
     public List<string> chatMessages = new List<string>();
-    public List<ScreenShakeType> shakes = new List<ScreenShakeType>();
 
     // The chat box the local player types into.
     public TMP_InputField chatTextField;
@@ -50,7 +47,7 @@ public class HUDManager : NetworkBehaviour
             }
             tipsSeen.Add(prefsKey);
         }
-        tipsShown.Add(new Tip { header = headerText, body = bodyText, isWarning = isWarning });
+        tipsShown.Add(new Tip { header = headerText, body = bodyText });
     }
 
     /// <summary>The control tips in the corner become allLines.</summary>
@@ -70,7 +67,6 @@ public class HUDManager : NetworkBehaviour
 
     public void ShakeCamera(ScreenShakeType shakeType)
     {
-        shakes.Add(shakeType);
     }
 
     /// <summary>The local player presses enter in the chat box: what they typed goes to the chat.</summary>

@@ -26,8 +26,6 @@ namespace GameNetcodeStuff
         public bool inSpecialInteractAnimation;
         public bool inTerminalMenu;
         public bool activatingItem;
-        public bool isJumping;
-        public bool isCrouching;
         public bool disableMoveInput;
         public bool disableLookInput;
         public bool disableInteract;
@@ -164,24 +162,15 @@ namespace GameNetcodeStuff
             }
         }
 
+        // Input handlers src's patches name; the Host's player neither jumps nor crouches.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Jump_performed()
         {
-            if (isPlayerDead || disableMoveInput || inSpecialInteractAnimation || isTypingChat)
-            {
-                return;
-            }
-            isJumping = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Crouch_performed()
         {
-            if (isPlayerDead || disableMoveInput || inSpecialInteractAnimation || isTypingChat)
-            {
-                return;
-            }
-            isCrouching = !isCrouching;
         }
 
         // ---- Damage and death ----
@@ -375,7 +364,7 @@ namespace GameNetcodeStuff
                 return;
             }
             LetGo(held);
-            RemoveFromWorld(held);
+            RoundManager.Despawn(held.gameObject);
         }
 
         /// <summary>Removes the item in itemSlot from the player and from the world.</summary>
@@ -387,7 +376,7 @@ namespace GameNetcodeStuff
             }
             GrabbableObject item = ItemSlots[itemSlot];
             LetGo(item);
-            RemoveFromWorld(item);
+            RoundManager.Despawn(item.gameObject);
         }
 
         /// <summary>Drops everything the player carries where they stand.</summary>
@@ -449,19 +438,6 @@ namespace GameNetcodeStuff
             if (item.itemProperties != null)
             {
                 carryWeight = Mathf.Max(1f, carryWeight - Mathf.Clamp(item.itemProperties.weight - 1f, 0f, 10f));
-            }
-        }
-
-        private static void RemoveFromWorld(GrabbableObject item)
-        {
-            NetworkObject net = item.GetComponent<NetworkObject>();
-            if (net != null && net.IsSpawned)
-            {
-                net.Despawn(true);
-            }
-            else
-            {
-                Object.Destroy(item.gameObject);
             }
         }
 
