@@ -44,6 +44,8 @@ namespace Host
                 case "wait": Program.Run(Num(rest)); break;
                 case "show": Show(rest.ToLowerInvariant()); break;
                 case "save": GameNetworkManager.Instance.SaveGame(); Program.Step(); Console.WriteLine("Saved."); break;
+                case "delete": Delete(int.Parse(rest)); break;
+                case "set": Set(rest); break;
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine("Unknown command: " + cmd); break;
             }
@@ -71,6 +73,36 @@ namespace Host
             gnm.StartHost();
             Program.Run(1f);
             Console.WriteLine($"Hosting save slot {slot}: the ship is in orbit.");
+        }
+
+        /// <summary>The main menu's delete button of that save slot, pressed.</summary>
+        private static void Delete(int slot)
+        {
+            var button = new GameObject("DeleteFileButton").AddComponent<DeleteFileButton>();
+            button.fileToDelete = slot - 1;
+            button.DeleteFile();
+            UnityEngine.Object.Destroy(button.gameObject);
+            Program.Step();
+            Console.WriteLine($"Save slot {slot} deleted.");
+        }
+
+        /// <summary>LethalConfig's menu: sets the value of a setting it was handed while the game runs.</summary>
+        private static void Set(string rest)
+        {
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Program.LethalConfigGuid))
+            {
+                Console.WriteLine("Without LethalConfig, settings are changed in the .cfg before the start (start with --with-lethalconfig to change them while playing).");
+                return;
+            }
+            int space = rest.LastIndexOf(' ');
+            string[] def = rest.Substring(0, space).Split('/');
+            string value = rest.Substring(space + 1);
+            var entry = LethalConfig.LethalConfigManager.ConfigItems.Select(i => i.BaseConfigEntry)
+                .First(e => e.Definition.Section == def[0] && e.Definition.Key == def[1]);
+            entry.BoxedValue = entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, value)
+                : Convert.ChangeType(value, entry.SettingType, CultureInfo.InvariantCulture);
+            Program.Step();
+            Console.WriteLine($"Set {def[0]}/{def[1]} to {value}.");
         }
 
         private static void Type(Terminal terminal, string text)

@@ -27,7 +27,7 @@ namespace CompanyRnD.Tests
             ExampleMod.Install(run);
             File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n");
             string log = run.Play("host\nchat api Recall Beacon\nchat crd unlock\nchat api Turret SMG\n"
-                + "chat set Balance/PriceMultiplier 2\nchat api Recall Beacon\nchat api No such thing\nquit\n");
+                + "set Balance/PriceMultiplier 2\nchat api Recall Beacon\nchat api No such thing\nquit\n", "--with-lethalconfig");
             string[] parts = log.Split("crd unlock");
             // Locked gear is carried only when asked for, and still has its price.
             Assert.Contains("Api carried: \n", parts[0]);

@@ -10,7 +10,7 @@ namespace CompanyRnD.Tests
     public class MultiplayerTests
     {
         /// <summary>A host listening on a free loopback port and a second Host joining it, each with its own settings.</summary>
-        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n", bool mod = false)
+        private static (HostRun host, HostRun client) Pair(string hostCfg, string clientCfg, string hostFirst = "quit\n", bool lethalConfig = false)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -20,13 +20,13 @@ namespace CompanyRnD.Tests
             var client = new HostRun();
             foreach (var (run, cfg) in new[] { (host, hostCfg), (client, clientCfg) })
             {
-                if (mod) ExampleMod.Install(run);
                 Directory.CreateDirectory(run.Config);
                 File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), cfg);
             }
             host.Play(hostFirst);
-            host.Start("--listen", port);
-            client.Start("--join", port);
+            string with = lethalConfig ? "--with-lethalconfig" : "";
+            host.Start("--listen", port, with);
+            client.Start("--join", port, with);
             return (host, client);
         }
 
@@ -119,8 +119,8 @@ namespace CompanyRnD.Tests
         [Fact]
         public void A_clients_own_settings_leave_the_crews_rules_but_a_live_change_on_the_host_reaches_it()
         {
-            var (host, client) = Pair("[Debug]\nCommands = true\n", "[Debug]\nCommands = true\n", mod: true);
-            const string off = "chat set Gear - Recall Beacon/Enabled false\n", ask = "type crd store recall beacon\n";
+            var (host, client) = Pair("[Debug]\nCommands = true\n", "[Debug]\nCommands = true\n", lethalConfig: true);
+            const string off = "set Gear - Recall Beacon/Enabled false\n", ask = "type crd store recall beacon\n";
             try
             {
                 host.Step("host\nchat crd unlock\n");

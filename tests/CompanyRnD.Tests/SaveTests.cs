@@ -26,11 +26,10 @@ namespace CompanyRnD.Tests
             Assert.Contains("New game in this slot: R&D data reset.", log);
             Assert.Equal(1, Robots(log));
             // Deleting the slot with the main menu's button takes its R&D file with it.
-            run.Play("host 2\nsave\nquit\n");
-            Assert.True(File.Exists(RndFile(run, 2)));
-            ExampleMod.Install(run);
-            run.Play("host 1\nchat delete 2\nquit\n");
+            run.Play("host 1\nsave\nhost 2\nsave\ndelete 2\nquit\n");
             Assert.False(File.Exists(RndFile(run, 2)));
+            Assert.False(File.Exists(Path.Combine(run.GameDir, "save", "LCSaveFile2")));
+            Assert.True(File.Exists(RndFile(run, 1)));
         }
 
         [Fact]

@@ -70,13 +70,12 @@ namespace CompanyRnD.Tests
         public void Changes_while_playing_apply_at_once()
         {
             var run = new HostRun();
-            ExampleMod.Install(run);
             Cfg(run, "[Debug]\nCommands = true\n[Interface]\nSpoilers = true\n[Balance]\nPriceMultiplier = 2\n");
-            string log = run.Play("host\nchat crd unlock\ntype crd store\nchat set Gear - Featherfall/Scope Global\n"
-                + "chat set Balance/GlobalPriceMultiplier 0.5n\ntype crd store\nchat set Balance/GlobalPriceMultiplier 3\ntype crd store\n"
-                + "chat set Balance/GlobalPriceMultiplier lots\ntype crd store\n"
-                + "chat set Scrap and specimens/Broken teleporter core false\ntype rnd items\n"
-                + "chat set Scrap and specimens/Broken teleporter core true\ntype rnd items\nquit\n");
+            string log = run.Play("host\nchat crd unlock\ntype crd store\nset Gear - Featherfall/Scope Global\n"
+                + "set Balance/GlobalPriceMultiplier 0.5n\ntype crd store\nset Balance/GlobalPriceMultiplier 3\ntype crd store\n"
+                + "set Balance/GlobalPriceMultiplier lots\ntype crd store\n"
+                + "set Scrap and specimens/Broken teleporter core false\ntype rnd items\n"
+                + "set Scrap and specimens/Broken teleporter core true\ntype rnd items\nquit\n", "--with-lethalconfig");
             // PriceMultiplier, then Global scope priced by GlobalPriceMultiplier (one player: n is 1).
             Assert.Equal(new[] { "80", "40", "240", "80" },
                 Regex.Matches(log, @"\* Featherfall  \$(\d+)").Select(m => m.Groups[1].Value).ToArray());

@@ -1,9 +1,5 @@
-// Another mod loaded beside Company R&D, for the tests: a scrap of its own, the Api asked in chat, a setting changed as a settings menu does.
-using System;
-using System.Globalization;
-using System.Linq;
+// Another mod loaded beside Company R&D, for the tests: a scrap of its own, the Api asked in chat.
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using LethalLib.Modules;
 using UnityEngine;
@@ -40,8 +36,7 @@ namespace ExampleMod
             new Harmony("example.companyrnd.caller").PatchAll(typeof(ExamplePlugin).Assembly);
         }
 
-        /// <summary>`api NAME`: the Api's answers now. `set Section/Key value`: changes that setting of Company R&D.
-        /// `delete N`: presses the main menu's delete button of save slot N.</summary>
+        /// <summary>`api NAME`: the Api's answers now.</summary>
         internal void Said(string text)
         {
             if (text.StartsWith("api "))
@@ -50,24 +45,6 @@ namespace ExampleMod
                 Logger.LogInfo("Api carried: " + string.Join(", ", CompanyRnD.Api.GetCarriedGear(false)));
                 Logger.LogInfo("Api carried with locked: " + CompanyRnD.Api.GetCarriedGear(true).Length);
                 Logger.LogInfo($"Api {name}: price {CompanyRnD.Api.GetPrice(name)}, charge {CompanyRnD.Api.HasCharge(name)}");
-            }
-            else if (text.StartsWith("set "))
-            {
-                string rest = text.Substring(4);
-                string[] a = { rest.Substring(0, rest.LastIndexOf(' ')), rest.Substring(rest.LastIndexOf(' ') + 1) };
-                string[] def = a[0].Split('/');
-                var entry = Chainloader.PluginInfos["solnebex.companyrnd"].Instance.Config
-                    .First(kv => kv.Key.Section == def[0] && kv.Key.Key == def[1]).Value;
-                entry.BoxedValue = entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, a[1])
-                    : Convert.ChangeType(a[1], entry.SettingType, CultureInfo.InvariantCulture);
-                Logger.LogInfo($"Set {a[0]} to {a[1]}");
-            }
-            else if (text.StartsWith("delete "))
-            {
-                var button = new GameObject("DeleteFileButton").AddComponent<DeleteFileButton>();
-                button.fileToDelete = int.Parse(text.Substring(7)) - 1;
-                button.DeleteFile();
-                Destroy(button.gameObject);
             }
         }
     }
@@ -78,7 +55,7 @@ namespace ExampleMod
         private static void Prefix(HUDManager __instance)
         {
             string text = __instance.chatTextField.text ?? "";
-            if (!text.StartsWith("api ") && !text.StartsWith("set ") && !text.StartsWith("delete ")) return;
+            if (!text.StartsWith("api ")) return;
             __instance.chatTextField.text = "";
             ExamplePlugin.Me.Said(text);
         }
