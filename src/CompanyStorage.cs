@@ -206,7 +206,7 @@ internal static class CompanyStorage
             {
                 grab.insertedBattery.charge = s.Charge;
                 // The charge goes over the network in hundredths: a charge of 0.75 is sent as 75.
-                grab.SyncBatteryServerRpc((int)(s.Charge * 100));
+                grab.SyncBatteryServerRpc(Mathf.RoundToInt(s.Charge * 100f));
             }
             placed++;
         }

@@ -608,9 +608,12 @@ internal static class Research
             {
                 p.DurationLevel++;
                 p.DurationCopies = 0;
-                effect = $"{g.Name} now {(UsableItems.IsItemGear(g.Id) ? "has " : "lasts ")}{DurationName(g, p.DurationLevel)}";
+                effect = g.Vanilla != null ? $"{g.Name} now {(g.Id == "v_shotgun" ? "holds " : "lasts ")}{Lasts(p.DurationLevel)}"
+                    : $"{g.Name} now {(UsableItems.IsItemGear(g.Id) ? "has " : "lasts ")}{DurationName(g, p.DurationLevel)}";
             }
-            else effect = $"{g.Name} duration: {p.DurationCopies}/{need} samples toward {DurationName(g, p.DurationLevel + 1)}";
+            else effect = $"{g.Name} duration: {p.DurationCopies}/{need} samples toward {(g.Vanilla != null ? Lasts(p.DurationLevel + 1) : DurationName(g, p.DurationLevel + 1))}";
+            // The game's tools: as `rnd unlocked` shows them, a shell count for the shotgun, times as long for the rest.
+            string Lasts(int l) => g.Id == "v_shotgun" ? $"{VanillaUpgrades.Shells(l)} shells" : $"{VanillaUpgrades.Lasts(g, l):0.#}x as long";
         }
 
         Net.NoticeAll($"{robot.Name} finished! {effect}.",

@@ -17,7 +17,7 @@ namespace CompanyRnD.Tests
                 + "goto Rubber Ducky\ngrab\ngrab\ngrab\ngoto bench 1\npress E\nchat crd finish\n"
                 + "slot 2\ngoto 6 0 20\ndrop\n"
                 + "chat crd gear lidar\nlook LIDAR Pulse\ngrab\nclick\nshow tips\ngoto 8 0 20\ndrop\n"
-                + "chat crd gear smg\nlook Turret SMG\ngrab\nclick\nshow held\ngoto 10 0 20\ndrop\n"
+                + "chat crd gear smg\nlook Turret SMG\ngrab\nclick\nwait 1\nclick\nwait 1\nclick\nshow held\ngoto 10 0 20\ndrop\n"
                 + "goto ship\nleave\nsave\ntype crd store lidar pulse\ntype confirm\nland\nwait 40\n"
                 + "goto 6 0 20\nlook Hairdryer\ngrab\ngoto 8 0 20\nlook LIDAR Pulse\ngrab\nshow tips\ngoto 10 0 20\nlook Turret SMG\ngrab\nquit\n");
             Assert.Contains("LIDAR Pulse now has 3 uses.", log);
@@ -30,7 +30,8 @@ namespace CompanyRnD.Tests
             Assert.Equal(2, uses.Count);
             Assert.NotEqual("3", uses[0].Groups[1].Value);
             Assert.Equal(uses[0].Groups[1].Value, uses[1].Groups[1].Value);
-            Assert.Matches(@"Turret SMG, battery 96%[\s\S]*put back[\s\S]*Turret SMG, battery 96%", log);
+            // 88% is a charge of 0.87999994: it comes back as the same whole percent.
+            Assert.Matches(@"Turret SMG, battery 88%[\s\S]*put back[\s\S]*Turret SMG, battery 88%", log);
             // Written to the save when the game saved in orbit.
             string save = File.ReadAllText(Path.Combine(run.GameDir, "save", "CompanyRnD", "LCSaveFile1.json"));
             Assert.Matches(@"""StoredItems"": \[[^\]]*""Name"": ""Turret SMG""", save);

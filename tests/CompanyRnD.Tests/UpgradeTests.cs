@@ -148,6 +148,16 @@ quit
         }
 
         [Fact]
+        public void A_finished_duration_project_on_a_tool_says_how_many_times_as_long_it_lasts()
+        {
+            var run = HostRun.With("[Debug]\nCommands = true\n").Saved("\"v_flashlight\":{\"Unlocked\":true}");
+            File.WriteAllText(Path.Combine(run.GameDir, "save", "LCSaveFile1"), "{\"shipItems\":[{\"item\":\"Fancy lamp\",\"x\":-4,\"y\":0.2,\"z\":2,\"value\":50}]}");
+            string log = run.Play("host\nchat crd company\nwait 40\ngoto fancy lamp\ngrab\ngoto bench 1\npress E\n"
+                + "press R\npress R\npress R\npress R\nchat crd finish\ntype rnd unlocked\nquit\n");
+            HostRun.InOrder(log, "Flashlight upgrades now lasts 1.5x as long.", "* Flashlight (upgraded)\n  100% light, lasts 1.5x as long");
+        }
+
+        [Fact]
         public void Tools_switched_off_in_the_settings_work_as_the_game_made_them_despite_research()
         {
             string log = Crew(false).Play(Script);
