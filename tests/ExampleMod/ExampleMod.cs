@@ -39,13 +39,10 @@ namespace ExampleMod
         /// <summary>`api NAME`: the Api's answers now.</summary>
         internal void Said(string text)
         {
-            if (text.StartsWith("api "))
-            {
-                string name = text.Substring(4);
-                Logger.LogInfo("Api carried: " + string.Join(", ", CompanyRnD.Api.GetCarriedGear(false)));
-                Logger.LogInfo("Api carried with locked: " + CompanyRnD.Api.GetCarriedGear(true).Length);
-                Logger.LogInfo($"Api {name}: price {CompanyRnD.Api.GetPrice(name)}, charge {CompanyRnD.Api.HasCharge(name)}");
-            }
+            string name = text.Substring(4);
+            Logger.LogInfo("Api carried: " + string.Join(", ", CompanyRnD.Api.GetCarriedGear(false)));
+            Logger.LogInfo("Api carried with locked: " + CompanyRnD.Api.GetCarriedGear(true).Length);
+            Logger.LogInfo($"Api {name}: price {CompanyRnD.Api.GetPrice(name)}, charge {CompanyRnD.Api.HasCharge(name)}");
         }
     }
 
