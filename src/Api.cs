@@ -44,7 +44,7 @@ public static class Api
 
     // Whether the item's gear has charge left in its battery
     public static bool HasCharge(string itemName)
-        => Catalog.Gear.FirstOrDefault(x => UsableItems.IsItemGear(x.Id) && x.Name == itemName) is var b
+        => Catalog.Gear.FirstOrDefault(x => ItemName(x) == itemName) is var b
             && (b == null || b.Battery > 0f);   // unknown items count as charged
 
     // All gear that Company Limited currently carries

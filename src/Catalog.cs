@@ -403,15 +403,17 @@ internal static class Catalog
     //   { "items": { "item name": ["tag", ...] } }
     public static void LoadExternalTagFiles(string pluginRoot)
     {
-        // The try wraps the whole scan, so a file that fails to read or parse stops the files
-        // after it from being read. Tags already added stay.
+        // A file that fails to read or parse is skipped with a warning; the files after it are
+        // still read.
         try
         {
             // Matches files of exactly this name in any subfolder. The order the files come back
             // in does not matter, since tags from all of them add up per item.
             foreach (string path in Directory.GetFiles(pluginRoot, "CompanyRnD.json", SearchOption.AllDirectories))
             {
-                var data = JsonConvert.DeserializeObject<ExternalTags>(File.ReadAllText(path));
+                ExternalTags data;
+                try { data = JsonConvert.DeserializeObject<ExternalTags>(File.ReadAllText(path)); }
+                catch (Exception e) { Plugin.Log.LogWarning($"Couldn't read {path}: {e.Message}"); continue; }
                 // A file that parses to null or has no items adds nothing but is still logged as
                 // loaded.
                 foreach (var kv in data?.items ?? new Dictionary<string, string[]>())

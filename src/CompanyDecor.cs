@@ -351,7 +351,8 @@ internal class DecorSpot
     // pose for a part, by where it lives
     public float[] PoseFor(string path, int i)
     {
-        int at = Paths.IndexOf(path);
+        // Siblings of one name share a path, so the part's own index is taken when it matches.
+        int at = i < Paths.Count && Paths[i] == path ? i : Paths.IndexOf(path);
         if (at >= 0 && at < Poses.Count) return Poses[at];
         // The state has paths but not this one, so this part is left where it is.
         if (Paths.Count > 0) return null; // has names, and ours is not among them

@@ -60,6 +60,7 @@ namespace CompanyRnD
             float tYaw = yaw;
             // Only open slots within SnapRadius count, and the nearest one wins.
             float best = SnapRadius;
+            Vector3 aim = dest;
             for (int i = 0; i < Stations.All.Count; i++)
             {
                 if (i == Robot || Stations.All[i].Root == null || !Stations.All[i].Root.activeSelf) { continue; }
@@ -76,7 +77,7 @@ namespace CompanyRnD
                     { continue; }
                     // Flat: only distance on the floor plane, so being up or down a step
                     // doesn't put a robot out of reach of its neighbour.
-                    float d = Vector3.Distance(new Vector3(dest.x, at.y, dest.z), at);
+                    float d = Vector3.Distance(new Vector3(aim.x, at.y, aim.z), at);
                     if (d < best) { best = d; dest = at; tYaw = o.eulerAngles.y; }
                 }
             }

@@ -293,11 +293,12 @@ namespace CompanyRnD
             if (shader != null)
                 mat.shader = shader;
 
+            Texture2D tex = null;
             try
             {
                 // LoadImage resizes this 2x2 texture to the PNG's size and leaves it readable so
                 // it can still be compressed.
-                var tex = new Texture2D(2, 2, TextureFormat.RGB24, true, false) { name = "Robot_BaseColor_" + p.name };
+                tex = new Texture2D(2, 2, TextureFormat.RGB24, true, false) { name = "Robot_BaseColor_" + p.name };
                 if (!tex.LoadImage(File.ReadAllBytes(p.texture), false))
                     throw new Exception("not a readable PNG");
 
@@ -311,6 +312,8 @@ namespace CompanyRnD
             catch (Exception e)
             {
                 Plugin.Log.LogError("Couldn't load hand-painted colour '" + p.name + "': " + e.Message);
+                UnityEngine.Object.Destroy(tex);
+                UnityEngine.Object.Destroy(mat);
                 return factory;
             }
             return mat;
@@ -508,7 +511,7 @@ namespace CompanyRnD
             {
                 Color32 src = maskPx[i];
                 float metalWeight = paintPx[i].b / 255f;
-                float metal = src.r / 255f * (1f - metalWeight) + metallic * metalWeight;
+                float metal = src.r / 255f * (1f - metalWeight) + Math.Clamp(metallic, 0f, 1f) * metalWeight;
                 float smooth = src.a / 255f;
                 smooth = smooth * (1f - metalWeight) + Math.Max(smooth, 0.55f) * metalWeight;
                 result[i] = new Color32((byte)(metal * 255f + 0.5f), src.g, src.b, (byte)(smooth * 255f + 0.5f));

@@ -20,7 +20,7 @@ namespace CompanyRnD
 
         // The bench whose menu is open
         static int menuRobot = -1;
-        static string lastNotice = "";
+        internal static string lastNotice = "";
 
         // What the player is looking at right now
         static int lookRobot = -1;
@@ -31,6 +31,8 @@ namespace CompanyRnD
 
         static PlayerControllerB Local => GameNetworkManager.Instance?.localPlayerController;
         static bool Pressed(Key k) => Keyboard.current != null && Keyboard.current[k].wasPressedThisFrame;
+        // The Interact action, as rebound, which the prompts name; E when it isn't there.
+        static bool InteractPressed() => IngamePlayerSettings.Instance?.playerInput?.actions?.FindAction("Interact", false) is { } a ? a.WasPressedThisFrame() : Pressed(Key.E);
         /// <summary>
         /// Enum.TryParse also accepts numeric strings, so IsDefined rejects numbers that aren't a
         /// real Key, and Key.None is refused.
@@ -223,7 +225,7 @@ namespace CompanyRnD
                 {
                     prompt = "Take " + g.Name + " : " + e;
                     tips = new[] { r.Ready[gear] + " on " + r.Name + "'s bench", g.Effect };
-                    if (Pressed(Key.E))
+                    if (InteractPressed())
                         Net.Send(new Request { Type = "take", Robot = lookRobot, GearId = gear,
                             Player = Effects.PlayerKey(p) });
                 }
@@ -266,7 +268,7 @@ namespace CompanyRnD
                         Net.Send(new Request { Type = "retarget", Robot = lookRobot, GearId = next.gear.Id, Track = next.track });
                         TestLog.Log("RESEARCH", $"cycle item=\"{pr.InputItem}\" to={next.gear.Id}/{next.track} option={(at + 1) % opts.Count + 1}/{opts.Count}");
                     }
-                    else if (Pressed(Key.E))
+                    else if (InteractPressed())
                         Net.Send(new Request { Type = "cancel", Robot = lookRobot });
                 }
                 else
@@ -290,7 +292,7 @@ namespace CompanyRnD
                 prompt = "Research : " + e;
                 tips = options.Count > 1 ? new[] { "Place it, then pick the project with [R]" }
                                          : new[] { "Project: " + o.label };
-                if (Pressed(Key.E))
+                if (InteractPressed())
                     Net.Send(new Request { Type = "start", Robot = lookRobot, GearId = o.gear.Id, Track = o.track,
                         Item = held.itemProperties.itemName, Value = held.scrapValue, Slot = p.currentItemSlot,
                         // Only the broken robot carries a colour palette
@@ -304,7 +306,7 @@ namespace CompanyRnD
             tips = held?.itemProperties != null && Researchable(held) && !r.Busy
                  ? new[] { r.Name ?? "", held.itemProperties.itemName + " can't be researched" }
                  : held == null && CanManage ? new[] { r.Name ?? "", "Move : " + Keys.Label("BuildMode", "B") } : new[] { r.Name ?? "" };
-            if (Pressed(Key.E))
+            if (InteractPressed())
                 OpenMenu(p, lookRobot);
             else if (held == null && CanManage && BuildPressed())
                 Mover.Begin(lookRobot);

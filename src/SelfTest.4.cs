@@ -59,7 +59,7 @@ internal static partial class SelfTest {
 		}
 		// A failed landing ends the leg here, and takes off first only if the ship is still on the
 		// ground.
-		if (!ok[0]) { if (!sor.inShipPhase) yield return LeaveMoon("the moon"); yield break; }
+		if (!ok[0]) { if (!sor.inShipPhase) yield return LeaveMoon("the moon"); sor.allowLocalPlayerDeath = true; yield break; }
 
 		Teleport(OpenGround());
 		yield return new WaitForSecondsRealtime(1f);

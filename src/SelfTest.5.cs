@@ -298,7 +298,7 @@ internal static partial class SelfTest
                 ? $"{saved.Robots[0].Current?.FinishQuota}, {saved.FiredFrom}"
                 : null);
         effect.UntilQuota = 9;
-        e.UntilQuota = 9;
+        if (e != null) e.UntilQuota = 9;
         // QuotaIndex is 0 here, so FiredFrom is 4. With the count also at 4, Tick must leave the
         // dates alone and only clear FiredFrom.
         Store.S.FiredFrom = Research.QuotaIndex + 4;

@@ -120,9 +120,11 @@ internal static partial class SelfTest
         Check($"pack up a {name}: not while it's on", () => TrapItems.ItemFor(trap, out string on) != null && on != null ? null : "it answered while switched on");
 
         // Ask while it's armed: the host refuses, and says why.
+        Runner.lastNotice = "";
         Net.Send(new Request { Type = "packup", Name = id.ToString() });
         yield return new WaitForSecondsRealtime(1.5f);
-        Check($"pack up a {name}: the host refuses while it's on", () => why);
+        why = Runner.lastNotice;
+        Check($"pack up a {name}: the host refuses while it's on", () => trap == null || !trap.IsSpawned ? "it packed it up" : why == "" ? "it said nothing" : null);
         // The trap is gone already, so there's nothing left to switch off or pack up.
         if (trap == null || !trap.IsSpawned) yield break;
 
@@ -185,7 +187,7 @@ internal static partial class SelfTest
                 it.scrapValue < 100 ? $"it's only worth {it.scrapValue}" : null);
             Check($"pack up a {name}: it stays near where the trap was", () =>
                 Vector3.Distance(it.transform.position, at) > 6f ? $"it landed {Vector3.Distance(it.transform.position, at):0.0} m away" : null);
-            Note($"{itemName}: size {box.size}, value {it.scrapValue}, {Vector3.Distance(it.transform.position, at):0.0} m from the trap");
+            Note($"{itemName}: size {(box == null ? "none" : box.size.ToString())}, value {it.scrapValue}, {Vector3.Distance(it.transform.position, at):0.0} m from the trap");
 
             // The hand is emptied first so the grab below has room for the new item.
             if (P.currentlyHeldObjectServer != null)

@@ -26,13 +26,15 @@ namespace CompanyRnD.Tests
             var run = new HostRun();
             ExampleMod.Install(run);
             File.WriteAllText(Path.Combine(run.Config, "solnebex.companyrnd.cfg"), "[Debug]\nCommands = true\n");
-            string log = run.Play("host\nchat api Recall Beacon\nchat crd unlock\nchat api Turret SMG\n"
+            string log = run.Play("host\nchat api Recall Beacon\nchat api Shotgun\nchat crd unlock\nchat api Turret SMG\n"
                 + "set Balance/PriceMultiplier 2\nchat api Recall Beacon\nchat api No such thing\nquit\n", "--with-lethalconfig");
             string[] parts = log.Split("crd unlock");
             // Locked gear is carried only when asked for, and still has its price.
             Assert.Contains("Api carried: \n", parts[0]);
             Assert.Contains("Api carried with locked: 22", parts[0]);
             Assert.Contains("Api Recall Beacon: price 70, charge False", parts[0]);
+            // A carried name that is the spawned item, not the gear's own name, still finds its gear.
+            Assert.Contains("Api Shotgun: price 250, charge False", parts[0]);
             Assert.Contains("Api carried: Recall Beacon, Relay Beacon,", parts[1]);
             Assert.Contains("Api Turret SMG: price 150, charge True", parts[1]);
             // A price setting changed while playing is the Api's answer at once.
