@@ -1,4 +1,4 @@
-// The Host: the player's part, one command a line (the command set of shared/JOBS.md).
+// The Host: the player's part, one command a line.
 using System;
 using System.Globalization;
 using System.Linq;

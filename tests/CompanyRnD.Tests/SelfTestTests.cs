@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CompanyRnD.Tests
 {
-    /// <summary>Job 25: the plug-in's own self-test, started with a game word, plays on the Host and writes its verdict.</summary>
+    /// <summary>The plug-in's own self-test, started with a game word, plays on the Host and writes its verdict.</summary>
     public class SelfTestTests
     {
         private static string Verdict(params string[] words)

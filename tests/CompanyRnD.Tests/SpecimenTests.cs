@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CompanyRnD.Tests
 {
-    /// <summary>Job 14: the Specimen Jar, its specimens and samples, and the collection.</summary>
+    /// <summary>The Specimen Jar, its specimens and samples, and the collection.</summary>
     public class SpecimenTests
     {
         private static HostRun Game(string settings = "") => HostRun.With("[Debug]\nCommands = true\n" + settings);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CompanyRnD.Tests
 {
-    /// <summary>Job 13: packing up switched-off turrets and landmines with a held E.</summary>
+    /// <summary>Packing up switched-off turrets and landmines with a held E.</summary>
     public class TrapTests
     {
         private static HostRun Game(string settings = "") => HostRun.With("[Debug]\nCommands = true\n" + settings);

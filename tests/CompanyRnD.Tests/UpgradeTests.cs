@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CompanyRnD.Tests
 {
-    /// <summary>Job 12: researched upgrades change what the game's own tools do, read from the tools themselves.</summary>
+    /// <summary>Researched upgrades change what the game's own tools do, read from the tools themselves.</summary>
     public class UpgradeTests
     {
         private static readonly string[] Tools = { "Shovel", "Kitchen knife", "Flashlight", "Pro-flashlight", "Walkie-talkie", "Boombox",
