@@ -352,33 +352,33 @@ internal static class Catalog
     public static string Summary(GearDef g, GearProgress p)
     {
         // The raw level goes through Rules.Effect before it is described.
-        string ok = g.DescribeLevel != null ? g.DescribeLevel(Rules.Effect(g.Id, p.EffectLevel)) : g.Effect;
+        string effectText = g.DescribeLevel != null ? g.DescribeLevel(Rules.Effect(g.Id, p.EffectLevel)) : g.Effect;
         if (g.Vanilla != null)
         {
             var parts = new List<string>();
             // If none of the tracks passes Has, the vanilla line is an empty string.
-            if (Has(g, "effect")) parts.Add(ok);
+            if (Has(g, "effect")) parts.Add(effectText);
             // The shotgun's duration track is a shell count, not a time multiplier.
             if (Has(g, "duration")) parts.Add(g.Id == "v_shotgun"
                 ? $"holds {VanillaUpgrades.Shells(p.DurationLevel)} shells"
                 : $"lasts {VanillaUpgrades.Lasts(g, p.DurationLevel):0.#}x as long");
             // TimeShare is the share of the original time left: a share of 0.8 shows as "20%
             // faster".
-            if (Has(g, "cooldown")) parts.Add($"{Math.Round((double)(100f * (1f - VanillaUpgrades.TimeShare(g, p.CooldownLevel))))}% faster");
+            if (Has(g, "cooldown")) parts.Add($"{Math.Round(100f * (1f - VanillaUpgrades.TimeShare(g, p.CooldownLevel)))}% faster");
             return string.Join(", ", parts);
         }
-        else if (g.Battery > 0f) return $"{ok}, {Weapons.Shots(g, p.CooldownLevel)} shots per charge";
+        else if (g.Battery > 0f) return $"{effectText}, {Weapons.Shots(g, p.CooldownLevel)} shots per charge";
         else if (g.SpawnItem != null)
         {
             int n = Research.AtATime(g, p);
             // The "at a time" part is left out when AtATime gives 1 or less.
-            return n <= 1 ? ok : $"{ok}, {n} at a time";
+            return n <= 1 ? effectText : $"{effectText}, {n} at a time";
         }
         else if (g.Look != null)
         {
-            return $"{ok}, {Research.UsesName(g.Id, p.DurationLevel)}, {Research.AtATime(g, p)} at a time, {Research.CooldownFor(g, p.CooldownLevel):0.#} s recharge";
+            return $"{effectText}, {Research.UsesName(g.Id, p.DurationLevel)}, {Research.AtATime(g, p)} at a time, {Research.CooldownFor(g, p.CooldownLevel):0.#} s recharge";
         }
-        else return $"{ok}, lasts {Research.DurationName(g, p.DurationLevel)}{(Rules.IsGlobal(g.Id) ? ", works for the whole crew" : "")}";
+        else return $"{effectText}, lasts {Research.DurationName(g, p.DurationLevel)}{(Rules.IsGlobal(g.Id) ? ", works for the whole crew" : "")}";
     }
 
     public static GearDef Get(string id) => Gear.FirstOrDefault(g => g.Id == id);
@@ -470,7 +470,7 @@ internal static class Catalog
         // Example: "Bell=noisy, metal;Mug=chemical" tags bell with noisy and metal, and mug with
         // chemical. An entry without exactly one "=" is skipped, which covers a null setting, a
         // trailing ";" and "a=b=c".
-        foreach (string entry in (Plugin.Config2.ExtraTags.Value ?? "").Split(';'))
+        foreach (string entry in (Plugin.Settings.ExtraTags.Value ?? "").Split(';'))
         {
             string[] parts = entry.Split('=');
             if (parts.Length != 2) continue;

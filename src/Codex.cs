@@ -154,8 +154,8 @@ internal static class Codex
     public static string WhereLine(string item, int max = 3)
     {
         // the substituted parts aren't carried anywhere - you defuse them
-        if (item == "Disarmed turret") return "a turret on a moon: switch it off, then hold the interact key";
-        if (item == "Disarmed landmine") return "a landmine on a moon: switch it off, then hold the interact key";
+        if (item == TrapItems.TurretName) return "a turret on a moon: switch it off, then hold the interact key";
+        if (item == TrapItems.MineName) return "a landmine on a moon: switch it off, then hold the interact key";
         var list = Where(item);
         if (list.Count == 0)
             return "not found on any moon's scrap list";
@@ -180,7 +180,7 @@ internal static class Codex
             bool got = Store.S.SeenItems.Any(x => Catalog.Norm(x) == Catalog.Norm(k.Item));
             if (got) have++;
             sb.AppendLine("[" + (got ? "x" : " ") + "] " +
-                          (got || Plugin.Config2.Spoilers.Value ? k.Name : "???") +
+                          (got || Plugin.Settings.Spoilers.Value ? k.Name : "???") +
                           (k.Big ? " (tissue sample)" : ""));
         }
         // With no kinds switched on this reads 0/0 and also prints the complete message.

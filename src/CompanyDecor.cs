@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace CompanyRnD;
@@ -42,7 +41,7 @@ internal static class CompanyDecor
 
     private static bool CompanyMapLoaded()
     {
-        var sc = SceneManager.GetSceneByName("CompanyBuilding");
+        var sc = SceneManager.GetSceneByName(Research.CompanyScene);
         return sc.IsValid() && sc.isLoaded;
     }
 
@@ -112,7 +111,7 @@ internal static class CompanyDecor
         {
             // Subscribed once. Hold runs again just before rendering, so the stored pose is what
             // gets drawn even if something moved the parts during the frame.
-            Application.onBeforeRender += (UnityAction)Hold;
+            Application.onBeforeRender += Hold;
             hooked = true;
         }
         var s = StartOfRound.Instance;
@@ -148,7 +147,7 @@ internal static class CompanyDecor
     {
         var stored = Store.S.CompanyDecor;
         if (stored.Count == 0) return;
-        bool own = CompanyMapLoaded();
+        bool mapLoaded = CompanyMapLoaded();
         foreach (var d in stored)
         {
             var p = Find(d.Id);
@@ -158,18 +157,18 @@ internal static class CompanyDecor
             if (pending.ContainsKey(d.Id)) continue; // just placed: not recorded yet
             // The component tying it to the ship is off while the Company map is loaded, so it
             // can't pull the piece back. It is back on everywhere else.
-            if (p.parentObject != null) p.parentObject.enabled = !own;
+            if (p.parentObject != null) p.parentObject.enabled = !mapLoaded;
             var parts = Parts(p);
             for (int i = 0; i < parts.Count; i++)
             {
-                if (own)
+                if (mapLoaded)
                 {
                     var pose = d.PoseFor(PathOf(parts[i]), i);
                     if (pose != null)
                         parts[i].SetPositionAndRotation(new Vector3(pose[0], pose[1], pose[2]),
                                                         Quaternion.Euler(pose[3], pose[4], pose[5]));
                 }
-                Show(parts[i].gameObject, own);
+                Show(parts[i].gameObject, mapLoaded);
             }
         }
     }

@@ -243,7 +243,7 @@ internal static class CompanyStorage
     // Firing wipes the stored stuff, unless the config says to keep it.
     public static void OnFired()
     {
-        if (Plugin.Config2.KeepScrap.Value)
+        if (Plugin.Settings.KeepScrap.Value)
         {
             return;
         }

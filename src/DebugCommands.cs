@@ -31,7 +31,7 @@ internal static class DebugCommands
     /// </summary>
     private static void Prefix(HUDManager __instance)
     {
-        if (!Plugin.Config2.DebugCommands.Value || __instance?.chatTextField == null) return;
+        if (!Plugin.Settings.DebugCommands.Value || __instance?.chatTextField == null) return;
         var text = __instance.chatTextField.text?.Trim() ?? "";
         // The prefix match ignores case and accepts a leading slash.
         if (!text.ToLowerInvariant().StartsWith("crd") && !text.ToLowerInvariant().StartsWith("/crd")) return;
@@ -90,7 +90,7 @@ internal static class DebugCommands
                 // A missing or non-numeric count gives 1, and anything else is held to 1..20. For
                 // example, "crd brokenbot 50" spawns 20.
                 var count = a.Length > 1 && int.TryParse(a[1], out var n) ? Mathf.Clamp(n, 1, 20) : 1;
-                SpawnInShip("Broken robot", count);
+                SpawnInShip(BrokenRobotItem.ItemName, count);
                 break;
 
             // Fly to the Company moon and land there.
@@ -138,17 +138,17 @@ internal static class DebugCommands
             // Spray a station a colour. "crd paint rainbow" makes station 0 colour-shifting, "crd paint purple 2" the one you're heading for.
             case "paint":
                 if (a.Length < 2) { Say("Colours: " + string.Join(", ", Stations.PaletteNames)); break; }
-                var strip = a.Length > 2 && int.TryParse(a[2], out var s) ? s : 0;
+                var station = a.Length > 2 && int.TryParse(a[2], out var s) ? s : 0;
                 // Colour names are matched and stored in lower case. The reply echoes the name as
                 // typed.
-                if (strip < 0 || strip >= Store.S.Robots.Count || !Stations.PaletteNames.Contains(a[1].ToLowerInvariant()))
+                if (station < 0 || station >= Store.S.Robots.Count || !Stations.PaletteNames.Contains(a[1].ToLowerInvariant()))
                     { Say("Usage: crd paint rainbow [station]"); break; }
-                Store.S.Robots[strip].Palette = a[1].ToLowerInvariant();
+                Store.S.Robots[station].Palette = a[1].ToLowerInvariant();
                 // Saved first, then broadcast, so clients get what was persisted. The other
                 // store-changing commands keep the same order.
                 Store.Save();
                 Net.BroadcastState();
-                Say($"Station {strip} is now {a[1]}.");
+                Say($"Station {station} is now {a[1]}.");
                 break;
 
             // One station in every colour, for picking them apart.
@@ -415,7 +415,7 @@ internal static class DebugCommands
         if (!sor.inShipPhase) { Say("The ship has to be in orbit first."); return; }
 
         // The Company moon is found by its scene name.
-        var target = Array.FindIndex(sor.levels, l => l.sceneName == "CompanyBuilding");
+        var target = Array.FindIndex(sor.levels, l => l.sceneName == Research.CompanyScene);
         if (target < 0) { Say("Couldn't find the Company moon."); return; }
 
         var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
@@ -430,10 +430,10 @@ internal static class DebugCommands
     {
         var sor = StartOfRound.Instance;
         // The wait gives up after 30 seconds whether or not travel has finished.
-        var give = Time.time + 30f;
+        var giveUpAt = Time.time + 30f;
         // Let the terminal accept the travel request first, then wait for the flight to finish.
         yield return new WaitForSeconds(1f);
-        while (sor.travellingToNewLevel && Time.time < give) yield return new WaitForSeconds(0.5f);
+        while (sor.travellingToNewLevel && Time.time < giveUpAt) yield return new WaitForSeconds(0.5f);
         yield return new WaitForSeconds(1f);
         // Only starts the landing if the ship is still in orbit.
         if (sor.inShipPhase) { sor.StartGameServerRpc(); Say("Landing at the Company."); }

@@ -46,7 +46,7 @@ namespace CompanyRnD
             // Timed effects are dropped on death or with no player, so none carry over to the next
             // life.
             if (me == null || me.isPlayerDead) timed.Clear();
-            if (me == null || me.isPlayerDead || hidden || !Plugin.Config2.ShowEffects.Value
+            if (me == null || me.isPlayerDead || hidden || !Plugin.Settings.ShowEffects.Value
                 || TerminalMenu.IsOpen || me.inTerminalMenu)
             {
                 if (canvasGo != null) canvasGo.SetActive(false);
@@ -62,7 +62,7 @@ namespace CompanyRnD
             // The canvas is built lazily, only once there is something to show.
             Ensure();
             canvasGo.SetActive(true);
-            text.text = "EFFECTS  [" + Plugin.Config2.EffectsKey.Value.ToUpperInvariant() + "]\n"
+            text.text = "EFFECTS  [" + Plugin.Settings.EffectsKey.Value.ToUpperInvariant() + "]\n"
                       + string.Join("\n", lines);
         }
 
@@ -71,7 +71,7 @@ namespace CompanyRnD
             var lines = new List<string>();
             // Expired entries are filtered out here, not removed from the dictionary.
             var timedNow = timed.Where(t => t.Value > Time.time).Select(t =>
-                (Catalog.Get(t.Key)?.Name ?? t.Key, (float)(t.Value - Time.time))).ToList();
+                (Catalog.Get(t.Key)?.Name ?? t.Key, t.Value - Time.time)).ToList();
             float cloak = Specimens.CloakLeft(me), cover = Specimens.CoverLeft(me);
             if (cloak > 0) timedNow.Add((Catalog.Get("cloak").Name, cloak));
             if (cover > 0) timedNow.Add((Catalog.Get("sporebomb").Name + " cover", cover));

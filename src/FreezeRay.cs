@@ -64,16 +64,14 @@ namespace CompanyRnD
                 Weapons.StunAll(e, f);
                 // The freeze length travels in Pos[0]. A chill notice carries the hit count in
                 // Slot and the hits needed in Pos[0].
-                var r = new Reply { Type = "frozen", NetId = id, Pos = new[] { f, 0f, 0f, 0f } };
-                Net.NoticeAllRaw(r);
+                Net.NoticeAllRaw(new Reply { Type = "frozen", NetId = id, Pos = new[] { f, 0f, 0f, 0f } });
                 TestLog.Log("FREEZE", $"frozen enemy={TestLog.E(e)} seconds={f:0} after_hits={hits}");
                 return;
             }
             chill[id] = (hits, Time.time + ChillFor);
             TestLog.Log("FREEZE", $"chill enemy={TestLog.E(e)} hits={hits}/{HitsToFreeze(lvl)}");
-            var safe = new Reply { Type = "chill", NetId = id, Slot = hits,
-                                   Pos = new[] { HitsToFreeze(lvl), 0f, 0f, 0f } };
-            Net.NoticeAllRaw(safe);
+            Net.NoticeAllRaw(new Reply { Type = "chill", NetId = id, Slot = hits,
+                                         Pos = new[] { HitsToFreeze(lvl), 0f, 0f, 0f } });
         }
 
         // ---------------- clients ----------------

@@ -72,12 +72,12 @@ internal static class GearEffects
         {
             if (pl == null) continue;
             // Dead or uncontrolled players get level 0, so their lamp is hidden below.
-            var on = pl.isPlayerControlled && !pl.isPlayerDead
+            var lvl = pl.isPlayerControlled && !pl.isPlayerDead
                 ? Effects.LevelOf(pl, "headlamp") : 0f;
             lamps.TryGetValue(pl, out var lamp);
 
             // The light is disabled rather than destroyed, so turning it back on reuses it.
-            if (on <= 0f || LampOff.Contains(pl.playerClientId))
+            if (lvl <= 0f || LampOff.Contains(pl.playerClientId))
             {
                 if (lamp != null) lamp.enabled = false;
                 continue;
@@ -101,8 +101,8 @@ internal static class GearEffects
             lamp.enabled = true;
             // Level 1 gives range 19 and angle 63°. The angle reaches the 90° cap from level 4.375
             // up.
-            lamp.range = 14f + 5f * on;
-            lamp.spotAngle = Mathf.Min(90f, 55f + 8f * on);
+            lamp.range = 14f + 5f * lvl;
+            lamp.spotAngle = Mathf.Min(90f, 55f + 8f * lvl);
         }
     }
 

@@ -56,7 +56,7 @@ internal class GearItem : PhysicsProp
 
         // uses left, only for things that hold a count, and only when the config turns it on
         var def = Catalog.Get(GearId);
-        if (Plugin.Config2.ShowUsesLeft.Value && def != null && def.Battery <= 0f)
+        if (Plugin.Settings.ShowUsesLeft.Value && def != null && def.Battery <= 0f)
         {
             // Before the first use, UsesLeft is still -1, so the tip shows the count the first use
             // would work out from the current research.

@@ -50,7 +50,7 @@ internal static class GearUse
         float steps = Rules.Steps(gearId, "duration", durationLevel);
         // Zero steps give 1 use and 3 steps give 7 (1 + 2×3) before Rules.Whole. From 11 steps on,
         // int.MaxValue stands for unlimited.
-        if (steps >= 11f) return int.MaxValue;
+        if (steps >= Research.Permanent) return int.MaxValue;
         return Rules.Whole(1f + (2f * steps));
     }
 

@@ -31,7 +31,7 @@ internal static class Kits
             .Hold = "Jar of pickles";
     }
 
-    // Host: use a kit on netobj req.Name. Refuses the kit if the effect would not really improve; otherwise
+    // Host: use a kit on netobj r.Name. Refuses the kit if the effect would not really improve; otherwise
     // consumes it and grants the effect for good.
     public static bool OnHost(Request r, ulong sender)
     {

@@ -74,7 +74,7 @@ internal static class Lidar
         // fibonacci sphere over the full 360: evenly spread directions, and
         // the ground under the caller gets its share too.
         var hits = new List<Vector3>(rays);
-        float twoPi = Mathf.PI * (3f - Mathf.Sqrt(5f));   // golden angle: pi * (3 - sqrt5)
+        float goldenAngle = Mathf.PI * (3f - Mathf.Sqrt(5f));   // golden angle: pi * (3 - sqrt5)
         for (int i = 0; i < rays; i++)
         {
             // The half-step offset keeps rays off the exact poles. With 600 rays, y runs from
@@ -82,7 +82,7 @@ internal static class Lidar
             float y = 1f - (i + 0.5f) * 2f / rays;
             // Radius of that latitude's circle, which keeps dir at unit length.
             float r = Mathf.Sqrt(1f - y * y);
-            float th = twoPi * i;
+            float th = goldenAngle * i;
             var dir = new Vector3(Mathf.Cos(th) * r, y, Mathf.Sin(th) * r);
             if (Physics.Raycast(from, dir, out var hit, range, mask, QueryTriggerInteraction.Ignore))
                 hits.Add(hit.point + hit.normal * 0.02f);      // off the wall so the dot shows

@@ -87,8 +87,7 @@ namespace CompanyRnD
             // is placed.
             if (!place) { return false; }
             // Pos packs x, y, z, then yaw.
-            Request r = new Request { Type = "move", Robot = Robot, Pos = new[] { dest.x, dest.y, dest.z, tYaw } };
-            Net.Send(r);
+            Net.Send(new Request { Type = "move", Robot = Robot, Pos = new[] { dest.x, dest.y, dest.z, tYaw } });
             Robot = -1;
             return true;
         }

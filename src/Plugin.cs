@@ -11,7 +11,7 @@ namespace CompanyRnD
     /// LethalConfig is optional, while LethalLib must be present.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("ainavt.lc.lethalconfig", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LethalConfigSupport.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("evaisa.lethallib", BepInDependency.DependencyFlags.HardDependency)]
     public class Plugin : BaseUnityPlugin
     {
@@ -20,7 +20,7 @@ namespace CompanyRnD
         public const string Version = "0.5.4";
 
         internal static ManualLogSource Log;
-        internal static Cfg Config2;
+        internal static Cfg Settings;
 
         /// <summary>
         /// Order matters: the logger comes first because everything after logs. The old file is
@@ -31,7 +31,7 @@ namespace CompanyRnD
         {
             Log = Logger;
             MoveOldConfig();
-            Config2 = new Cfg(Config);
+            Settings = new Cfg(Config);
             Rules.Bind(Config);
             LethalConfigSupport.TryRegister(Config, "Research and upgrade every item at the R&D bench. Most settings need a restart.", Logger, Array.Empty<string>());
             Catalog.LoadExternalTagFiles(Paths.PluginPath);

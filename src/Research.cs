@@ -102,7 +102,7 @@ internal static class Research
     {
         if (r == null) return;
         var s = Store.S;
-        bool canCommand = Plugin.Config2.AnyoneCanUse.Value || sender == NetworkManager.ServerClientId;
+        bool canCommand = Plugin.Settings.AnyoneCanUse.Value || sender == NetworkManager.ServerClientId;
 
         switch (r.Type)
         {
@@ -396,9 +396,7 @@ internal static class Research
         if (track == "repair") return "Turns the broken robot into a new research robot";
         if (track == "unlock") return g.Effect;
 
-        var p = Store.S;
-
-        var progress = p.Progress(g.Id);
+        var progress = Store.S.Progress(g.Id);
         int level, copies;
         string what;
         System.Func<int, string> describe;
@@ -660,7 +658,7 @@ internal static class Research
 
         if (met == 0 || QuotaIndex < met)
         {
-            bool restart = Plugin.Config2.FiredResearch.Value == ResearchOnFiring.Restart;
+            bool restart = Plugin.Settings.FiredResearch.Value == ResearchOnFiring.Restart;
             foreach (var r in Store.S.Robots)
             {
                 if (r.Current != null)
@@ -680,7 +678,7 @@ internal static class Research
     public static void OnFired()
     {
         if (!Net.IsHost) return;
-        var cfg = Plugin.Config2;
+        var cfg = Plugin.Settings;
 
         if (!cfg.KeepUpgrades.Value) Store.S.Gear.Clear();
         if (!cfg.KeepGear.Value) Store.S.Players.Clear();
@@ -699,8 +697,7 @@ internal static class Research
     /// with the given value.</summary>
     private static NetworkObject SpawnScrapAtBench(int robot, string itemName, int value)
     {
-        var match = StartOfRound.Instance?.allItemsList?.itemsList?.FirstOrDefault(i => i.itemName == itemName);
-        var prefab = match?.spawnPrefab;
+        var prefab = StartOfRound.Instance?.allItemsList?.itemsList?.FirstOrDefault(i => i.itemName == itemName)?.spawnPrefab;
         if (prefab == null) { Plugin.Log.LogWarning("Can't return " + itemName + ": item not found"); return null; }
 
         var here = (Stations.ScrapSpot(robot) ?? StartOfRound.Instance.localPlayerController.transform.position + Vector3.up) + Vector3.up * 0.1f;

@@ -35,7 +35,7 @@ namespace CompanyRnD {
 
             string says;
             // A lone robot target is named even with spoilers off.
-            if (!Plugin.Config2.Spoilers.Value && !(targets.Count == 1 && targets[0].Id == "robot")) says = "bring it to a research bench at the Company.";
+            if (!Plugin.Settings.Spoilers.Value && !(targets.Count == 1 && targets[0].Id == "robot")) says = "bring it to a research bench at the Company.";
             else says = "researches into " + string.Join(", ", targets.Select(g => g.Name)) + ".";
             TestLog.Log("HINT", "item=\"" + name + "\"");
             HUDManager.Instance?.DisplayTip("Research this!", name + ": " + says, false, false, "");

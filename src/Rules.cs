@@ -87,7 +87,7 @@ namespace CompanyRnD {
             => Catalog.AllTracks(g).Where(t => t != "repair" && !(t == "effect" && g.MaxEffect == 1));
 
         // Our own scrap and specimens, each an entry in the item section.
-        private static IEnumerable<string> OwnItems => new[] { "Broken robot", "Broken teleporter core", "Cracked jetpack thruster" }
+        private static IEnumerable<string> OwnItems => new[] { BrokenRobotItem.ItemName, UsableItems.CoreName, UsableItems.ThrusterName }
             .Concat(Specimens.Kinds.Select(k => k.Item)).Concat(TrapItems.Names);
 
         public static ConfigFile File { get; private set; }
@@ -138,7 +138,7 @@ namespace CompanyRnD {
                 itemOn[name] = c.Bind(ItemSection, name, true,
                     Specimens.Kinds.Any(k => k.Item == name) ? "If off, the Specimen Jar can't collect this. The host's setting applies to everyone."
                     : TrapItems.Names.Contains(name) ? "If off, these can't be packed up. Any you already have can still be researched. The host's setting applies to everyone."
-                    : name == "Broken robot" ? "If off, broken robots don't spawn on moons. If on (and robot repair is on too), every moon has "
+                    : name == BrokenRobotItem.ItemName ? "If off, broken robots don't spawn on moons. If on (and robot repair is on too), every moon has "
                         + "at least one. Any you already have can still be researched. The host's setting applies to everyone."
                     : "If off, this scrap doesn't spawn on moons. Any you already have can still be researched. The host's setting applies to everyone.");
             c.Save();
@@ -205,11 +205,11 @@ namespace CompanyRnD {
             Current.GlobalPrice * (Current.GlobalPerPlayer ? Mathf.Max(1, Store.S.PricePlayers) : 1f);
 
         private static RuleSet FromConfig() {
-            var r = new RuleSet { Curve = Plugin.Config2.CostCurveBase.Value, Price = Plugin.Config2.PriceMultiplier.Value };
+            var r = new RuleSet { Curve = Plugin.Settings.CostCurveBase.Value, Price = Plugin.Settings.PriceMultiplier.Value };
             // On failure ReadMultiplier has already set 1 per player, which matches the "Using n"
             // in the warning.
-            if (!ReadMultiplier(Plugin.Config2.GlobalPriceMultiplier.Value, out r.GlobalPrice, out r.GlobalPerPlayer))
-                Plugin.Log.LogWarning("GlobalPriceMultiplier \"" + Plugin.Config2.GlobalPriceMultiplier.Value
+            if (!ReadMultiplier(Plugin.Settings.GlobalPriceMultiplier.Value, out r.GlobalPrice, out r.GlobalPerPlayer))
+                Plugin.Log.LogWarning("GlobalPriceMultiplier \"" + Plugin.Settings.GlobalPriceMultiplier.Value
                     + "\" can't be read (use n, a number, or a number times n, like 0.5n). Using n.");
             foreach (var c in gearOn) if (!c.Value.Value) r.OffGear.Add(c.Key);
             foreach (var c in scope) if (c.Value.Value == GearScope.Global) r.GlobalGear.Add(c.Key);

@@ -42,7 +42,7 @@ namespace CompanyRnD
         /// <summary>
         /// The host can always manage. Other players only when AnyoneCanUse is on.
         /// </summary>
-        static bool CanManage => Plugin.Config2.AnyoneCanUse.Value || Net.IsHost;
+        static bool CanManage => Plugin.Settings.AnyoneCanUse.Value || Net.IsHost;
 
         void Update()
         {
@@ -61,9 +61,9 @@ namespace CompanyRnD
             if (me != null && !me.isTypingChat && !me.inTerminalMenu && !TerminalMenu.IsOpen)
             {
                 // The lamp key does nothing until the player has some headlamp level.
-                if (Effects.LevelOf(me, "headlamp") > 0f && Pressed(Plugin.Config2.HeadlampKey.Value))
+                if (Effects.LevelOf(me, "headlamp") > 0f && Pressed(Plugin.Settings.HeadlampKey.Value))
                     GearEffects.ToggleLamp(me);
-                if (Plugin.Config2.ShowEffects.Value && Pressed(Plugin.Config2.EffectsKey.Value))
+                if (Plugin.Settings.ShowEffects.Value && Pressed(Plugin.Settings.EffectsKey.Value))
                     EffectsHud.Toggle();
             }
 
@@ -157,7 +157,7 @@ namespace CompanyRnD
 
         static bool CompanyLoaded()
         {
-            var s = SceneManager.GetSceneByName("CompanyBuilding");
+            var s = SceneManager.GetSceneByName(Research.CompanyScene);
             return s.IsValid() && s.isLoaded;
         }
 
@@ -296,7 +296,7 @@ namespace CompanyRnD
                     Net.Send(new Request { Type = "start", Robot = lookRobot, GearId = o.gear.Id, Track = o.track,
                         Item = held.itemProperties.itemName, Value = held.scrapValue, Slot = p.currentItemSlot,
                         // Only the broken robot carries a colour palette
-                        Palette = held.itemProperties.itemName == "Broken robot"
+                        Palette = held.itemProperties.itemName == BrokenRobotItem.ItemName
                             ? BrokenRobotItem.PaletteFor(held.NetworkObjectId) : null });
                 return;
             }
@@ -469,15 +469,14 @@ namespace CompanyRnD
                 rows.Add(new TerminalMenu.Row { Text = g.Name + "  // " + stat + (pow > 0 ? "  [you have it]" : "") });
                 if (CanManage && !r.Busy)
                 {
-                    var gg = g;
                     rows.Add(new TerminalMenu.Row {
                         Text = "  Have " + r.Name + " make it  (" + Research.Yield(g.Id) + " per run, free, ready on the deadline day)",
-                        OnChoose = () => Net.Send(new Request { Type = "make", Robot = i, GearId = gg.Id }) });
+                        OnChoose = () => Net.Send(new Request { Type = "make", Robot = i, GearId = g.Id }) });
                 }
             }
             if (!any) rows.Add(new TerminalMenu.Row { Text = "  Nothing unlocked yet." });
 
-            if (Plugin.Config2.Spoilers.Value)
+            if (Plugin.Settings.Spoilers.Value)
             {
                 rows.Add(new TerminalMenu.Row { Text = "" });
                 rows.Add(new TerminalMenu.Row { Text = "All projects (spoilers on)" });

@@ -53,7 +53,7 @@ internal static partial class SelfTest
             Check("dropship: two were delivered", () => came.Count == 2 ? null : $"{came.Count} of 2 in the object list");
             foreach (GrabbableObject g in came) Resting("dropship: a Flare Pack", g, false);
             // Removed so they aren't mistaken for the robot's Flare Pack below.
-            foreach (GrabbableObject kv in came) Despawn(kv);
+            foreach (GrabbableObject g in came) Despawn(g);
         }
 
         // Robot items.
@@ -71,13 +71,11 @@ internal static partial class SelfTest
         // Stored items: one of every kind that uses the mod's resting heights, laid out in a ring.
         List<string> names = UsableItems.rests.Where(i => i != null && i.spawnPrefab != null).Select(i => i.itemName).Distinct().OrderBy(n => n).ToList();
         Note($"stored: {names.Count} kinds of item use the mod's resting heights");
-        Dictionary<string, Vector3> at = new();
         for (int k = 0; k < names.Count; k++)
         {
             // Evenly spaced angles, radius alternating 0.6 m and 1.1 m so neighbours don't
             // overlap; with 8 kinds, item 3 sits at 135°, 1.1 m out.
             Vector3 spotTaken = spot + Quaternion.Euler(0, 360f * k / names.Count, 0) * Vector3.forward * (k % 2 == 0 ? 0.6f : 1.1f);
-            at[names[k]] = spotTaken;
             UsableItems.SpawnByName(names[k], spotTaken);
         }
         yield return new WaitForSecondsRealtime(5f);
@@ -203,7 +201,7 @@ internal static partial class SelfTest
 
             if (it != null && it.NetworkObject.IsSpawned) it.NetworkObject.Despawn(true);
         }
-        Check($"pack up a {name}: it researches into the right gear", () => Heard("packup", gear) ? null : "never reported");
+        Check($"pack up a {name}: it researches into the right gear", () => BenchOffers("packup", gear) ? null : "never reported");
 
         if (!byTerminal) yield return new WaitForSecondsRealtime(10f);
         if (trap != null && trap.IsSpawned) trap.Despawn();

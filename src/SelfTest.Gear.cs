@@ -68,7 +68,7 @@ internal static partial class SelfTest
     private static ulong Me => NetworkManager.Singleton.LocalClientId;
     private static string MyKey => Effects.PlayerKey(StartOfRound.Instance.localPlayerController);
 
-    private static void Finish(int robot)
+    private static void FinishResearch(int robot)
     {
         var b = Store.S.Robots[robot];
         if (b.Current != null) b.Current.FinishQuota = -1;      // past every quota, so Tick() completes it
@@ -89,7 +89,7 @@ internal static partial class SelfTest
         Check($"start unlock research ({g.Id})", () => S.Robots[0].Current?.GearId == g.Id && S.Robots[0].Current.Track == "unlock" ? null : "robot 0 isn't researching it");
 
         yield return new WaitForSecondsRealtime(1f);    // let the hold start
-        Finish(0);
+        FinishResearch(0);
         Check($"finish unlock ({g.Id})", () => S.Progress(g.Id).Unlocked && S.Robots[0].Current == null
             ? null : $"unlocked={S.Progress(g.Id).Unlocked} busy={S.Robots[0].Busy}");
 
@@ -102,7 +102,7 @@ internal static partial class SelfTest
             var copiesBefore = Copies(S.Progress(g.Id), track);
             Research.Handle(new Request { Type = "start", Robot = 0, GearId = g.Id, Track = track, Item = g.Items[0], Value = 10 }, Me);
             yield return new WaitForSecondsRealtime(0.5f);
-            Finish(0);
+            FinishResearch(0);
 
             var p = S.Progress(g.Id);
             Check($"finish {track} research ({g.Id})", () => Level(p, track) > before || Copies(p, track) > copiesBefore
@@ -254,7 +254,7 @@ internal static partial class SelfTest
 
         Research.Handle(new Request { Type = "make", Robot = 0, GearId = g.Id }, Me);
         Check("make starts", () => S.Robots[0].Making?.GearId == g.Id ? null : "robot isn't making it");
-        // The same trick as Finish: a quota of -1 is already past, so Tick() completes it.
+        // The same trick as FinishResearch: a quota of -1 is already past, so Tick() completes it.
         if (S.Robots[0].Making != null) S.Robots[0].Making.FinishQuota = -1;
         Research.Tick();
 
@@ -292,7 +292,7 @@ internal static partial class SelfTest
             ("Shovel", null), ("Stun grenade", null), ("Pro-flashlight", null),
         };
         want.AddRange(new[] { "scare", "flare", "arc", "shrink", "freeze", "decoy", "sporebomb", "slimetrap", "cloak", "stasis" }
-            .Select(id => (Catalog.Get(id).Name, (string)Catalog.Get(id).Model)));
+            .Select(id => (Catalog.Get(id).Name, Catalog.Get(id).Model)));
         want.AddRange(new (string, string)[]
         {
             ("Breaching Hammer", "BreachingHammer"),
@@ -383,7 +383,7 @@ internal static partial class SelfTest
                 // ignores triggers, so it only stops on real floor colliders.
                 var hit = Physics.Raycast(bounds.center + Vector3.up * 0.3f, Vector3.down, out var ground, 4f,
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-                float? gap = hit ? (float?)(bounds.min.y - ground.point.y) : null;
+                float? gap = hit ? bounds.min.y - ground.point.y : null;
 
                 if (expect != null)
                     Check($"ground: {name} rests on the floor, the right way up", () =>

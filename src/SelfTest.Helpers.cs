@@ -126,7 +126,7 @@ internal static partial class SelfTest
 
     // An item's chance on the moons before their scrap spawns: its rarity on every moon's list,
     // added up.
-    private static int Before(string itemName) => StartOfRound.Instance.levels
+    private static int TotalRarity(string itemName) => StartOfRound.Instance.levels
         .Where(l => l?.spawnableScrap != null).SelectMany(l => l.spawnableScrap)
         .Where(s => s?.spawnableItem != null && s.spawnableItem.itemName == itemName)
         .Sum(s => s.rarity);
@@ -147,7 +147,7 @@ internal static partial class SelfTest
     }
 
     // Whether your effects list shows the gear that works for the whole crew.
-    private static bool Mine()
+    private static bool ShowsCrewGear()
     {
         List<string> lines = EffectsHud.Lines(P);
         List<GearDef> global = Kits.Passive.Where(g => Rules.IsGlobal(g.Id)).ToList();
@@ -185,7 +185,7 @@ internal static partial class SelfTest
 
     // Whether the bench offers what `area` hands out for the gear: for "packup", the disarmed
     // traps.
-    private static bool Heard(string area, string gear) =>
+    private static bool BenchOffers(string area, string gear) =>
         area == "packup" && TrapItems.Names.Any(n => Runner.Options(n).Any(o => o.gear.Id == gear));
 
     private static void Despawn(GrabbableObject item)

@@ -168,8 +168,8 @@ internal static partial class SelfTest
         // The expected counts below assume the default settings. Nothing placed at the Company or
         // in the ship is dropped when the crew is fired.
         Check("fired: the settings are the defaults", () =>
-            !Plugin.Config2.KeepScrap.Value || !Plugin.Config2.KeepGear.Value || !Plugin.Config2.KeepUpgrades.Value
-                || Plugin.Config2.FiredResearch.Value != default(ResearchOnFiring)
+            !Plugin.Settings.KeepScrap.Value || !Plugin.Settings.KeepGear.Value || !Plugin.Settings.KeepUpgrades.Value
+                || Plugin.Settings.FiredResearch.Value != default(ResearchOnFiring)
                 ? "they've been changed"
                 : null);
         yield return BackToCompany();
@@ -197,8 +197,8 @@ internal static partial class SelfTest
         if (FiredOnDeadline)
         {
             // The setting is changed for this run only and is not written to the config file.
-            Plugin.Config2.FiredResearch.ConfigFile.SaveOnConfigSet = false;
-            Plugin.Config2.FiredResearch.Value = ResearchOnFiring.Restart;
+            Plugin.Settings.FiredResearch.ConfigFile.SaveOnConfigSet = false;
+            Plugin.Settings.FiredResearch.Value = ResearchOnFiring.Restart;
             // A deadline of 0 forces deadline day, which moves the due quota one later.
             TimeOfDay.Instance.timeUntilDeadline = 0f;
             TimeOfDay.Instance.UpdateProfitQuotaCurrentTime();

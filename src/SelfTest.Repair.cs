@@ -81,11 +81,10 @@ namespace CompanyRnD
             Check("repair: the bench offers it", () =>
                 options.Count == 1 && options[0].Item1.Id == "robot" && options[0].Item2 == "repair" ? null : $"{options.Count} options");
 
-            int slot = p.currentItemSlot;
             Net.Send(new Request
             {
                 Type = "start", Robot = 0, GearId = "robot", Track = "repair",
-                Item = broken.itemProperties.itemName, Value = broken.scrapValue, Slot = slot, Palette = colour
+                Item = broken.itemProperties.itemName, Value = broken.scrapValue, Slot = p.currentItemSlot, Palette = colour
             });
             yield return new WaitForSecondsRealtime(3f);
             Check("repair: starts in its own colour", () =>

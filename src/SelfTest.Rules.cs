@@ -97,21 +97,21 @@ internal static partial class SelfTest
         // An item that's off can't be used by the player.
         CheckWith("config: gear that's off can't be used", () =>
         {
-            var lidar2 = SpawnGear("lidar");
-            if (lidar2 == null) return "the LIDAR didn't spawn";
+            var lidar = SpawnGear("lidar");
+            if (lidar == null) return "the LIDAR didn't spawn";
             try
             {
                 SetFor<bool>("lidar", "Enabled", false);
                 // NextUse is zeroed first, so any positive value afterwards means the use went
                 // through.
-                lidar2.NextUse = 0; GearUse.Use(lidar2);
-                if (lidar2.NextUse > 0) return "it still worked";
+                lidar.NextUse = 0; GearUse.Use(lidar);
+                if (lidar.NextUse > 0) return "it still worked";
                 SetFor<bool>("lidar", "Enabled", true);
                 // No reset is needed here: the refused use left NextUse at 0.
-                GearUse.Use(lidar2);
-                return lidar2.NextUse > 0 ? null : "it didn't work once it was back on";
+                GearUse.Use(lidar);
+                return lidar.NextUse > 0 ? null : "it didn't work once it was back on";
             }
-            finally { Drop(lidar2); }
+            finally { Drop(lidar); }
         });
 
         // Gear that's off no longer stands in the way of what needs it.
@@ -170,14 +170,14 @@ internal static partial class SelfTest
         // A gain of zero switches that track off, but keeps the other paths in place.
         CheckWith("config: a gain of 0 turns one upgrade path off", () =>
         {
-            var plating2 = Catalog.Get("plating");
+            var plating = Catalog.Get("plating");
             S.Progress("plating").Unlocked = true;
             // At gain 0 every level gives 1, so the effect path is worthless and must go, while
             // the duration path stays.
             SetFor<float>("plating", "EffectGain", 0);
             return First(
-                Research.CanResearch(plating2, "effect") ? "the effect path is still there" : null,
-                Research.CanResearch(plating2, "duration") ? null : "the duration path went too",
+                Research.CanResearch(plating, "effect") ? "the effect path is still there" : null,
+                Research.CanResearch(plating, "duration") ? null : "the duration path went too",
                 Want("plating level 4 at gain 0", Rules.Effect("plating", 4), 1));
         });
 
@@ -201,7 +201,7 @@ internal static partial class SelfTest
             {
                 Research.Handle(new Request { Type = "start", Robot = 0, GearId = "plating", Track = "effect", Item = "Metal sheet", Value = 1 }, Me);
                 if (S.Robots[0].Current == null) return "piece " + step + " wasn't accepted";
-                Finish(0);
+                FinishResearch(0);
                 // The level may move only on the third piece: pieces 1 and 2 must leave it at 2.
                 if (p.EffectLevel != (step < 3 ? 2 : 3)) return "level " + p.EffectLevel + " after " + step + " piece(s)";
             }
@@ -247,14 +247,14 @@ internal static partial class SelfTest
         CheckWith("config: scrap that's off doesn't spawn, and comes back", () =>
         {
             var items = new[] { "Broken robot", "Broken teleporter core", "Cracked jetpack thruster" };
-            var before = items.Select(n => Before(n)).ToArray();
+            var before = items.Select(n => TotalRarity(n)).ToArray();
             // All must start above zero, so that a zero afterwards can only mean they were
             // removed.
             if (before.Any(x => x <= 0)) return "they didn't spawn to begin with: " + string.Join(", ", before);
             foreach (var name in items) Set("Scrap and specimens", name, false);
-            if (items.Any(n => Before(n) != 0)) return "still on a moon's list: " + string.Join(", ", items.Where(n => Before(n) != 0));
+            if (items.Any(n => TotalRarity(n) != 0)) return "still on a moon's list: " + string.Join(", ", items.Where(n => TotalRarity(n) != 0));
             UndoSettings();
-            var after = items.Select(n => Before(n)).ToArray();
+            var after = items.Select(n => TotalRarity(n)).ToArray();
             // The values must match exactly, not just be non-zero: putting the scrap back restores
             // the original lists.
             return before.SequenceEqual(after) ? null : "before " + string.Join(", ", before) + ", after " + string.Join(", ", after);
@@ -274,7 +274,7 @@ internal static partial class SelfTest
                 if (individual != null) return individual;
                 SetFor<GearScope>(g.Id, "Scope", GearScope.Global);
                 if (Effects.LevelOf(P, g.Id) != Rules.Effect(g.Id, 2)) return g.Id + ": global, a crewmate's doesn't work for you";
-                if (!Mine()) return g.Id + ": global, it's not on your effects list";
+                if (!ShowsCrewGear()) return g.Id + ": global, it's not on your effects list";
                 if (Research.WouldImprove(MyKey, g)) return g.Id + ": global, you could waste a kit";
                 if (passive.Any(o => o != g && Rules.IsGlobal(o.Id))) return g.Id + ": it made other gear global too";
                 // The robot can do the research once, not once for you and once for them.
@@ -306,7 +306,6 @@ internal static partial class SelfTest
         // the price grows with how many of you there are.
         CheckWith("config: global upgrades cost more, and only them", () =>
         {
-            var g = Catalog.Get("hushed"); var other = Catalog.Get("plating");
             // PricePlayers is forced to 4 and later recounted, so the finally block puts back the
             // real value.
             var now = S.PricePlayers;

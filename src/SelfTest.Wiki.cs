@@ -33,20 +33,20 @@ internal static partial class SelfTest
         }).ToList();
         // Items sharing a name collapse into one entry read from the first copy. The details list
         // counts the copies.
-        var its = items.GroupBy(i => i.itemName).ToDictionary(x => x.Key, x => new
+        var accepts = items.GroupBy(i => i.itemName).ToDictionary(x => x.Key, x => new
         {
             scrap = x.First().isScrap, bench = WikiBenchTakes(x.First()),
             names = Catalog.GearFedBy(x.Key).Select(g => g.Id).Distinct().ToArray(),
             options = Runner.Options(x.Key).Select(o => o.gear.Id + ":" + o.track).ToArray(),
         });
-        var have = items.GroupBy(i => i.itemName).ToDictionary(x => x.Key, x => new
+        var details = items.GroupBy(i => i.itemName).ToDictionary(x => x.Key, x => new
         {
             copies = x.Count(), minValue = x.First().minValue, maxValue = x.First().maxValue, weight = x.First().weight,
             two_handed = x.First().twoHanded, conductive = x.First().isConductiveMetal, scrap = x.First().isScrap,
             credits = x.First().creditsWorth, battery = x.First().requiresBattery,
             battery_seconds = x.First().batteryUsage,
         });
-        var day = StartOfRound.Instance.levels.Where(l => l != null).Select(l => new
+        var moons = StartOfRound.Instance.levels.Where(l => l != null).Select(l => new
         {
             name = l.PlanetName, scene = l.sceneName, min = l.minScrap, max = l.maxScrap, spawns = l.spawnEnemiesAndScrap,
             scrap = (l.spawnableScrap ?? new List<SpawnableItemWithRarity>()).Where(s => s != null && s.spawnableItem != null)
@@ -56,7 +56,7 @@ internal static partial class SelfTest
         return new
         {
             version = "0.5.4", game = Application.version, net_version = GameNetworkManager.Instance.gameVersionNum, amount_multiplier = RoundManager.Instance.scrapAmountMultiplier,
-            gear, accepts = its, details = have, moons = day,
+            gear, accepts, details, moons,
         };
     }
 
@@ -212,28 +212,28 @@ internal static partial class SelfTest
             items.Add((g.Vanilla ?? g.Name, g.Vanilla ?? g.SpawnItem ?? (UsableItems.IsItemGear(g.Id) ? g.Name : Kits.NameFor(g))));
         items.AddRange(Specimens.Kinds.Select(k => (k.Item, k.Item)));
         items.AddRange(new[] { "Broken teleporter core", "Cracked jetpack thruster", "Broken robot", "Disarmed turret", "Disarmed landmine" }.Select(n => (n, n)));
-        List<string> worlds = new();
+        List<string> pictureLines = new();
         bool kitDone = false;
-        int items_ = 0, taken = 0;
+        int itemCount = 0, taken = 0;
         foreach ((string page, string item) in items)
         {
             bool kit = item.EndsWith(" kit");
             // Every kit looks the same, so only the first is spawned. Later kits get a log line
             // but count neither as items nor pictures.
-            if (kit && kitDone) { worlds.Add($"{page}|{item}|same as the first kit"); continue; }
+            if (kit && kitDone) { pictureLines.Add($"{page}|{item}|same as the first kit"); continue; }
             kitDone |= kit;
             // Counted before spawning, so an item that fails to appear still makes the final check
             // fail.
-            items_++;
+            itemCount++;
             NetworkObject made = null;
-            string failed = null;
-            try { made = UsableItems.SpawnByName(item, wikiSpot)?.NetworkObject; } catch (Exception e) { failed = e.GetBaseException().Message; }
-            if (made == null) { Fail($"wiki picture: {page}", failed ?? $"couldn't make {item}"); continue; }
+            string error = null;
+            try { made = UsableItems.SpawnByName(item, wikiSpot)?.NetworkObject; } catch (Exception e) { error = e.GetBaseException().Message; }
+            if (made == null) { Fail($"wiki picture: {page}", error ?? $"couldn't make {item}"); continue; }
             // Realtime waits are unaffected by time scale.
             yield return new WaitForSecondsRealtime(2.0f);
             // A destroyed object compares equal to null in Unity.
             if (made == null) { Fail($"wiki picture: {page}", "it disappeared"); continue; }
-            List<Renderer> rends = ((Component)made).GetComponentsInChildren<Renderer>().Where(r => r.enabled && r.gameObject.activeInHierarchy && (r is MeshRenderer or SkinnedMeshRenderer) && r.gameObject.layer != 22).ToList();
+            List<Renderer> rends = made.GetComponentsInChildren<Renderer>().Where(r => r.enabled && r.gameObject.activeInHierarchy && (r is MeshRenderer or SkinnedMeshRenderer) && r.gameObject.layer != 22).ToList();
             if (rends.Count == 0) { Fail($"wiki picture: {page}", "it's invisible"); made.Despawn(true); continue; }
             Bounds b = rends[0].bounds;
             foreach (Renderer r in rends) b.Encapsulate(r.bounds);
@@ -249,7 +249,7 @@ internal static partial class SelfTest
                 yield return WikiPicture(Path.Combine(WikiFolder, file), b.center, heading, far);
                 taken++;
             }
-            worlds.Add($"{page}|{item}|{b.size.x:0.00},{b.size.y:0.00},{b.size.z:0.00}");
+            pictureLines.Add($"{page}|{item}|{b.size.x:0.00},{b.size.y:0.00},{b.size.z:0.00}");
             if (item == "Flare Pack")
             {
                 Note($"wiki: Flare Pack's lowest point is {b.min.y - wikiSpot.y:0.000} m from the ground, its middle is {b.center:F2}, and the picture spot is {wikiSpot:F2}");
@@ -258,11 +258,11 @@ internal static partial class SelfTest
             if (made != null && made.IsSpawned) made.Despawn(true);
             yield return new WaitForSecondsRealtime(0.3f);
         }
-        File.WriteAllLines(Path.Combine(WikiFolder, "pictures.txt"), worlds);
+        File.WriteAllLines(Path.Combine(WikiFolder, "pictures.txt"), pictureLines);
         // Turret stages share the folder and are left out of the count. Two pages that clean to
         // the same file name overwrite each other, so the file count falls short of taken.
-        Check("wiki: pictures of every item", () => taken != items_ * 2 || Directory.GetFiles(WikiFolder, "*.png").Count(f => !Path.GetFileName(f).StartsWith("turret-step-")) != taken
-            ? $"{taken} taken and {Directory.GetFiles(WikiFolder, "*.png").Length} saved, for {items_} items" : null);
+        Check("wiki: pictures of every item", () => taken != itemCount * 2 || Directory.GetFiles(WikiFolder, "*.png").Count(f => !Path.GetFileName(f).StartsWith("turret-step-")) != taken
+            ? $"{taken} taken and {Directory.GetFiles(WikiFolder, "*.png").Length} saved, for {itemCount} items" : null);
     }
 
     /// <summary>What the save file says should be in the ship.</summary>

@@ -122,8 +122,8 @@ internal static class Specimens
         float s = r.GearId switch { "sporebomb" => CloudSeconds(Eff), "slimetrap" => SlimeSeconds(Eff), "decoy" => DecoySeconds(Eff), _ => 600 };
         if (r.GearId == "jar") HostJar(r);
         else if (r.GearId == "cloak")
-            Net.NoticeAllRaw(new Reply { Type = "cloak", NetId = (ulong)r.Slot, Pos = new[] { (float)CloakSeconds(Eff), 0, 0, 0 } });
-        else Net.NoticeAllRaw(new Reply { Type = "placed", Item = r.GearId, Slot = Lv, NetId = ++placedCount, Pos = new[] { at.x, at.y, at.z, (float)s } });
+            Net.NoticeAllRaw(new Reply { Type = "cloak", NetId = (ulong)r.Slot, Pos = new[] { CloakSeconds(Eff), 0, 0, 0 } });
+        else Net.NoticeAllRaw(new Reply { Type = "placed", Item = r.GearId, Slot = Lv, NetId = ++placedCount, Pos = new[] { at.x, at.y, at.z, s } });
     }
     static ulong placedCount;
 
@@ -154,7 +154,7 @@ internal static class Specimens
         Mesh claw = null;
         GameObject tip;
         Renderer[] kept = null;
-        Vector3 Mv() => gun == null ? anchor : gun.position + (handClaw != null ? handClaw.position - gun.position : Vector3.zero);
+        Vector3 HandPos() => gun == null ? anchor : gun.position + (handClaw != null ? handClaw.position - gun.position : Vector3.zero);
         if (handClaw != null)
         {
             // The held item has its own claw: send a copy of it out and hide the original until it is back.
@@ -175,27 +175,27 @@ internal static class Specimens
             claw = Lidar.Dots(p, 0.04f);
             tip.AddComponent<MeshFilter>().sharedMesh = claw; tip.AddComponent<MeshRenderer>().sharedMaterial = pale;
         }
-        const float throwIn = 0.15f, pause = 0.15f;
+        const float throwIn = 0.15f, reelBack = 0.15f;
         float got = 0;
         while (got < throwIn)
         {
-            Vector3 at = Vector3.Lerp(Mv(), anchor, got / throwIn);
-            line.SetPosition(0, Mv()); line.SetPosition(1, at); tip.transform.position = at;
+            Vector3 at = Vector3.Lerp(HandPos(), anchor, got / throwIn);
+            line.SetPosition(0, HandPos()); line.SetPosition(1, at); tip.transform.position = at;
             yield return null;
             got += Time.deltaTime;
         }
         got = 0;
         while (got < hold)
         {
-            line.SetPosition(0, Mv()); line.SetPosition(1, anchor); tip.transform.position = anchor;
+            line.SetPosition(0, HandPos()); line.SetPosition(1, anchor); tip.transform.position = anchor;
             yield return null;
             got += Time.deltaTime;
         }
         got = 0;
-        while (got < pause)
+        while (got < reelBack)
         {
-            Vector3 at = Vector3.Lerp(anchor, Mv(), got / throwIn);
-            line.SetPosition(0, Mv()); line.SetPosition(1, at); tip.transform.position = at;
+            Vector3 at = Vector3.Lerp(anchor, HandPos(), got / throwIn);
+            line.SetPosition(0, HandPos()); line.SetPosition(1, at); tip.transform.position = at;
             yield return null;
             got += Time.deltaTime;
         }

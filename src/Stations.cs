@@ -319,7 +319,7 @@ namespace CompanyRnD
 
             // The reference for closest to the ship: the landing position, else the elevator, else
             // the desk itself.
-            Vector3 awayFrom = sor.shipLandingPosition != null ? sor.shipLandingPosition.position
+            Vector3 shipRef = sor.shipLandingPosition != null ? sor.shipLandingPosition.position
                              : sor.elevatorTransform != null ? sor.elevatorTransform.position
                              : deskPos;
 
@@ -342,8 +342,8 @@ namespace CompanyRnD
                     if (Physics.CheckBox(p + Vector3.up * 1.1f, new Vector3(0.45f, 0.9f, 0.9f), Quaternion.LookRotation(far), ~0, QueryTriggerInteraction.Ignore))
                         continue;       // something solid is in the way
 
-                    float d = Vector3.Distance(p, awayFrom);
-                    // The second slot of best holds the distance to awayFrom during this search,
+                    float d = Vector3.Distance(p, shipRef);
+                    // The second slot of best holds the distance to shipRef during this search,
                     // not a yaw; the real yaw is worked out below once the winner is known.
                     if (best == null || d < best.Value.yaw) best = (p, d);
                 }
@@ -353,7 +353,7 @@ namespace CompanyRnD
             var pos = best.Value.pos;
 
             // Face toward the ship.
-            Vector3 flat = Vector3.ProjectOnPlane(awayFrom - pos, Vector3.up);
+            Vector3 flat = Vector3.ProjectOnPlane(shipRef - pos, Vector3.up);
             // When the ship reference is almost straight above or below, under 0.1 m away on the
             // flat, yaw falls back to 0.
             float yaw = flat.sqrMagnitude > 0.01f ? Quaternion.LookRotation(flat).eulerAngles.y : 0f;
@@ -420,12 +420,12 @@ namespace CompanyRnD
         /// <summary>Walks out from a placed robot until the next unit's footprint on the floor is free.</summary>
         static (Vector3 pos, float yaw) NextInRow(Vector3 basePos, float yaw, int index)
         {
-            var right = Quaternion.Euler(0, yaw, 0) * Vector3.left;
+            var left = Quaternion.Euler(0, yaw, 0) * Vector3.left;
             var robots = Store.S.Robots;
             for (int step = 1; step < 200; step++)
             {
                 // Each step is 1.15 m further along the unit's local -X.
-                var slot = basePos + right * Spacing * step;
+                var slot = basePos + left * Spacing * step;
                 // A slot is taken if another placed robot or an active station stands within half
                 // a spacing, 0.575 m, on the flat.
                 bool robotThere = robots.Where((r, j) => j != index && r.Placed)
@@ -440,7 +440,7 @@ namespace CompanyRnD
                 if (floor != null && Mathf.Abs(floor.Value.point.y - basePos.y) < 0.5f) slot.y = floor.Value.point.y;
                 return (slot, yaw);
             }
-            return (basePos + right * Spacing * index, yaw);     // no free slot: fall back to the robot's index
+            return (basePos + left * Spacing * index, yaw);     // no free slot: fall back to the robot's index
         }
 
         /// <summary>Robots in a row are Spacing apart.</summary>
@@ -451,8 +451,8 @@ namespace CompanyRnD
             // Index 0 is the spot itself. Index 3 sits 3 x 1.15 = 3.45 m along the unit's local
             // -X.
             if (index == 0) return first;
-            var right = Quaternion.Euler(0, yaw, 0) * Vector3.left;
-            var slot = first + right * Spacing * index;
+            var left = Quaternion.Euler(0, yaw, 0) * Vector3.left;
+            var slot = first + left * Spacing * index;
             // Hit the actual floor so uneven ground doesn't float the bench in the air.
             var f = Ground(slot, floorY + 1.5f, 3f);
             return f != null ? f.Value.point : slot;
@@ -667,7 +667,7 @@ namespace CompanyRnD
                 // returns below as a negative x scale.
                 var fixedUp = m * mirror;
                 go.transform.localRotation = fixedUp.rotation;
-                var s = (Vector3)fixedUp.lossyScale;
+                var s = fixedUp.lossyScale;
                 s.x = -s.x;
                 go.transform.localScale = Vector3.Scale(s, rootScale);
                 TestLog.Log("MODEL", $"mirrored_part mesh=\"{mesh?.name}\" kept_mirrored=True");

@@ -83,9 +83,9 @@ namespace CompanyRnD
                 what = what.Substring(0, space);
             }
             TestLog.Log("TERMINAL", $"order=\"{what}\" amount={amount}");
-            if (amount < 1 || amount > 10)
+            if (amount < 1 || amount > Shop.MaxAmount)
             {
-                return Node($"You can order 1 to {10} at a time.");
+                return Node($"You can order 1 to {Shop.MaxAmount} at a time.");
             }
             List<Shop.Entry> found = Shop.Find(what);
             if (found.Count == 0) { return Node($"Nothing for sale matches \"{what}\".\n\nType CRD STORE for the list."); }
@@ -94,19 +94,19 @@ namespace CompanyRnD
             {
                 return Node($"Which one?\n\n{string.Join("\n", found.Select(e => $"* {e.Name}"))}\n\nType CRD STORE and more of its name.");
             }
-            Shop.Entry e2 = found[0];
-            int total = e2.Price * amount;
+            Shop.Entry entry = found[0];
+            int total = entry.Price * amount;
             // Credits are checked here, when the order is built. Confirm sends the stored order as
             // is.
             if (term.groupCredits < total)
             {
-                return Node($"You can't afford that.\n{amount} x {e2.Name} costs ${total}. You have ${term.groupCredits}.");
+                return Node($"You can't afford that.\n{amount} x {entry.Name} costs ${total}. You have ${term.groupCredits}.");
             }
             // Value carries the amount and Slot the total price, for example 30 x 4 = 120.
-            order = new Request { Type = "buy", GearId = e2.Id, Value = amount, Slot = total };
+            order = new Request { Type = "buy", GearId = entry.Id, Value = amount, Slot = total };
             // Each purchase brings every item of its kit, so a 3-item kit bought twice delivers 6.
-            int items = e2.Items.Count * amount;
-            confirmNode = Node($"Order {amount} x {e2.Name}?\nTotal: ${total} of your ${term.groupCredits}.\n{e2.About}\n"
+            int items = entry.Items.Count * amount;
+            confirmNode = Node($"Order {amount} x {entry.Name}?\nTotal: ${total} of your ${term.groupCredits}.\n{entry.About}\n"
                 + $"{items} item{(items == 1 ? "" : "s")}, delivered by dropship.\n\nPlease CONFIRM or DENY.");
             return confirmNode;
         }
@@ -227,7 +227,7 @@ namespace CompanyRnD
                     }
                 case "items":
                     {
-                        bool spoil = Plugin.Config2.Spoilers.Value;
+                        bool spoil = Plugin.Settings.Spoilers.Value;
                         sb.AppendLine("COMPANY R&D: SCRAP -> RESEARCH\n");
                         // Catalog items and seen items are merged and deduplicated by normalized
                         // name, keeping the first spelling, then sorted.
@@ -257,12 +257,12 @@ namespace CompanyRnD
                     }
                 case "moons":
                     {
-                        bool spoil = Plugin.Config2.Spoilers.Value;
+                        bool spoil = Plugin.Settings.Spoilers.Value;
                         sb.AppendLine("COMPANY R&D: RESEARCH SCRAP BY MOON\n");
                         foreach (SelectableLevel level in StartOfRound.Instance?.levels ?? new SelectableLevel[0])
                         {
                             // The Company moon is left out of this list.
-                            if (level == null || level.sceneName == "CompanyBuilding") { continue; }
+                            if (level == null || level.sceneName == Research.CompanyScene) { continue; }
                             List<(string item, float pct)> all = Codex.OnMoon(level);
                             if (all.Count == 0) { continue; }
                             List<(string item, float pct)> known = all.Where(f => spoil || s.SeenItems.Any(x => Catalog.Norm(x) == Catalog.Norm(f.item))).ToList();
@@ -288,7 +288,7 @@ namespace CompanyRnD
                     {
                         string query = sub.Length > 5 ? sub.Substring(6).Trim() : "";
                         // The robot entry is always open, even before it is unlocked.
-                        List<GearDef> open = Catalog.Active.Where(g => s.Progress(g.Id).Unlocked || g.Id == "robot" || Plugin.Config2.Spoilers.Value).ToList();
+                        List<GearDef> open = Catalog.Active.Where(g => s.Progress(g.Id).Unlocked || g.Id == "robot" || Plugin.Settings.Spoilers.Value).ToList();
                         if (query == "")
                         {
                             sb.AppendLine("COMPANY R&D: CODEX\n");

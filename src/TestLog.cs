@@ -20,7 +20,7 @@ namespace CompanyRnD
         /// <summary>
         /// Compared with true so a missing config or setting counts as off.
         /// </summary>
-        public static bool On => Plugin.Config2?.TestLog?.Value == true;
+        public static bool On => Plugin.Settings?.TestLog?.Value == true;
 
         public static void Log(string area, string what, float every = 0f, string key = null)
         {

@@ -89,9 +89,9 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
             // rests at (0,0,90).
             var d = look.localRotation * up;
             var yaw = Mathf.Atan2(d.x, d.y);
-            var pitch = Mathf.Sqrt((d.x * d.x) + (d.y * d.y));
+            var flatLength = Mathf.Sqrt((d.x * d.x) + (d.y * d.y));
             m.Item.restingRotation = new Vector3(
-                Mathf.Atan2(-d.z, pitch) * Mathf.Rad2Deg, 0, yaw * Mathf.Rad2Deg);
+                Mathf.Atan2(-d.z, flatLength) * Mathf.Rad2Deg, 0, yaw * Mathf.Rad2Deg);
             // This is the distance from the mesh centre to its face along up, minus 0.04. With
             // extents (0.1,0.3,0.1), centre (0,0.05,0) and up = Vector3.up, that is 0.3 - 0.05 -
             // 0.04 = 0.21.
@@ -325,15 +325,15 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
                     continue;
                 }
 
-                var box = m.Prefab.transform.Find("Look");
+                var oldLook = m.Prefab.transform.Find("Look");
                 // Only the untouched placeholder cube passes this test. Bundle models are excluded
                 // by HasModel, so each item's look is replaced at most once.
-                if (!m.HasModel && box != null && box.GetComponent<MeshFilter>()?.sharedMesh != null
-                    && box.childCount == 0 && box.name == "Look" && box.GetComponent<MeshRenderer>() != null)
+                if (!m.HasModel && oldLook != null && oldLook.GetComponent<MeshFilter>()?.sharedMesh != null
+                    && oldLook.childCount == 0 && oldLook.name == "Look" && oldLook.GetComponent<MeshRenderer>() != null)
                 {
                     // Destroyed at once, not deferred, so that SetRest's Find("Look") meets only
                     // the new look and not the old cube.
-                    UnityEngine.Object.DestroyImmediate(box.gameObject, true);
+                    UnityEngine.Object.DestroyImmediate(oldLook.gameObject, true);
                     // The look is chosen in this order: the item's own look, then the turret gun
                     // for turret-modelled gear, then a copy of the borrowed item. A null at any
                     // step falls through to the next.
@@ -348,10 +348,10 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
                         r.sharedMaterials = r.sharedMaterials.Select(mat => Tint(mat, m.Tint, GlowsFor(m.Id)))
                             .ToArray();
                     }
-                    var there = look.GetComponentsInChildren<MeshRenderer>(true);
-                    if (there.Length > 0)
+                    var renderers = look.GetComponentsInChildren<MeshRenderer>(true);
+                    if (renderers.Length > 0)
                     {
-                        m.Prefab.GetComponent<GrabbableObject>().mainObjectRenderer = there[0];
+                        m.Prefab.GetComponent<GrabbableObject>().mainObjectRenderer = renderers[0];
                     }
                     // The pickup box gets the look's size, not the 20cm cube it was made from: the bounds are the
                     // box round every corner of every mesh, each pushed through its own transform.
@@ -388,39 +388,39 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
                     }
                 }
 
-                var grabbable = m.Item;
-                grabbable.itemIcon = source.itemIcon;
-                grabbable.grabSFX = source.grabSFX;
-                grabbable.dropSFX = source.dropSFX;
-                grabbable.pocketSFX = source.pocketSFX;
-                grabbable.throwSFX = source.throwSFX;
+                var item = m.Item;
+                item.itemIcon = source.itemIcon;
+                item.grabSFX = source.grabSFX;
+                item.dropSFX = source.dropSFX;
+                item.pocketSFX = source.pocketSFX;
+                item.throwSFX = source.throwSFX;
                 // From here on, source is the hold item when one is found. So the hold pose, clink
                 // sounds and the cork and horn clips below all come from it, while the icon and
                 // grab sounds above stay with the look item.
                 if (m.Hold != null) { source = items.FirstOrDefault(i => i != null && i.itemName == m.Hold && i.spawnPrefab != null) ?? source; }
-                grabbable.grabAnim = source.grabAnim;
-                grabbable.useAnim = source.useAnim;
-                grabbable.grabAnimationTime = source.grabAnimationTime;
-                grabbable.positionOffset = source.positionOffset;
-                grabbable.rotationOffset = source.rotationOffset;
-                grabbable.restingRotation = source.restingRotation;
-                grabbable.verticalOffset = source.verticalOffset;
-                grabbable.floorYOffset = source.floorYOffset;
-                grabbable.twoHanded = false;
-                grabbable.twoHandedAnimation = false;
+                item.grabAnim = source.grabAnim;
+                item.useAnim = source.useAnim;
+                item.grabAnimationTime = source.grabAnimationTime;
+                item.positionOffset = source.positionOffset;
+                item.rotationOffset = source.rotationOffset;
+                item.restingRotation = source.restingRotation;
+                item.verticalOffset = source.verticalOffset;
+                item.floorYOffset = source.floorYOffset;
+                item.twoHanded = false;
+                item.twoHandedAnimation = false;
                 // This must run after the borrowed rest values are copied. It overrides them only
                 // for models listed in RestUp, and Heavy below overrides both.
                 SetRest(m);
                 if (m.Heavy)
                 {
-                    grabbable.twoHanded = grabbable.twoHandedAnimation = true;
-                    grabbable.restingRotation = Vector3.zero;
-                    grabbable.floorYOffset = 0;
+                    item.twoHanded = item.twoHandedAnimation = true;
+                    item.restingRotation = Vector3.zero;
+                    item.floorYOffset = 0;
                     // A heavy item lies unturned on the floor, raised by half its box height: a
                     // box 0.5 high gives 0.25.
-                    grabbable.verticalOffset = m.Prefab.GetComponent<BoxCollider>().size.y / 2f;
+                    item.verticalOffset = m.Prefab.GetComponent<BoxCollider>().size.y / 2f;
                 }
-                if (source.clinkAudios != null) { grabbable.clinkAudios = source.clinkAudios; }
+                if (source.clinkAudios != null) { item.clinkAudios = source.clinkAudios; }
 
                 // clips for gear use, taken from the game's items that carry them
                 var cork = source.spawnPrefab.GetComponent<TetraChemicalItem>();
@@ -491,11 +491,11 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
             }
         }
 
-        /// <summary>Gets the bounds of all meshes under gun, w.r.t. gun's frame (encapsulates all meshes' transformed bounds).</summary>
-        internal static Bounds? MeshBounds(GameObject gun)
+        /// <summary>Gets the bounds of all meshes under root, w.r.t. root's frame (encapsulates all meshes' transformed bounds).</summary>
+        internal static Bounds? MeshBounds(GameObject root)
         {
             Bounds? bounds = null;
-            foreach (var f in gun.GetComponentsInChildren<MeshFilter>(true))
+            foreach (var f in root.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (f.sharedMesh == null) { continue; }
                 var b = f.sharedMesh.bounds;
@@ -504,11 +504,11 @@ internal static readonly HashSet<Item> rests = new HashSet<Item>();
                 for (var sz = -1; sz <= 1; sz += 2)
                 {
                     // All eight corners of each mesh's box go from mesh space to world space to
-                    // gun space, so child rotations and scales count. A mesh with extents
+                    // root space, so child rotations and scales count. A mesh with extents
                     // (0.5,0.1,0.1) under a child turned 90° about z adds a size of (0.2,1,0.2).
                     // The result is null when no mesh is found, and inactive children are
                     // included.
-                    var corner = gun.transform.InverseTransformPoint(
+                    var corner = root.transform.InverseTransformPoint(
                         f.transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3(sx, sy, sz))));
                     if (bounds == null) { bounds = new Bounds(corner, Vector3.zero); }
                     else

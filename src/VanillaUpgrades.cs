@@ -271,12 +271,12 @@ namespace CompanyRnD
                 if (list[i].opcode != OpCodes.Ldc_I4_2) continue;                       // Clamp(x, 2, 2)
                 // Only the 2 directly before the Clamp call is replaced, which is its last
                 // argument (the upper bound). The lower bound stays 2.
-                bool reloadCheck = i + 1 < list.Count && list[i + 1].Calls(clamp);
+                bool clampBound = i + 1 < list.Count && list[i + 1].Calls(clamp);
                 // Matches ldfld shellsLoaded, then 2, then a blt, which is the "shellsLoaded < 2"
                 // test. Other loads of 2 are left alone.
-                bool maxShells = i > 0 && list[i - 1].LoadsField(loaded, false)          // if (shellsLoaded < 2)
+                bool reloadCheck = i > 0 && list[i - 1].LoadsField(loaded, false)          // if (shellsLoaded < 2)
                                  && i + 1 < list.Count && (list[i + 1].opcode == OpCodes.Blt || list[i + 1].opcode == OpCodes.Blt_S);
-                if (reloadCheck || maxShells)
+                if (clampBound || reloadCheck)
                 {
                     var c = new CodeInstruction(OpCodes.Call, max);
                     list[i].MoveLabelsTo(c); list[i].MoveBlocksTo(c);
@@ -300,13 +300,13 @@ namespace CompanyRnD
         private static IEnumerable<CodeInstruction> MoreDamage(IEnumerable<CodeInstruction> code)
         {
             var hit = AccessTools.Method(typeof(IHittable), nameof(IHittable.Hit));
-            var mine = AccessTools.Method(typeof(VanillaUpgrades), nameof(HitHarder));
+            var hitHarder = AccessTools.Method(typeof(VanillaUpgrades), nameof(HitHarder));
             foreach (var c in code)
             {
                 // Both call and callvirt forms of Hit are matched.
                 if ((c.opcode == OpCodes.Callvirt || c.opcode == OpCodes.Call) && Equals(c.operand, hit))
                 {
-                    var n = new CodeInstruction(OpCodes.Call, mine);
+                    var n = new CodeInstruction(OpCodes.Call, hitHarder);
                     c.MoveLabelsTo(n); c.MoveBlocksTo(n);
                     yield return n;
                 }
@@ -321,7 +321,7 @@ namespace CompanyRnD
         {
             // The flag is set before the loop, so copies are made at most once even if some items
             // are skipped.
-            if (stockMade || !Plugin.Config2.BuyStockVersion.Value) return;
+            if (stockMade || !Plugin.Settings.BuyStockVersion.Value) return;
             stockMade = true;
             foreach (var g in Catalog.Gear.Where(x => x.Vanilla != null))
             {

@@ -227,8 +227,8 @@ namespace CompanyRnD
             // Added only on the host, since only the host runs PlaceMine, so each enemy check and
             // trigger happens once.
             mine.AddComponent<EnemyTripsMine>();
-            var lander = mine.GetComponentInChildren<Landmine>(); // off for a while, so nothing is blown up in the thrower's hand
-            if (lander != null) StartOfRound.Instance.StartCoroutine(ArmWhenClear(lander));
+            var landmine = mine.GetComponentInChildren<Landmine>(); // off for a while, so nothing is blown up in the thrower's hand
+            if (landmine != null) StartOfRound.Instance.StartCoroutine(ArmWhenClear(landmine));
         }
 
         // Switch the mine off for a while and switch it on once nobody is standing next to it
@@ -240,10 +240,10 @@ namespace CompanyRnD
             // arms even if someone is still near.
             mine.ToggleMineServerRpc(false);
             yield return new WaitForSeconds(1f);
-            float give = Time.time + 10f;
+            float giveUpAt = Time.time + 10f;
             // Only living, controlled players within 1.6 m hold it off. The check repeats every
             // quarter second.
-            while (mine != null && Time.time < give && StartOfRound.Instance.allPlayerScripts.Any(pl => pl != null && pl.isPlayerControlled && !pl.isPlayerDead
+            while (mine != null && Time.time < giveUpAt && StartOfRound.Instance.allPlayerScripts.Any(pl => pl != null && pl.isPlayerControlled && !pl.isPlayerDead
                 && Vector3.Distance(pl.transform.position, mine.transform.position) < 1.6f))
                 yield return new WaitForSeconds(0.25f);
             if (mine != null && !mine.hasExploded) mine.ToggleMineServerRpc(true);
@@ -515,8 +515,8 @@ namespace CompanyRnD
         public static void BorrowSounds()
         {
             // Snap: the game's own landmine release.
-            var lander = TrapItems.Prefab<Landmine>()?.GetComponentInChildren<Landmine>(true);
-            if (lander != null) GearUse.JamClip = lander.mineDeactivate;
+            var landmine = TrapItems.Prefab<Landmine>()?.GetComponentInChildren<Landmine>(true);
+            if (landmine != null) GearUse.JamClip = landmine.mineDeactivate;
 
             // Needs the full item list to have loaded; it does by the time anyone holds a gun.
             var items = StartOfRound.Instance?.allItemsList?.itemsList;
