@@ -143,8 +143,7 @@ public class ShotgunItem : GrabbableObject
         foreach (var (target, distance) in ItemReach.Hittables(shotgunPosition, shotgunForward, 1.5f, 15f, playerHeldBy))
         {
             int damage = distance < 3.7f ? 5 : distance < 6f ? 3 : 2;
-            IHittable hittable = target;
-            hittable.Hit(damage, shotgunForward, playerHeldBy, true, 1);
+            target.Hit(damage, shotgunForward, playerHeldBy, true, 1);
         }
     }
 

@@ -275,7 +275,7 @@ namespace Host
             var sor = StartOfRound.Instance;
             string m = moon.ToLowerInvariant();
             int i = Array.FindIndex(sor.levels, l => l.PlanetName.ToLowerInvariant().Contains(m)
-                || (m == "company" && l.sceneName == "CompanyBuilding"));
+                || (m == "company" && l.sceneName == Moons.CompanyScene));
             if (i < 0) { Console.WriteLine("No moon called " + moon); return; }
             sor.ChangeLevelServerRpc(i, UnityEngine.Object.FindObjectOfType<Terminal>().groupCredits);
             for (float t = 0; t < 30f && sor.travellingToNewLevel; t += Program.Frame) Program.Step();

@@ -80,8 +80,7 @@ namespace UnityEngine
 
         public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
         {
-            Quaternion turn = Quaternion.Euler(xAngle, yAngle, zAngle);
-            localRotation = localRot * turn;
+            localRotation = localRot * Quaternion.Euler(xAngle, yAngle, zAngle);
         }
 
         // ---- space conversions ----

@@ -101,8 +101,7 @@ namespace UnityEngine
             }
             foreach (JObject a in list.Where(a => Kind(a) == "GameObject"))
             {
-                GameObject root = ReadNode(a);
-                assets.Add(root);
+                assets.Add(ReadNode(a));
             }
             foreach (JObject a in list)
             {

@@ -112,10 +112,10 @@ namespace UnityEngine
             }
 
             Vector2 parentMin, parentSize;
-            if (parent is RectTransform up)
+            if (parent is RectTransform parentRect)
             {
-                up.ScreenRect(out parentMin, out parentSize, out scale);
-                up.GetComponent<VerticalLayoutGroup>()?.Arrange(parentSize / scale);
+                parentRect.ScreenRect(out parentMin, out parentSize, out scale);
+                parentRect.GetComponent<VerticalLayoutGroup>()?.Arrange(parentSize / scale);
             }
             else
             {
