@@ -589,9 +589,10 @@ internal static class Research
             {
                 p.CooldownLevel++;
                 p.CooldownCopies = 0;
-                // A battery gun's reload isn't a number of seconds, it's its charges.
+                // A battery gun's reload isn't a number of seconds, it's its charges; a game tool's is a share of its time.
                 effect = g.Battery > 0f
                     ? $"{g.Name} now gets {Weapons.Shots(g, p.CooldownLevel)} shots per charge"
+                    : g.Vanilla != null ? $"{g.Name} now {System.Math.Round(100f * (1f - VanillaUpgrades.TimeShare(g, p.CooldownLevel)))}% faster"
                     : $"{g.Name} now recharges in {CooldownFor(g, p.CooldownLevel):0.#} s";
             }
             else effect = g.Battery > 0f

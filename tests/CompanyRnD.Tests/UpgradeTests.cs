@@ -147,14 +147,16 @@ quit
             Assert.DoesNotContain("flash is recharging", log);
         }
 
-        [Fact]
-        public void A_finished_duration_project_on_a_tool_says_how_many_times_as_long_it_lasts()
+        [Theory]
+        [InlineData("Fancy lamp", 4, "Flashlight upgrades now lasts 1.5x as long.", "* Flashlight (upgraded)\n  100% light, lasts 1.5x as long")]
+        [InlineData("Shovel", 1, "Shovel upgrades now 20% faster.", "* Shovel (upgraded)\n  hits 1x as hard, 20% faster")]
+        public void A_finished_duration_or_cooldown_project_on_a_tool_says_what_rnd_unlocked_says(string item, int presses, string notice, string unlocked)
         {
             var run = HostRun.With("[Debug]\nCommands = true\n").Saved("\"v_flashlight\":{\"Unlocked\":true}");
-            File.WriteAllText(Path.Combine(run.GameDir, "save", "LCSaveFile1"), "{\"shipItems\":[{\"item\":\"Fancy lamp\",\"x\":-4,\"y\":0.2,\"z\":2,\"value\":50}]}");
-            string log = run.Play("host\nchat crd company\nwait 40\ngoto fancy lamp\ngrab\ngoto bench 1\npress E\n"
-                + "press R\npress R\npress R\npress R\nchat crd finish\ntype rnd unlocked\nquit\n");
-            HostRun.InOrder(log, "Flashlight upgrades now lasts 1.5x as long.", "* Flashlight (upgraded)\n  100% light, lasts 1.5x as long");
+            File.WriteAllText(Path.Combine(run.GameDir, "save", "LCSaveFile1"), "{\"shipItems\":[{\"item\":\"" + item + "\",\"x\":-4,\"y\":0.2,\"z\":2,\"value\":50}]}");
+            string log = run.Play($"host\nchat crd company\nwait 40\ngoto {item.ToLowerInvariant()}\ngrab\ngoto bench 1\npress E\n"
+                + string.Concat(Enumerable.Repeat("press R\n", presses)) + "chat crd finish\ntype rnd unlocked\nquit\n");
+            HostRun.InOrder(log, notice, unlocked);
         }
 
         [Fact]
